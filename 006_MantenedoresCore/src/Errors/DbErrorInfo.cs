@@ -1,0 +1,12 @@
+namespace Mantenedores.Core.Errors;
+
+/// <summary>
+/// Un error de base de datos ya leído: si fue de integridad, sobre qué constraint, y si fue de
+/// permiso o de estructura. Lo arma cada proveedor a su manera — <see cref="ISqlServerErrorParser"/>
+/// en SqlServer, <see cref="PgErrorParser"/> en PostgreSQL — y de acá en más es uno solo.
+/// </summary>
+public sealed record DbErrorInfo(DbErrorKind Kind, string? Constraint = null, string? Column = null)
+{
+    /// <summary>Sin diagnóstico: lo que hay que mostrar sigue siendo la línea de la base.</summary>
+    public static readonly DbErrorInfo Unknown = new(DbErrorKind.Unknown);
+}

@@ -1,0 +1,1 @@
+namespace Mantenedores.Core.Query;

@@ -1,0 +1,266 @@
+using System.Data;
+using System.Data.Common;
+using System.Runtime.CompilerServices;
+using Dapper;
+using Mantenedores.Core.Audit;
+using Mantenedores.Core.Database;
+using Mantenedores.Core.Errors;
+using Mantenedores.Core.Models;
+using Mantenedores.Core.Query;
+using Mantenedores.Core.Schema;
+using Mantenedores.Core.Transfer;
+
+namespace Mantenedores.Core.Services;
+
+public sealed partial class CrudService
+{
+    // ------------------------------------------------------------------ export
+
+    public async Task ExportAsync(
+        ConnectionContext ctx,
+        TableInfo info,
+        ExportFormat format,
+        Stream output,
+        CancellationToken ct)
+    {
+        // The whole table is read with no paging. Rows are streamed unbuffered, so memory stays
+        // flat however large the table is.
+        QueryBuilder qb = new(ctx.Provider.Dialect);
+        SqlQuery query = qb.BuildSelectAll(info);
+
+        IReadOnlyList<string> columns = info.Columns.Select(c => c.Name).ToList();
+        // The writer is declared before the connection, so it is disposed after the connection
+        // closes.
+        await using ITableWriter writer = TableWriter.Create(format, output, info.Name);
+        await writer.WriteHeaderAsync(columns, ct);
+
+        await using DbConnection connection = await OpenAsync(ctx, ct);
+        await foreach (object item in connection.QueryUnbufferedAsync(
+                           query.Sql,
+                           new DynamicParameters(query.Parameters),
+                           null,
+                           _options.CommandTimeoutSeconds).WithCancellation(ct))
+        {
+            // Rename maps the aliases from query.Renames back to column names before lookup. A
+            // column missing from a row is written as null, so every line keeps the header's
+            // width.
+            IDictionary<string, object?> row = Normalize(info, Rename(ToRow(item), query.Renames));
+            IReadOnlyList<object?> values = columns.Select(c =>
+                row.TryGetValue(c, out object? v) ? v : null).ToList();
+            await writer.WriteRowAsync(values, ct);
+        }
+        await writer.CompleteAsync(ct);
+    }
+
+    // ------------------------------------------------------ import: preview/run
+
+    public async Task<ImportResult> ImportAsync(
+        ConnectionContext ctx,
+        TableInfo info,
+        ImportFile data,
+        Dictionary<string, string> mapping,
+        ImportOptions options,
+        CancellationToken ct,
+        AuditContext? audit = null)
+    {
+        bool upsert = options.Mode != ImportMode.InsertNew;
+        List<ColumnInfo> writable = LoadWritableColumns(info).ToList();
+        var keyColumns = new List<ColumnInfo>();
+        if (upsert)
+        {
+            // Key names that FindColumn does not resolve are dropped here. If none resolve, the
+            // count check below raises the error.
+            keyColumns.AddRange(options.KeyColumns.Select(k => info.FindColumn(k)).OfType<ColumnInfo>());
+            if (keyColumns.Any(k => !writable.Contains(k)))
+                throw new InvalidOperationException("Una columna clave es de solo lectura y no puede usarse para cotejar.");
+            if (keyColumns.Count == 0)
+                throw new InvalidOperationException("Para cotejar registros hay que indicar columnas clave.");
+        }
+
+        List<ImportTarget> targets = writable
+            .Select(c => new ImportTarget(c.Name, c.Label, c.Type, !upsert && c.IsRequiredOnInsert, keyColumns.Contains(c)))
+            .ToList();
+
+        bool Mapped(string column) => mapping.Values.Contains(column, StringComparer.OrdinalIgnoreCase);
+
+        var errors = new List<ImportError>();
+        // Row 0 marks mapping-level errors. File rows are numbered from 1.
+        foreach (ImportTarget target in targets.Where(t => t.Required && !Mapped(t.Name)))
+            errors.Add(new ImportError(0, target.Name, "columna obligatoria sin asignar", string.Empty));
+        foreach (ColumnInfo keyColumn in keyColumns.Where(k => !Mapped(k.Name)))
+            errors.Add(new ImportError(0, keyColumn.Name, "columna clave sin asignar", string.Empty));
+
+        // Despite its name, this holds every file row, re-keyed by target column. A header absent
+        // from a row yields null.
+        List<IReadOnlyDictionary<string, string>> sample = data.Rows
+            .Select(r => (IReadOnlyDictionary<string, string>)mapping
+                .Where(m => m.Value != null)
+                .ToDictionary(m => m.Value, m => r.GetValueOrDefault(m.Key)!))
+            .ToList();
+
+        var validRows = 0;
+
+        // validRows is captured by the closure, so the count at call time is reported. The error
+        // list is cut to MaxReportedErrors, but the row totals are not.
+        ImportResult Result(int imported, IReadOnlyList<ImportError> errs, int created, int updated)
+            => new(data.Headers, mapping, targets, data.Rows.Count, validRows,
+                errs.Take(MaxReportedErrors).ToList(), sample, imported, created, updated);
+
+        var prepared = new List<ImportRow>();
+        for (var i = 0; i < data.Rows.Count; i++)
+        {
+            long row = i + 1;
+            ImportPrepared read = Prepare(ctx, info, data.Rows[i], row, mapping, writable, keyColumns, upsert);
+            if (read.Error != null)
+            {
+                errors.Add(read.Error);
+                continue;
+            }
+
+            prepared.Add(read.Row!);
+            validRows++;
+        }
+
+        // Preview stops here, before any database access.
+        if (options.ValidateOnly)
+            return Result(0, errors, 0, 0);
+
+        var created = 0;
+        var updated = 0;
+
+        var existing = new HashSet<string>(StringComparer.Ordinal);
+        if (upsert)
+        {
+            await using DbConnection check = await OpenAsync(ctx, ct);
+            QueryBuilder qb0 = new(ctx.Provider.Dialect);
+            // Rows without a key are never matched. Chunk size depends on the number of key
+            // columns, which keeps each existence query's parameter count bounded.
+            foreach (ImportRow[] chunk in prepared.Where(p => p.Key != null).Chunk(CheckChunk(keyColumns.Count)))
+            {
+                IEnumerable<dynamic> exist = await check.QueryAsync(
+                    Command(qb0.BuildExistingKeys(info, chunk.Select(r => r.Key!).ToList()),
+                        ct));
+
+                foreach (object found in exist)
+                    existing.Add(Key(ToRow(found).AsReadOnly(), keyColumns));
+            }
+        }
+
+        QueryBuilder qb = new(ctx.Provider.Dialect);
+        {
+            await using DbConnection db = await OpenAsync(ctx, ct);
+            await using DbTransaction tx = await db.BeginTransactionAsync(ct);
+            var inserted = new List<ImportRow>();
+            try
+            {
+                foreach (ImportRow row in prepared)
+                {
+                    // existing is a snapshot taken before any write. Two file rows with the same
+                    // new key are both sent as inserts.
+                    bool hit = row.Key != null && existing.Contains(Key(row.Key, keyColumns));
+                    if (hit)
+                    {
+                        // Key columns are left out of the SET list because they identify the row
+                        // being updated.
+                        Dictionary<string, object?> changes = row.Values
+                            .Where(kv => !keyColumns.Any(k => string.Equals(k.Name, kv.Key, StringComparison.OrdinalIgnoreCase)))
+                            .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+                        SqlQuery update = qb.BuildUpdate(info, changes, row.Key!, writable);
+                        // This adds affected-row counts, not file rows.
+                        updated += await db.ExecuteAsync(Command(update, ct, tx));
+                        continue;
+                    }
+
+                    // This is a matching mode other than Upsert, so file rows with no match are
+                    // skipped.
+                    if (upsert && options.Mode != ImportMode.Upsert)
+                        continue;
+
+                    InsertQuery insert = qb.BuildInsert(info, row.Values);
+                    await db.ExecuteAsync(Command(insert.Query, ct, tx));
+                    inserted.Add(row);
+                    created++;
+                }
+
+                // Audit rows are written in the same transaction, so they commit or roll back with
+                // the data.
+                await AuditInsertsAsync(ctx, db, tx, info, inserted.Select(r =>
+                {
+                    var values = r.Values.AsReadOnly();
+                    return (AuditValues.Key(info, values), (string?)null, AuditValues.Serialize(AuditValues.Columns(info, values)));
+                }).ToList(), audit, ct);
+
+                await tx.CommitAsync(ct);
+            }
+            catch
+            {
+                // CancellationToken.None lets the rollback run even after cancellation triggered
+                // the failure.
+                await tx.RollbackAsync(CancellationToken.None);
+                throw;
+            }
+        }
+
+        return Result(created + updated, errors, created, updated);
+    }
+
+    // ------------------------------------------------------------ integridad
+
+    private async Task ValidateLookupFiltersAsync(
+        ConnectionContext ctx,
+        TableInfo table,
+        IReadOnlyDictionary<string, object?> values,
+        IReadOnlyDictionary<string, object?>? key,
+        DbConnection db,
+        DbTransaction tx,
+        CancellationToken ct)
+    {
+        List<ForeignKeyInfo> filtered = table.ForeignKeys.Where(f => f.LookupFilters.Count > 0).ToList();
+        if (filtered.Count == 0) return;
+
+        IDictionary<string, object?>? current = null;
+
+        // An explicit null in values counts as provided, so ValueOf will not fall back to the
+        // stored value for it.
+        bool Provided(string column) => values.ContainsKey(column);
+
+        object? ValueOf(string column)
+        {
+            if (values.TryGetValue(column, out object? value)) return value;
+            return current != null && current.TryGetValue(column, out object? stored) ? stored : null;
+        }
+
+        foreach (ForeignKeyInfo fk in filtered)
+        {
+            List<string> involved = fk.Columns.Concat(fk.LookupFilters.Select(f => f.LocalColumn)).ToList();
+            // Skip foreign keys that this save does not touch.
+            if (!involved.Any(Provided)) continue;
+            // On an update with a partial payload, the stored row is loaded once and reused for
+            // every foreign key.
+            if (key != null && current == null && !involved.All(Provided))
+                current = await GetByKeyAsync(ctx, table, key, ct, db, tx);
+
+            List<object?> fkValues = fk.Columns.Select(ValueOf).ToList();
+            // An all-null foreign key is treated as unset and is not checked.
+            if (fkValues.All(v => v == null)) continue;
+
+            string filterColumns = string.Join(", ", fk.LookupFilters.Select(f => f.LocalColumn));
+            if (fk.LookupFilters.Any(f => ValueOf(f.LocalColumn) == null))
+                throw new ValidationException(fk.LabelColumn, "elija primero " + filterColumns);
+
+            DatabaseSchema schema = await _schemaService.GetRawSchemaAsync(ctx.Definition.Id, ct);
+            TableInfo? referenced = schema.FindTable(fk.RefSchema, fk.RefTable);
+            if (referenced is null) continue;
+
+            SqlQuery count = new QueryBuilder(ctx.Provider.Dialect).BuildCountWhere(
+                referenced,
+                fk.RefColumns.Select((column, i) => (column, fkValues[i]))
+                    .Concat(fk.LookupFilters.Select(f => (f.RefColumn, ValueOf(f.LocalColumn)))));
+            // The check runs inside the caller's transaction, so it sees uncommitted writes.
+            // Convert.ToInt64 accepts whatever numeric type the provider returns for COUNT.
+            object? matches = await db.ExecuteScalarAsync<object>(Command(count, ct, tx));
+            if (Convert.ToInt64(matches) == 0L)
+                throw new ValidationException(fk.LabelColumn, "no corresponde a " + filterColumns + " del registro");
+        }
+    }
+}

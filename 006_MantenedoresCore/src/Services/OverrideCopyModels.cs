@@ -1,0 +1,24 @@
+namespace Mantenedores.Core.Services;
+
+/// <summary>
+/// Resultado de copiar el efectivo de un origen a un esquema destino creando
+/// overrides. Si no se entrega destino, la operación es solo una simulación:
+/// no se escribe nada y el reporte describe qué se crearía.
+/// </summary>
+public sealed record OverrideCopyResult(IReadOnlyList<OverrideCopyItem> Items, bool Applied)
+{
+    /// <summary>
+    /// Counts WouldCopy too, so a simulation reports the same total an applied copy would.
+    /// </summary>
+    public int Copied => Items.Count(i => i.Status is OverrideCopyStatus.Copied or OverrideCopyStatus.WouldCopy);
+}
+
+/// <summary>
+/// One entry per table; Errors defaults to null when not given.
+/// </summary>
+public sealed record OverrideCopyItem(
+    string Schema,
+    string Table,
+    string TargetSchema,
+    OverrideCopyStatus Status,
+    IReadOnlyDictionary<string, string>? Errors = null);
