@@ -212,3 +212,6 @@ public sealed class AuditService(IAuditStore store, AuditOptions options, Action
             ? store.PurgeAsync(DateTimeOffset.UtcNow.AddDays(-options.RetentionDays), ct)
             : Task.FromResult(0);
 }
+
+/// <summary>Contexto opcional de una escritura auditada.</summary>
+public sealed record AuditContext;

@@ -8,12 +8,19 @@ public sealed record ChangeNotice(string Connection, string Schema, string Table
     TableNotify Notify, IReadOnlyList<AuditEntry> Entries);
 
 /// <summary>Publica los cambios guardados.</summary>
+/// <summary>
+/// The hand-off from the handler paths to the delivery channel — one per
+/// host. Never throw from <see cref="Enqueue"/>. Never await delivery.
+/// </summary>
 public interface IChangeNotifier
 {
     /// <summary>Si el notificador está activo.</summary>
     bool Enabled { get; }
 
     /// <summary><b>Acumula</b> un aviso en el lote de lo guardado.</summary>
+    /// <summary>
+    /// Returns nothing, so callers learn no delivery outcome and failures stay inside the notifier.
+    /// </summary>
     void Enqueue(ChangeNotice notice);
 }
 

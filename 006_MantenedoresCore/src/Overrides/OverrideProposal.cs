@@ -40,16 +40,6 @@ public sealed record OverrideProposal
     public DateTimeOffset? ResolvedAt { get; init; }
 }
 
-/// <summary>Almacén de propuestas.</summary>
-public interface IProposalStore
-{
-    Task<IReadOnlyList<OverrideProposal>> ListAsync(string? connection, string? status, CancellationToken ct = default);
-    Task<OverrideProposal?> GetAsync(string id, CancellationToken ct = default);
-    Task SaveAsync(OverrideProposal proposal, CancellationToken ct = default);
-
-    Task DeleteAllAsync(string connection, CancellationToken ct = default);
-}
-
 /// <summary>Almacén vacío: no lista propuestas y no permite guardarlas.</summary>
 public sealed class NoProposalStore : IProposalStore
 {

@@ -1,7 +1,5 @@
 namespace Mantenedores.Core.Schema;
 
-public enum TableKind { UserTable, View }
-
 public sealed record SnapshotTable(
     string Schema,
     string Name,

@@ -3,9 +3,7 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using Dapper;
 using Mantenedores.Core.Audit;
-using Mantenedores.Core.Database;
 using Mantenedores.Core.Errors;
-using Mantenedores.Core.Models;
 using Mantenedores.Core.Query;
 using Mantenedores.Core.Schema;
 using Mantenedores.Core.Transfer;
@@ -19,7 +17,7 @@ public sealed partial class CrudService
     public async Task ExportAsync(
         ConnectionContext ctx,
         TableInfo info,
-        ExportFormat format,
+        TransferFormat format,
         Stream output,
         CancellationToken ct)
     {

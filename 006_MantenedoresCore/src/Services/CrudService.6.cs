@@ -4,7 +4,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
 using Dapper;
 using Mantenedores.Core.Errors;
-using Mantenedores.Core.Permissions;
 using Mantenedores.Core.Query;
 using Mantenedores.Core.Schema;
 using Mantenedores.Core.Security;
