@@ -155,7 +155,7 @@ builder.Services.AddSingleton(notificationOptions);
 builder.Services.AddSingleton(sp => new SmtpChangeNotifier(
     notificationOptions,
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<SmtpChangeNotifier>>(),
-    () => sp.GetRequiredService<LicenseService>().Current?.Limits.Has(Mantenedores.Core.Licensing.Feature.NotificacionesSmtp) == true));
+    () => sp.GetRequiredService<LicenseService>().Current?.Limits.Has(Mantenedores.Core.Licensing.Feature.Notifications) == true));
 // Both registrations resolve the one SmtpChangeNotifier singleton, so the hosted service and
 // IChangeNotifier share its state. Registering the type directly for each would create separate
 // instances.

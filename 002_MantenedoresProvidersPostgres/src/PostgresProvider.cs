@@ -62,12 +62,12 @@ public sealed class PostgresProvider : IDatabaseProvider
         // name; 42703 (undefined column) and 42P01 (undefined table) both map to NotFound.
         return pg.SqlState switch
         {
-            "23505" => new DbErrorInfo(DbErrorKind.DuplicateKey, pg.ConstraintName, null),
-            "23503" => new DbErrorInfo(DbErrorKind.ForeignKeyViolation, pg.ConstraintName, null),
-            "23514" => new DbErrorInfo(DbErrorKind.CheckViolation, pg.ConstraintName, null),
-            "23502" => new DbErrorInfo(DbErrorKind.NotNullViolation, null, pg.ColumnName),
-            "42501" => new DbErrorInfo(DbErrorKind.Permissions, null, null),
-            "42703" or "42P01" => new DbErrorInfo(DbErrorKind.NotFound, null, null),
+            "23505" => new DbErrorInfo(DbErrorKind.Unique, pg.ConstraintName, null),
+            "23503" => new DbErrorInfo(DbErrorKind.ForeignKey, pg.ConstraintName, null),
+            "23514" => new DbErrorInfo(DbErrorKind.Check, pg.ConstraintName, null),
+            "23502" => new DbErrorInfo(DbErrorKind.NotNull, null, pg.ColumnName),
+            "42501" => new DbErrorInfo(DbErrorKind.PermissionDenied, null, null),
+            "42703" or "42P01" => new DbErrorInfo(DbErrorKind.SchemaMismatch, null, null),
             _ => DbErrorInfo.Unknown,
         };
     }

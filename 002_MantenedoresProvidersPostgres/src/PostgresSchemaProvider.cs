@@ -216,9 +216,9 @@ public sealed class PostgresSchemaProvider : ISchemaProvider
     /// </summary>
     private static RawKeyColumn ToKey(KeyRow k) => new(k.ConstraintName, k.ConstraintType switch
     {
-        "p" => KeyKind.Primary,
+        "p" => KeyKind.PrimaryKey,
         "u" => KeyKind.Unique,
-        _ => KeyKind.Foreign,
+        _ => KeyKind.ForeignKey,
     }, k.SchemaName, k.TableName, k.ColumnName, k.Position, k.RefSchema, k.RefTable, k.RefColumn);
 
     // ---- filas de las consultas -------------------------------------------------

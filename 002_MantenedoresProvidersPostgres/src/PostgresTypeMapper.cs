@@ -33,17 +33,17 @@ public static class PostgresTypeMapper
             "int2" or "int4" or "int8" => (LogicalType.Integer, false),
             "numeric" or "float4" or "float8" or "money" => (LogicalType.Decimal, false),
             "bool" => (LogicalType.Boolean, false),
-            "char" or "name" or "varchar" or "bpchar" or "citext" => (LogicalType.Text, false),
-            "text" or "xml" => (LogicalType.Memo, false),
+            "char" or "name" or "varchar" or "bpchar" or "citext" => (LogicalType.String, false),
+            "text" or "xml" => (LogicalType.Text, false),
             "date" => (LogicalType.Date, false),
             "timestamp" => (LogicalType.DateTime, false),
             "timestamptz" => (LogicalType.DateTime, true),
             "time" => (LogicalType.Time, false),
             "uuid" => (LogicalType.Uuid, false),
             "json" or "jsonb" => (LogicalType.Json, false),
-            "bytea" => (LogicalType.Bytes, false),
+            "bytea" => (LogicalType.Binary, false),
             // El SRID va aparte (Srid).
-            "geography" or "geometry" => (LogicalType.Geography, false),
+            "geography" or "geometry" => (LogicalType.Spatial, false),
             _ => (LogicalType.Unsupported, false),
         };
     }
@@ -75,6 +75,6 @@ public static class PostgresTypeMapper
         var type = Map(typeName, typeKind ?? "b", typeCategory ?? "").Type;
         // This depends on the declaration order of LogicalType: every member from Bytes through
         // Unsupported is rejected, so reordering the enum changes what arrays can hold.
-        return type is LogicalType.Json or (>= LogicalType.Bytes and <= LogicalType.Unsupported) ? null : type;
+        return type is LogicalType.Json or (>= LogicalType.Binary and <= LogicalType.Unsupported) ? null : type;
     }
 }

@@ -31,11 +31,11 @@ public sealed partial class SqlServerDialect : ISqlDialect
         }
 
         string expression;
-        if (column.Type == LogicalType.Geometry && column.NativeType.Equals("hierarchyid", System.StringComparison.OrdinalIgnoreCase))
+        if (column.Type == LogicalType.Spatial && column.NativeType.Equals("hierarchyid", System.StringComparison.OrdinalIgnoreCase))
         {
             expression = columnExpr + ".ToString()";
         }
-        else if (column.Type is LogicalType.Geometry or LogicalType.Geography)
+        else if (column.Type is LogicalType.Spatial or LogicalType.Spatial)
         {
             expression = columnExpr + ".STAsText()";
         }
@@ -73,8 +73,8 @@ public sealed partial class SqlServerDialect : ISqlDialect
         column.Type switch
         {
             LogicalType.Binary => "CAST(" + param + " AS varbinary(max))",
-            LogicalType.Geography when !column.NativeType.Equals("geography", System.StringComparison.OrdinalIgnoreCase) => "geometry::STGeomFromText(CAST(" + param + " AS nvarchar(max)), 0)",
-            LogicalType.Geography => "geography::STGeomFromText(CAST(" + param + " AS nvarchar(max)), 4326)",
+            LogicalType.Spatial when !column.NativeType.Equals("geography", System.StringComparison.OrdinalIgnoreCase) => "geometry::STGeomFromText(CAST(" + param + " AS nvarchar(max)), 0)",
+            LogicalType.Spatial => "geography::STGeomFromText(CAST(" + param + " AS nvarchar(max)), 4326)",
             _ => param,
         };
 

@@ -60,12 +60,12 @@ public sealed partial class SqlServerProvider : IDatabaseProvider
             ? DbErrorInfo.Unknown
             : ex.Number switch
             {
-                2627 => new DbErrorInfo(DbErrorKind.UniqueConstraint, Quoted(ex.Message, 0), null),
-                2601 => new DbErrorInfo(DbErrorKind.UniqueConstraint, Quoted(ex.Message, 1), null),
-                547 => new DbErrorInfo(DbErrorKind.ForeignKeyConstraint, DoubleQuoted(ex.Message, 0), null),
-                515 => new DbErrorInfo(DbErrorKind.NotNullConstraint, null, Quoted(ex.Message, 0)),
-                229 or NoPermissionsToDelete => new DbErrorInfo(DbErrorKind.ReadOnlyRow, null, null),
-                207 or 208 => new DbErrorInfo(DbErrorKind.MissingObject, null, null),
+                2627 => new DbErrorInfo(DbErrorKind.Unique, Quoted(ex.Message, 0), null),
+                2601 => new DbErrorInfo(DbErrorKind.Unique, Quoted(ex.Message, 1), null),
+                547 => new DbErrorInfo(DbErrorKind.ForeignKeyOrCheck, DoubleQuoted(ex.Message, 0), null),
+                515 => new DbErrorInfo(DbErrorKind.NotNull, null, Quoted(ex.Message, 0)),
+                229 or NoPermissionsToDelete => new DbErrorInfo(DbErrorKind.PermissionDenied, null, null),
+                207 or 208 => new DbErrorInfo(DbErrorKind.SchemaMismatch, null, null),
                 _ => DbErrorInfo.Unknown,
             };
     }

@@ -73,9 +73,9 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
         // Parameter names lose the leading @. A parameterless row has a null TypeName and skips
         // Map, whose ToLowerInvariant would throw on null.
         var params_ = rows.Select(r => new RawRoutineParameter(
-            r.RoutineId, r.SchemaName, r.RoutineName, RoutineKind.StoredProcedure,
+            r.RoutineId, r.SchemaName, r.RoutineName, RoutineKind.Procedure,
             r.ParamName?.TrimStart('@'), r.Ordinal,
-            r.TypeName, r.TypeName is null ? LogicalType.Unknown : SqlServerTypeMapper.Map(r.TypeName, r.MaxLength).LogicalType,
+            r.TypeName, r.TypeName is null ? LogicalType.Unsupported : SqlServerTypeMapper.Map(r.TypeName, r.MaxLength).LogicalType,
             r.IsOutput));
         return RoutineAssembler.Assemble(params_, includeSchemas);
     }
@@ -90,7 +90,7 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
         // Unique and foreign key rows go in one sequence, and ToKey tells them apart by
         // ConstraintType.
         return SchemaAssembler.Assemble(
-            tables.Select(t => new RawTable(t.SchemaName, t.TableName, t.Kind == "V" ? TableKind.View : TableKind.BaseTable)),
+            tables.Select(t => new RawTable(t.SchemaName, t.TableName, t.Kind == "V" ? TableKind.View : TableKind.Table)),
             columns.Select(c => new RawColumn(c.SchemaName, c.TableName, ToColumn(c))),
             uniques.Concat(fks).Select(ToKey),
             includeSchemas);
@@ -141,7 +141,7 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
     /// </summary>
     private static RawKeyColumn ToKey(KeyRow k) => new(
         k.ConstraintName,
-        k.ConstraintType.Trim() switch { "PK" => KeyKind.Primary, "UQ" => KeyKind.Unique, _ => KeyKind.Foreign },
+        k.ConstraintType.Trim() switch { "PK" => KeyKind.PrimaryKey, "UQ" => KeyKind.Unique, _ => KeyKind.ForeignKey },
         k.SchemaName, k.TableName, k.ColumnName, k.Position, k.RefSchema, k.RefTable, k.RefColumn);
 
     // Dapper materializa a estas clases por nombre de columna (alias).

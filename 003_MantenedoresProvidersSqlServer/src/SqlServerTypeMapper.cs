@@ -23,11 +23,11 @@ public static class SqlServerTypeMapper
             "datetime" or "datetime2" or "smalldatetime" => (LogicalType.DateTime, false),
             "datetimeoffset" => (LogicalType.DateTime, true),
             "time" => (LogicalType.Time, false),
-            "uniqueidentifier" => (LogicalType.Guid, false),
+            "uniqueidentifier" => (LogicalType.Uuid, false),
             "binary" or "image" or "rowversion" or "varbinary" or "timestamp" => (LogicalType.Binary, false),
             "geometry" or "geography" => (LogicalType.Spatial, false),
-            "hierarchyid" => (LogicalType.Hierarchy, false),
-            _ => (LogicalType.Unknown, false),
+            "hierarchyid" => (LogicalType.ReadOnlyText, false),
+            _ => (LogicalType.Unsupported, false),
         };
     }
 

@@ -42,7 +42,7 @@ public sealed class MySqlDialect : ISqlDialect
     {
         if (column is not null && column.Type == LogicalType.Integer && column.IsLargeNumber)
             return $"CAST({param} AS DECIMAL(65,30))";
-        if (column?.Type == LogicalType.GeometryPoint)
+        if (column?.Type == LogicalType.Spatial)
             return column.Srid is > 0 ? $"ST_GeomFromText({param}, {column.Srid}, 'axis-order=long-lat')" : $"ST_GeomFromText({param})";
         return param;
     }
@@ -52,8 +52,8 @@ public sealed class MySqlDialect : ISqlDialect
         // Large numbers come back as text, so values beyond the client's numeric types arrive
         // intact.
         if (column.IsLargeNumber) return $"CAST({columnExpr} AS CHAR)";
-        if (column.Type == LogicalType.GeometryPoint && column.Srid is > 0) return $"ST_AsText({columnExpr}, 'axis-order=long-lat')";
-        return column.Type is LogicalType.GeometryPoint or LogicalType.GeometryOther ? $"ST_AsText({columnExpr})" : columnExpr;
+        if (column.Type == LogicalType.Spatial && column.Srid is > 0) return $"ST_AsText({columnExpr}, 'axis-order=long-lat')";
+        return column.Type is LogicalType.Spatial or LogicalType.Spatial ? $"ST_AsText({columnExpr})" : columnExpr;
     }
 
     public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string Sql)> args)

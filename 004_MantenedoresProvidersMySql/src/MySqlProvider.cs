@@ -102,13 +102,13 @@ public sealed partial class MySqlProvider : IDatabaseProvider
         // text is the column.
         return mex.Number switch
         {
-            1062 => new DbErrorInfo(DbErrorKind.UniqueViolation, LastQuoted(msg)?.Split('.').Last()),
-            1451 or 1452 => new DbErrorInfo(DbErrorKind.ForeignKeyViolation, Backticked(msg)),
-            3819 => new DbErrorInfo(DbErrorKind.CheckViolation, FirstQuoted(msg)),
-            4025 => new DbErrorInfo(DbErrorKind.CheckViolation, Backticked(msg)),
-            1048 or 1364 => new DbErrorInfo(DbErrorKind.NotNullViolation, Column: FirstQuoted(msg)),
+            1062 => new DbErrorInfo(DbErrorKind.Unique, LastQuoted(msg)?.Split('.').Last()),
+            1451 or 1452 => new DbErrorInfo(DbErrorKind.ForeignKey, Backticked(msg)),
+            3819 => new DbErrorInfo(DbErrorKind.Check, FirstQuoted(msg)),
+            4025 => new DbErrorInfo(DbErrorKind.Check, Backticked(msg)),
+            1048 or 1364 => new DbErrorInfo(DbErrorKind.NotNull, Column: FirstQuoted(msg)),
             1142 or 1143 => new DbErrorInfo(DbErrorKind.PermissionDenied),
-            1054 or 1146 => new DbErrorInfo(DbErrorKind.ObjectNotFound),
+            1054 or 1146 => new DbErrorInfo(DbErrorKind.SchemaMismatch),
             _ => DbErrorInfo.Unknown,
         };
     }

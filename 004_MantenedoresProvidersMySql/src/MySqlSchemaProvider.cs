@@ -39,7 +39,7 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
         var rows = await connection.QueryAsync<RoutineRow>(new CommandDefinition(RoutinesSql, new { all = (includeSchemas != null && includeSchemas.Count > 0) ? 1 : 0, schemas = includeSchemas?.ToArray() ?? ["-"] }, cancellationToken: ct));
         // Every routine type other than PROCEDURE is treated as a function.
         return RoutineAssembler.Assemble(rows.Select(r => new RawRoutineParameter(r.RoutineId, r.SchemaName, r.RoutineName, r.Kind == "PROCEDURE" ? RoutineKind.Procedure : RoutineKind.Function, r.ParamName, (int)r.Ordinal,
-            r.ColumnType, r.DataType is { } dt ? MySqlTypeMapper.Map(dt, r.ColumnType ?? r.DataType, r.MaxLength is null or <= int.MaxValue ? (int?)r.MaxLength : null) : LogicalType.Unknown,
+            r.ColumnType, r.DataType is { } dt ? MySqlTypeMapper.Map(dt, r.ColumnType ?? r.DataType, r.MaxLength is null or <= int.MaxValue ? (int?)r.MaxLength : null) : LogicalType.Unsupported,
             r.Mode is "OUT" or "INOUT")), includeSchemas);
     }
 

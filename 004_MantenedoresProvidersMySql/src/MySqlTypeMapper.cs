@@ -22,7 +22,7 @@ public static partial class MySqlTypeMapper
             "bit" when signed == "bit(1)" => LogicalType.Boolean,
             "bigint" when isUnsigned => LogicalType.Decimal,
             "tinyint" or "bigint" or "int" or "integer" or "smallint" or "mediumint" or "year" => LogicalType.Integer,
-            "char" when charLength == 36 => LogicalType.Guid,
+            "char" when charLength == 36 => LogicalType.Uuid,
             "varchar" or "char" or "set" => LogicalType.String,
             "tinytext" or "text" or "mediumtext" or "longtext" => LogicalType.Text,
             "decimal" or "numeric" or "double" or "real" or "float" => LogicalType.Decimal,
@@ -33,7 +33,7 @@ public static partial class MySqlTypeMapper
             "time" => LogicalType.Time,
             "binary" or "varbinary" or "blob" or "tinyblob" or "mediumblob" or "longblob" => LogicalType.Binary,
             "geometry" or "point" or "linestring" or "polygon" or "multipoint" or "multilinestring" or "multipolygon" or "geometrycollection" or "geomcollection" => LogicalType.Spatial,
-            _ => LogicalType.Unknown,
+            _ => LogicalType.Unsupported,
         };
     }
 

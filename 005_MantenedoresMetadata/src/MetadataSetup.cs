@@ -41,7 +41,7 @@ public static class MetadataSetup
 
         // KeyStore=Database needs SQL tables to hold the keyring, so this combination fails at
         // startup instead of running with no key storage.
-        if (protection.KeyStore == KeyStore.Database && options.Provider == MetadataProvider.Files)
+        if (protection.KeyStore == KeyStore.Database && options.Provider == MetadataProvider.File)
         {
             throw new InvalidOperationException(
                 "DataProtection:KeyStore=Database requiere una base de metadata: configure Metadata:Provider (Sqlite, Postgres o SqlServer).");
@@ -52,7 +52,7 @@ public static class MetadataSetup
         var dataProtection = services.AddDataProtection().SetApplicationName(ApplicationName);
         // Only the File key store is persisted here. The Database store is wired at the end of the
         // SQL branch, once MetadataDatabase is registered.
-        if (protection.KeyStore == KeyStore.File)
+        if (protection.KeyStore == KeyStore.FileSystem)
         {
             dataProtection.PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")));
         }
@@ -68,7 +68,7 @@ public static class MetadataSetup
                 X509KeyStorageFlags.DefaultKeySet));
         }
 
-        if (options.Provider == MetadataProvider.Files)
+        if (options.Provider == MetadataProvider.File)
         {
             // This uses a factory because the store needs the data protection provider from the
             // container. The other file stores are built right away.

@@ -154,11 +154,11 @@ public sealed class AccessTokenHandler : AuthenticationHandler<AuthenticationSch
         var now = DateTimeOffset.UtcNow;
                 if (token.ExpiresAt is { } exp && exp <= now) return AuthenticateResult.Fail("El token de acceso venció.");
 
-        // En modo JWT los roles se RE-LEEN de la pertenencia VIGENTE
+        // En modo local los roles se RE-LEEN de la pertenencia VIGENTE
         // (identidad en la base), nunca de los roles congelados en el token.
         // En OIDC los roles son los del token: no se tocan.
         IEnumerable<string> roles = token.Roles;
-        if (_auth.Value.Mode == AuthMode.Jwt)
+        if (_auth.Value.Mode == AuthMode.Local)
         {
             if (!await _users.IsActiveAsync(token.Owner, Context.RequestAborted))
                 return AuthenticateResult.Fail("El usuario del token está desactivado.");

@@ -65,7 +65,7 @@ public sealed class EmbedAppService
         {
             ["view"] = DataOperation.View,
             ["create"] = DataOperation.Create,
-            ["edit"] = DataOperation.Edit,
+            ["edit"] = DataOperation.Update,
             ["delete"] = DataOperation.Delete,
             ["export"] = DataOperation.Export,
             ["import"] = DataOperation.Import,
@@ -132,7 +132,7 @@ public sealed class EmbedAppService
     {
         // The licence is needed only to turn the setting on, so it can still be turned off after a
         // downgrade.
-        if (enabled) await _license.RequireAsync(Feature.Embedding, ct);
+        if (enabled) await _license.RequireAsync(Feature.Embed, ct);
         if (_settings is null)
             throw new OperationNotAllowedException("Esta instalación no guarda ajustes del servicio.");
         // Off is stored as null, clearing the setting, which reads back as off.
@@ -156,7 +156,7 @@ public sealed class EmbedAppService
     public async Task<(EmbedAppView App, string Secret)> CreateAsync(
         EmbedAppInput input, string createdBy, CancellationToken ct)
     {
-        await _license.RequireAsync(Feature.Embedding, ct);
+        await _license.RequireAsync(Feature.Embed, ct);
         // Read fresh so the limit check does not count from a list up to 30 s old.
         var (apps, limit) = await StateAsync(ct, fresh: true);
         if (limit is { } max && apps.Count >= max)
@@ -197,7 +197,7 @@ public sealed class EmbedAppService
     public async Task<EmbedAppView> UpdateAsync(
         string id, EmbedAppInput input, CancellationToken ct)
     {
-        await _license.RequireAsync(Feature.Embedding, ct);
+        await _license.RequireAsync(Feature.Embed, ct);
         var current = await FindAsync(id, ct);
         var (name, origins, profileId) = await ValidateAsync(input, current, ct);
         var (filterColumns, unfiltered) = ValidateRows(input, current);
@@ -259,7 +259,7 @@ public sealed class EmbedAppService
     public async Task<EmbedSession> ExchangeAsync(string token, CancellationToken ct)
     {
         var plan = await _license.GetAsync(ct);
-        if (!plan.Limits.Has(Feature.Embedding))
+        if (!plan.Limits.Has(Feature.Embed))
             throw new PlanLimitException("Embeber en otras aplicaciones: disponible desde el plan Pro.");
 
         var handler = new JsonWebTokenHandler();
@@ -390,7 +390,7 @@ public sealed class EmbedAppService
         if (apps[index].SecretSetAt.ToUnixTimeMilliseconds() != payload.SecretSetAt) return null;
         var plan = await _license.GetAsync(ct);
         // The plan is re-read on every request, so a downgrade ends sessions before their exp.
-        if (!plan.Limits.Has(Feature.Embedding)) return null;
+        if (!plan.Limits.Has(Feature.Embed)) return null;
         return (apps[index], payload);
     }
 

@@ -105,7 +105,7 @@ public static class PublicDashboardEndpoints
         // plataforma → se usan los roles congelados al publicar.
         var auth = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<AuthOptions>>().Value;
         var roles = dash.Public!.Roles;
-        if (auth.Mode == AuthMode.Jwt)
+        if (auth.Mode == AuthMode.Local)
         {
             var users = sp.GetRequiredService<TokenService>();
             if (!await users.IsActiveAsync(dash.Owner, ct)) throw notFound;

@@ -63,7 +63,7 @@ public static class AuditEndpoints
                 // headers are set.
                 if (fmt != TransferFormat.Csv)
                 {
-                    await license.RequireAsync(Feature.ExportToExcel, ct);
+                    await license.RequireAsync(Feature.AllFormats, ct);
                 }
 
                 var user = await access.CurrentAsync(ct);

@@ -33,7 +33,7 @@ public static class DashboardEndpoints
             var access = await schemas.AccessAsync(ct);
             // Either Create or Edit is enough to see profiles. The result is zero only when the
             // user has neither flag.
-            if ((access.Dashboards & (PermissionLevel.Create | PermissionLevel.Edit)) == 0)
+            if ((access.Dashboards & (DataOperation.Create | DataOperation.Update)) == 0)
             {
                 throw new ForbiddenException("No tiene permiso para crear ni editar dashboards.");
             }

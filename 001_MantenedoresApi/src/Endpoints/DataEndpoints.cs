@@ -89,7 +89,7 @@ public static class DataEndpoints
                 HttpContext http, CrudService crud, LicenseService license, CancellationToken ct) =>
             {
                 TransferFormat fmt = TransferFormats.Parse(format ?? "csv");
-                if (fmt != TransferFormat.Csv) await license.RequireAsync(Feature.ExportExcel, ct);
+                if (fmt != TransferFormat.Csv) await license.RequireAsync(Feature.AllFormats, ct);
                 ExportPlan plan = await crud.PrepareExportAsync(
                     conn, schema, table, ParseList(http.Request.Query), fmt, ct);
                 http.Response.ContentType = TransferFormats.ContentType(plan.Format);
@@ -229,9 +229,9 @@ public static class DataEndpoints
         // upsert also needs RowActions. Both preview and import check this before reading the
         // stream.
         if (TransferFormats.FromFileName(fileName) != TransferFormat.Csv)
-            await license.RequireAsync(Feature.ExportExcel, ct);
+            await license.RequireAsync(Feature.AllFormats, ct);
         if (mode == ImportMode.Upsert)
-            await license.RequireAsync(Feature.RowActions, ct);
+            await license.RequireAsync(Feature.ImportUpsert, ct);
     }
 
     /// <summary>

@@ -198,7 +198,7 @@ public static class MetaEndpoints
             System.Security.Claims.ClaimsPrincipal user, LicenseService license, CancellationToken ct) =>
         {
             // Las primitivas de anulaciones componen el copiado.
-            await license.RequireAsync(Feature.OverridePrimitives, ct);
+            await license.RequireAsync(Feature.CopySettings, ct);
             // This runs only once the license check above has returned, so no copy starts without
             // the feature.
             return await copier.CopyAsync(body.From, conn, body.SchemaMap,

@@ -50,7 +50,7 @@ public static partial class ODataEndpoints
     private static async Task<IReadOnlyList<EntitySet>> SetsAsync(string conn,
         SchemaService schemas, LicenseService license, CancellationToken ct)
     {
-        await license.RequireAsync(Feature.Passport, ct);
+        await license.RequireAsync(Feature.Ai, ct);
         var ctx = await schemas.GetContextAsync(conn, ct);
         // Set names must be unique across the whole feed. Property names only need to be unique
         // within one table.
@@ -264,7 +264,7 @@ public static partial class ODataEndpoints
     private static string EdmType(ColumnInfo c) => c.Type switch
     {
         LogicalType.Integer => c.IsLargeNumber ? "Edm.String" : "Edm.Int64",
-        LogicalType.Number => c.IsLargeNumber ? "Edm.String" : "Edm.Decimal",
+        LogicalType.Decimal => c.IsLargeNumber ? "Edm.String" : "Edm.Decimal",
         LogicalType.Boolean => "Edm.Boolean",
         LogicalType.Date => "Edm.Date",
         LogicalType.DateTime => "Edm.DateTimeOffset",

@@ -42,7 +42,7 @@ public static partial class SecurityEndpoints
         {
             // The license is checked before the body is validated, so an unlicensed call fails on
             // the license first.
-            await license.RequireAsync(Feature.RemoteSecurity, ct);
+            await license.RequireAsync(Feature.Profiles, ct);
             var profile = Normalize(id, body);
             await security.Store.SaveProfileAsync(profile, user.Identity?.Name, ct);
             await security.ChangedAsync(ct);
@@ -202,7 +202,7 @@ public static partial class SecurityEndpoints
                         kv => new ColumnRule
                         {
                             Operations = Ops(kv.Value.Operations, $"{conn} {table}.{kv.Key}",
-                                DataOperation.Read | DataOperation.Update)
+                                DataOperation.View | DataOperation.Update)
                         },
                         StringComparer.OrdinalIgnoreCase);
                 tables[table] = new TableRule

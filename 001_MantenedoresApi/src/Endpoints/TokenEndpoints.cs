@@ -38,7 +38,7 @@ public static class TokenEndpoints
         {
             // The license check runs before validation, so an unlicensed caller is refused
             // whatever the body holds.
-            await license.RequireAsync(Feature.Api, ct);
+            await license.RequireAsync(Feature.Ai, ct);
             var owner = Owner(user);
             var name = (body.Name ?? "").Trim();
             // A null name becomes empty, and whitespace-only names trim to empty, so both fail

@@ -279,10 +279,10 @@ public sealed class LicenseService : IPlanScope
         }
 
         var metadata = config.GetSection("Metadata").Get<MetadataOptions>();
-        // Metadata with no section, or stored as Json or Xml, does not count as an Enterprise
+        // Metadata with no section, or stored in File or Sqlite, does not count as an Enterprise
         // feature.
         if (metadata is not null
-            && metadata.Provider is not (MetadataProvider.Json or MetadataProvider.Xml))
+            && metadata.Provider is not (MetadataProvider.File or MetadataProvider.Sqlite))
         {
             list.Add("metadata en PostgreSQL o SQL Server (Metadata:Provider)");
         }
@@ -322,15 +322,15 @@ public sealed class LicenseService : IPlanScope
     // enum ni la pantalla.
     public static string FeatureName(Feature feature) => feature switch
     {
-        Feature.AdvancedSecurity => "Perfiles y permisos",
-        Feature.ExcelAndStructuredFormats => "Excel, JSON y XML",
-        Feature.ImportUpdates => "Importar actualizando por clave",
+        Feature.Profiles => "Perfiles y permisos",
+        Feature.AllFormats => "Excel, JSON y XML",
+        Feature.ImportUpsert => "Importar actualizando por clave",
         Feature.Notifications => "Avisos por correo",
-        Feature.Procedures => "Botones con procedimientos",
-        Feature.TransferSettings => "Copiar ajustes entre conexiones",
-        Feature.Integrations => "IA por MCP y tokens de acceso",
-        Feature.Embedding => "Embeber en otras aplicaciones",
-        Feature.SingleSignOn => "Inicio de sesión con proveedor de identidad",
+        Feature.Actions => "Botones con procedimientos",
+        Feature.CopySettings => "Copiar ajustes entre conexiones",
+        Feature.Ai => "IA por MCP y tokens de acceso",
+        Feature.Embed => "Embeber en otras aplicaciones",
+        Feature.Sso => "Inicio de sesión con proveedor de identidad",
         _ => "Varias instancias, metadata compartida, Redis, plugins y OpenTelemetry",
     };
 
@@ -467,7 +467,7 @@ public sealed class LicenseService : IPlanScope
         }
 
         // This relies on Enterprise being the highest value of Plan.
-        var notPaid = plan < Plan.Enterprise
+        var notPaid = plan < Plan.Business
             ? _businessFeaturesInUse
             : Array.Empty<string>();
 

@@ -31,9 +31,9 @@ public sealed class PlanGateMiddleware
             throw new PlanLimitException("Esta instalación usa funciones del plan Empresa: " + string.Join("; ", status.RequiresBusiness)
                 + ". Active una licencia Empresa en Plan o en License:Key.");
         // MCP is Business.
-        if (path.StartsWithSegments("/api/mcp")) await license.RequireAsync(Core.Licensing.Feature.Mcp, ct);
+        if (path.StartsWithSegments("/api/mcp")) await license.RequireAsync(Core.Licensing.Feature.Ai, ct);
         // Seats count only in Internal mode, for authenticated users with a non-empty name.
-        if (auth.Value.Mode == AuthMode.Internal && http.User.Identity is { IsAuthenticated: true, Name: var u } && u is { Length: > 0 }
+        if (auth.Value.Mode == AuthMode.Local && http.User.Identity is { IsAuthenticated: true, Name: var u } && u is { Length: > 0 }
             && !EmbedSessionHandler.IsEmbedded(http.User))   // the embed consumes no seat
             await license.EnsureSeatAsync(u, ct);
         await _next(http);

@@ -110,7 +110,7 @@ public sealed class SmtpChangeNotifier : BackgroundService, IChangeNotifier
             AuditOperation.Create => L("creó un registro en", "created a record in", "создал(а) запись в"),
             AuditOperation.Update => L("editó un registro de", "edited a record of", "изменил(а) запись в"),
             AuditOperation.Import => L($"importó {total} filas en", $"imported {total} rows into", $"импортировал(а) строк: {total} в"),
-            AuditOperation.Execute => L("ejecutó una acción en", "ran an action on", "выполнил(а) действие в"),
+            AuditOperation.Action => L("ejecutó una acción en", "ran an action on", "выполнил(а) действие в"),
             AuditOperation.Delete => L("eliminó un registro de", "deleted a record of", "удалил(а) запись из"),
             _ => L("cambió los vínculos de un registro de", "changed the links of a record of", "изменил(а) связи записи в")
         };
@@ -171,7 +171,7 @@ public sealed class SmtpChangeNotifier : BackgroundService, IChangeNotifier
             newVals.TryGetValue(col, out string? to);
             body.AppendLine(e.Operation switch
             {
-                AuditOperation.Update or AuditOperation.Access => $"  {col}: {from} → {to}",
+                AuditOperation.Update or AuditOperation.Links => $"  {col}: {from} → {to}",
                 AuditOperation.Delete => $"  {col}: {from}",
                 _ => $"  {col}: {to}"
             });

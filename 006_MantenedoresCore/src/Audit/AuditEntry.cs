@@ -69,7 +69,7 @@ public sealed record AuditEntry
     }
 
     /// <summary>
-    /// The row values before the change; <c>null</c> on an <see cref="AuditOperation.Insert"/>.
+    /// The row values before the change; <c>null</c> on an <see cref="AuditOperation.Create"/>.
     /// </summary>
     public string? OldValues
     {

@@ -314,7 +314,7 @@ public sealed class DashboardService(IDashboardStore store, SchemaService schema
 
     /// <summary>El error de plan para un dashboard bloqueado.</summary>
     private static PlanLimitException Locked(PlanLimits limits) => new(
-        limits.Plan == PlanType.Free
+        limits.Plan == Plan.Free
             ? $"El plan Gratis permite {limits.Dashboards} dashboard: este quedó guardado y vuelve al pasar a Pro."
             : $"El plan Pro permite {limits.Dashboards} dashboards: este quedó guardado y vuelve al pasar a Empresa.");
 

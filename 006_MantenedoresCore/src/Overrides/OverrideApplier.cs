@@ -402,7 +402,7 @@ public static partial class OverrideApplier
         ColumnInfo c, ColumnOverride o, string field, Action<string, string> issue)
     {
         var isText = c.Type is LogicalType.Text or LogicalType.Json;
-        var isNumber = c.Type is LogicalType.Integer or LogicalType.Float && !c.IsLargeNumber;
+        var isNumber = c.Type is LogicalType.Integer or LogicalType.Decimal && !c.IsLargeNumber;
 
         var t = c with
         {

@@ -118,7 +118,7 @@ public static partial class OverrideSuggester
                 && current_?.ReadOnly == null && current_?.ShowInGrid == null && !column.IsReadOnly)
             {
                 all.Add(new Suggestion(
-                    "technical:" + column.Name, SuggestionKind.Readonly, column.Name,
+                    "technical:" + column.Name, SuggestionKind.Technical, column.Name,
                     new TableOverride
                     {
                         Columns = new Dictionary<string, ColumnOverride> { [column.Name] = new() { ReadOnly = true, ShowInGrid = false } }
@@ -130,7 +130,7 @@ public static partial class OverrideSuggester
                 && current_?.Pattern is null)
             {
                 all.Add(new Suggestion(
-                    "email:" + column.Name, SuggestionKind.Pattern, column.Name,
+                    "email:" + column.Name, SuggestionKind.Email, column.Name,
                     new TableOverride { Columns = new Dictionary<string, ColumnOverride> { [column.Name] = new() { Pattern = EmailPattern } } }));
             }
         }
@@ -146,7 +146,7 @@ public static partial class OverrideSuggester
         if (baseName is null) return null;
         var candidates = new List<(TableInfo Table, ColumnInfo PkCol, int Score)>();
         // Only base tables with a single-column PK can be targets.
-        foreach (var t in schema.Tables.Where(t => t.Kind == TableKind.Base && t.PrimaryKey.Count == 1))
+        foreach (var t in schema.Tables.Where(t => t.Kind == TableKind.Table && t.PrimaryKey.Count == 1))
         {
             var pk = t.FindColumn(t.PrimaryKey[0]);
             if (pk is null || pk.Type != c.Type) continue;

@@ -186,7 +186,7 @@ public sealed partial class QueryBuilder
             string expr;
             if (campo.Bucket is { } grano)
             {
-                if (agrupador.Type is not (LogicalType.Date or LogicalType.Timestamp))
+                if (agrupador.Type is not (LogicalType.Date or LogicalType.DateTime))
                 {
                     throw new ValidationException(agrupador.Name, "solo una fecha se agrupa por día, semana, mes, trimestre o año");
                 }
@@ -283,7 +283,7 @@ public sealed partial class QueryBuilder
             default:
                 // Min and max accept only sortable integers, decimals, dates, timestamps or times,
                 // and never a large number.
-                if (!column.IsSortable || column.Type is not (LogicalType.Integer or LogicalType.Decimal or LogicalType.Date or LogicalType.Timestamp or LogicalType.Time) || column.IsLargeNumber)
+                if (!column.IsSortable || column.Type is not (LogicalType.Integer or LogicalType.Decimal or LogicalType.Date or LogicalType.DateTime or LogicalType.Time) || column.IsLargeNumber)
                 {
                     throw new ValidationException(column.Name, "el mínimo y el máximo son de números o fechas");
                 }
@@ -307,7 +307,7 @@ public sealed partial class QueryBuilder
         }
 
         var column = RequireColumn(table, request.DateColumn);
-        if (!column.IsFilterable || column.Type is not (LogicalType.Date or LogicalType.Timestamp))
+        if (!column.IsFilterable || column.Type is not (LogicalType.Date or LogicalType.DateTime))
         {
             throw new ValidationException(column.Name, "el rango de fechas necesita una columna de fecha");
         }

@@ -42,7 +42,7 @@ public static class DisplayColumnResolver
         if (selectable.Count == 0) return null;
 
         static bool IsTextual(ColumnInfo c) =>
-            c.Type is LogicalType.String or LogicalType.SpatialLike;
+            c.Type is LogicalType.String or LogicalType.Spatial;
 
         // Every preferred name is tried for an exact match before any containment match. With
         // columns nombre_cliente and codigo, codigo wins.

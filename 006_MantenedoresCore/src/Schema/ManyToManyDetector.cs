@@ -9,7 +9,7 @@ public static class ManyToManyDetector
     public static bool IsBridge(TableInfo t)
     {
         // Only base tables with exactly two FKs, each of one column, qualify.
-        if (t.Kind != TableKind.Base || t.ForeignKeys.Count != 2 ||
+        if (t.Kind != TableKind.Table || t.ForeignKeys.Count != 2 ||
             !t.ForeignKeys.All(f => f.IsSingleColumn))
         {
             return false;

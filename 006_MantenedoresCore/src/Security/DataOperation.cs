@@ -22,4 +22,7 @@ public enum DataOperation
     /// grant it.
     /// </summary>
     All = View | Create | Update | Delete | Export | Import | Execute,
+
+    /// <summary>Todas las operaciones de los cuadros de mando.</summary>
+    DashboardAll = View | Create | Update | Delete,
 }

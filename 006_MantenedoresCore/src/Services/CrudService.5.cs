@@ -61,7 +61,7 @@ public sealed partial class CrudService
         CancellationToken ct,
         AuditContext? audit = null)
     {
-        bool upsert = options.Mode != ImportMode.InsertNew;
+        bool upsert = options.Mode != ImportMode.Insert;
         List<ColumnInfo> writable = LoadWritableColumns(info).ToList();
         var keyColumns = new List<ColumnInfo>();
         if (upsert)

@@ -90,7 +90,7 @@ public sealed partial class CrudService
             // and new sets, not the difference.
             if (removed.Count > 0 || added.Count > 0)
                 await AuditAsync(
-                    ctx, main, AuditOperation.Relationship,
+                    ctx, main, AuditOperation.Links,
                     AuditValues.Key(main, new Dictionary<string, object> { [main.PrimaryKey[0]] = targetKey }.AsReadOnly()),
                     AuditValues.Serialize(new Dictionary<string, object?> { [link.Name] = allFks }),
                     AuditValues.Serialize(new Dictionary<string, object?> { [link.Name] = wanted.Values.ToList() }),

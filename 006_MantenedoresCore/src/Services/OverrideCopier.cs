@@ -152,7 +152,7 @@ public sealed class OverrideCopier(SchemaService schemas)
       { items.Add(item with { Status = OverrideCopyStatus.Invalid, Errors = errors }); continue; }
 
       var exists = toOverrides.Keys.Any(k => Same(k.Schema, target.Schema) && Same(k.Name, target.Name));
-      items.Add(item with { Status = exists ? OverrideCopyStatus.Replaced : OverrideCopyStatus.Created });
+      items.Add(item with { Status = exists ? OverrideCopyStatus.Replace : OverrideCopyStatus.New });
       toSave.Add((target, overridden));
     }
 

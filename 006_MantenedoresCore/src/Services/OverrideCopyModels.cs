@@ -10,7 +10,7 @@ public sealed record OverrideCopyResult(IReadOnlyList<OverrideCopyItem> Items, b
     /// <summary>
     /// Counts WouldCopy too, so a simulation reports the same total an applied copy would.
     /// </summary>
-    public int Copied => Items.Count(i => i.Status is OverrideCopyStatus.Copied or OverrideCopyStatus.WouldCopy);
+    public int Copied => Items.Count(i => i.Status is OverrideCopyStatus.New or OverrideCopyStatus.Replace);
 }
 
 /// <summary>
