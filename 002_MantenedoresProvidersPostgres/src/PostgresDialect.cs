@@ -132,11 +132,11 @@ public sealed class PostgresDialect : ISqlDialect
         return columnExpr;
     }
 
-    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string Placeholder)> args)
+    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string ValueSql)> args)
     {
         // Arguments are named (name => value), so their order does not matter; NativeType goes
         // into the SQL unquoted and routine is used exactly as given.
-        var argList = string.Join(", ", args.Select(a => Quote(a.Param.Name) + " => CAST(" + a.Placeholder + " AS " + a.Param.NativeType + ")"));
+        var argList = string.Join(", ", args.Select(a => Quote(a.Param.Name) + " => CAST(" + a.ValueSql + " AS " + a.Param.NativeType + ")"));
         // Procedures must use CALL; functions are read through SELECT * FROM so composite and set
         // results expand into columns.
         return kind == RoutineKind.Procedure ? "CALL " + routine + "(" + argList + ")" : "SELECT * FROM " + routine + "(" + argList + ")";

@@ -49,9 +49,9 @@ public sealed partial class SqlServerDialect : ISqlDialect
 
     public string ByteLength(string columnExpr) => "DATALENGTH(" + columnExpr + ")";
 
-    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Parameter, string Param)> args)
+    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string ValueSql)> args)
     {
-        string argList = string.Join(", ", System.Linq.Enumerable.Select(args, a => "@" + ParameterName(a.Parameter.Name) + " = " + a.Param));
+        string argList = string.Join(", ", System.Linq.Enumerable.Select(args, a => "@" + ParameterName(a.Param.Name) + " = " + a.ValueSql));
         return ("EXEC " + routine + " " + argList).TrimEnd();
     }
 

@@ -56,9 +56,9 @@ public sealed class MySqlDialect : ISqlDialect
         return column.Type is LogicalType.Spatial or LogicalType.Spatial ? $"ST_AsText({columnExpr})" : columnExpr;
     }
 
-    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string Sql)> args)
+    public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string ValueSql)> args)
     {
-        var argsSql = string.Join(", ", args.Select(a => a.Sql));
+        var argsSql = string.Join(", ", args.Select(a => a.ValueSql));
         // Anything that is not a procedure is selected as a function, with a single column named
         // resultado.
         return kind != RoutineKind.Procedure

@@ -75,7 +75,7 @@ public sealed partial class MySqlProvider : IDatabaseProvider
             Product: isMariaDb ? "MariaDB" : "MySQL",
             Version: parsed,
             MinimumVersion: isMariaDb ? MinimumMariaDb : MinimumMySql,
-            Extra: new Dictionary<string, string>
+            Settings: new Dictionary<string, string>
             {
                 ["version"] = version,
                 ["version_comment"] = r.IsDBNull(1) ? "" : r.GetString(1),

@@ -84,7 +84,6 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
             tables.Select(t => new RawTable(t.SchemaName, t.TableName, t.Kind == "VIEW" ? TableKind.View : TableKind.Table)),
             cols.Select(c => { var v = (Schema: c.SchemaName.ToLowerInvariant(), Table: c.TableName.ToLowerInvariant(), Column: c.ColumnName.ToLowerInvariant()); var col = ToColumn(c, mariaJson.Contains(v)); return new RawColumn(c.SchemaName, c.TableName, srids.TryGetValue(v, out var srid) ? col with { Srid = srid } : col); }),
             keys.Select(ToKey),
-            reduceJsonIndexNulls: false,
             includeSchemas: includeSchemas);
     }
 

@@ -4,4 +4,4 @@ namespace Mantenedores.Core.Dashboards;
 public enum WidgetSize { S, M, L }
 
 /// <summary>Rendering of a widget's result.</summary>
-public enum WidgetType { Number, Bar, Line, Pie, Top, Pivot, Map }
+public enum WidgetType { Number, Bar, Line, Pie, Top, Pivot, Map, Matrix }

@@ -154,8 +154,8 @@ public sealed class DashboardService(IDashboardStore store, SchemaService schema
         var link = enable
             ? new DashboardPublicLink(
                 Token: Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
-                PublishedAt: DateTimeOffset.UtcNow,
-                PublishedBy: access.Username ?? "",
+                CreatedAt: DateTimeOffset.UtcNow,
+                CreatedBy: access.Username ?? "",
                 // El portal del dueño, no el de quien aprieta.
                 Roles: string.Equals(access.Username, dashboard.Owner, StringComparison.OrdinalIgnoreCase)
                     ? ownerRoles

@@ -16,4 +16,7 @@ public sealed record TableNotify
     /// True unless set otherwise.
     /// </summary>
     public bool IncludeValues { get; init; } = true;
+
+    /// <summary>Sin avisos: ningún correo y ninguna operación.</summary>
+    public static readonly TableNotify None = new() { Emails = [], On = new HashSet<AuditOperation>() };
 }

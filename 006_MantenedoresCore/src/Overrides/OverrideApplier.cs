@@ -114,11 +114,14 @@ public static partial class OverrideApplier
             }
 
             var self = SelfReferences(t);
-            var result = t with { Children = children, ManyToMany = tableLinks };
             var tp = own?.TreeParent;
-            result.SelfReference = (tp != null && tp.Length > 0 ? self.FirstOrDefault(f => Same(f.Name, tp)) : null)
-                ?? self.FirstOrDefault();
-            result.IsBridge = bridges.Contains(Key(t.Schema, t.Name));
+            var result = t with
+            {
+                Children = children, ManyToMany = tableLinks,
+                SelfReference = (tp != null && tp.Length > 0 ? self.FirstOrDefault(f => Same(f.Name, tp)) : null)
+                ?? self.FirstOrDefault(),
+                IsBridge = bridges.Contains(Key(t.Schema, t.Name)),
+            };
             return result;
         }).ToList();
 
@@ -401,7 +404,7 @@ public static partial class OverrideApplier
     private static ColumnInfo ApplyColumn(
         ColumnInfo c, ColumnOverride o, string field, Action<string, string> issue)
     {
-        var isText = c.Type is LogicalType.Text or LogicalType.Json;
+        var isText = c.Type is LogicalType.String or LogicalType.Text or LogicalType.Json;
         var isNumber = c.Type is LogicalType.Integer or LogicalType.Decimal && !c.IsLargeNumber;
 
         var t = c with

@@ -65,7 +65,7 @@ public sealed class OverrideCopier(SchemaService schemas)
     // remapea los schemas de cada ajuste a los del destino
     var items = new List<OverrideCopyItem>();
     var pending = new List<(OverrideCopyItem Item, TableInfo? Target, TableOverride Override)>();
-    foreach (var ((schema, table), o0) in fromOverrides.OrderBy(kv => kv.Key.Schema).ThenBy(kv => kv.Key.Name))
+    foreach (var ((schema, table), o0) in fromOverrides.OrderBy(kv => kv.Key.Schema).ThenBy(kv => kv.Key.Table))
     {
       // The filter compares against the source's "schema.table", before remapping.
       if (tables is not null && !tables.Any(x => Same(x, $"{schema}.{table}")))
@@ -81,7 +81,7 @@ public sealed class OverrideCopier(SchemaService schemas)
       // las partes elegidas; el resto se conserva como estaba
       if (!fullParts && target is not null)
       {
-        var existing = toOverrides.FirstOrDefault(kv => Same(kv.Key.Schema, target.Schema) && Same(kv.Key.Name, target.Name));
+        var existing = toOverrides.FirstOrDefault(kv => Same(kv.Key.Schema, target.Schema) && Same(kv.Key.Table, target.Name));
         // If the target has no override for this table, the merge starts from an empty one, so any
         // part not chosen stays at its default.
         o = Merge(existing.Value ?? new TableOverride(), o, parts!);
@@ -151,7 +151,7 @@ public sealed class OverrideCopier(SchemaService schemas)
       if (errors.Count > 0)
       { items.Add(item with { Status = OverrideCopyStatus.Invalid, Errors = errors }); continue; }
 
-      var exists = toOverrides.Keys.Any(k => Same(k.Schema, target.Schema) && Same(k.Name, target.Name));
+      var exists = toOverrides.Keys.Any(k => Same(k.Schema, target.Schema) && Same(k.Table, target.Name));
       items.Add(item with { Status = exists ? OverrideCopyStatus.Replace : OverrideCopyStatus.New });
       toSave.Add((target, overridden));
     }
@@ -159,10 +159,10 @@ public sealed class OverrideCopier(SchemaService schemas)
     // Target overrides that are neither being saved nor rejected as Invalid count as extra. A
     // rejected copy leaves the target's existing override in place.
     var extra = replaceAll
-      ? toOverrides.Keys.Where(k => !toSave.Any(s => Same(s.Target.Schema, k.Schema) && Same(s.Target.Name, k.Name))
-          && !items.Any(i => i.Status == OverrideCopyStatus.Invalid && Same(i.TargetSchema, k.Schema) && Same(i.Table, k.Name))).ToList()
+      ? toOverrides.Keys.Where(k => !toSave.Any(s => Same(s.Target.Schema, k.Schema) && Same(s.Target.Name, k.Table))
+          && !items.Any(i => i.Status == OverrideCopyStatus.Invalid && Same(i.TargetSchema, k.Schema) && Same(i.Table, k.Table))).ToList()
       : [];
-    items.AddRange(extra.Select(k => new OverrideCopyItem(k.Schema, k.Name, k.Schema, OverrideCopyStatus.Removed)));
+    items.AddRange(extra.Select(k => new OverrideCopyItem(k.Schema, k.Table, k.Schema, OverrideCopyStatus.Removed)));
 
     // In a dry run the report is built but nothing is written.
     if (!apply)
@@ -174,11 +174,11 @@ public sealed class OverrideCopier(SchemaService schemas)
     {
       // The delete matches keys ignoring case, so an entry stored with different casing doesn't
       // survive next to the new one.
-      var existing = toOverrides.Keys.Where(k => Same(k.Schema, target.Schema) && Same(k.Name, target.Name));
-      foreach (var k in existing) await schemas.Overrides.DeleteAsync(to, k.Schema, k.Name, ct);
+      var existing = toOverrides.Keys.Where(k => Same(k.Schema, target.Schema) && Same(k.Table, target.Name));
+      foreach (var k in existing) await schemas.Overrides.DeleteAsync(to, k.Schema, k.Table, ct);
       await schemas.Overrides.SaveAsync(to, target.Schema, target.Name, o, user, ct);
     }
-    foreach (var k in extra) await schemas.Overrides.DeleteAsync(to, k.Schema, k.Name, ct);
+    foreach (var k in extra) await schemas.Overrides.DeleteAsync(to, k.Schema, k.Table, ct);
     // Change notification is sent only when something was written or removed.
     if (toSave.Count > 0 || extra.Count > 0) await schemas.OverridesChangedAsync(to, ct);
 

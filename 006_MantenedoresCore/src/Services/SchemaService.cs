@@ -113,7 +113,7 @@ public sealed class SchemaService
         // compares current against itself and comes out empty.
         if (stored is null)
         {
-            await _snapshots.SaveAsync(connectionId, current, takenBy: null, ct);
+            await _snapshots.SaveAsync(connectionId, current, user: null, ct);
             stored = new StoredSnapshot(current, DateTimeOffset.UtcNow, TakenBy: null);
         }
 
