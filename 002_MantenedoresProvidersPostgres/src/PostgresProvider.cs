@@ -59,7 +59,7 @@ public sealed class PostgresProvider : IDatabaseProvider
         // Any other DbException, including Npgsql errors without an SQLSTATE, counts as Unknown.
         if (exception is not PostgresException pg) return DbErrorInfo.Unknown;
         // Constraint violations carry the constraint name, and not-null errors carry the column
-        // name; 42703 (undefined column) and 42P01 (undefined table) both map to NotFound.
+        // name; 42703 (undefined column) and 42P01 (undefined table) both map to SchemaMismatch.
         return pg.SqlState switch
         {
             "23505" => new DbErrorInfo(DbErrorKind.Unique, pg.ConstraintName, null),

@@ -513,6 +513,34 @@ public sealed partial class QueryBuilder
         return new SqlQuery(sql, p.Snapshot());
     }
 
+    /// <summary>
+    /// Como la de tres argumentos, con los valores antes de la clave y sólo las columnas de <paramref name="writable"/>;
+    /// las demás que vengan se ignoran.
+    /// </summary>
+    public SqlQuery BuildUpdate(TableInfo table, IReadOnlyDictionary<string, object?> values, IReadOnlyDictionary<string, object?> key, IReadOnlyList<ColumnInfo> writable) =>
+        BuildUpdate(table, key, values
+            .Where(v => writable.Any(c => string.Equals(c.Name, v.Key, StringComparison.OrdinalIgnoreCase)))
+            .ToDictionary(v => v.Key, v => v.Value, StringComparer.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Todas las filas de la tabla, sin paginar: sus columnas seleccionables y los filtros fijos de la conexión.
+    /// </summary>
+    public SqlQuery BuildSelectAll(TableInfo table)
+    {
+        var selectable = table.Columns.Where(c => c.IsSelectable).ToList();
+        if (selectable.Count == 0)
+        {
+            throw new OperationNotAllowedException(table.FullName + " no tiene columnas de tipos soportados.");
+        }
+
+        var p = new ParamBag(_dialect.ParameterPrefix);
+        var predicates = FixedPredicates(table, p, "t0.").ToList();
+        var where = predicates.Count == 0 ? string.Empty : " WHERE " + string.Join(" AND ", predicates);
+        return new SqlQuery(
+            $"SELECT {string.Join(", ", selectable.Select(c => SelectColumn(c, Base, c.Name)))} FROM {_dialect.Table(table.Schema, table.Name)} {Base}{where}",
+            p.Snapshot());
+    }
+
     public SqlQuery BuildDelete(TableInfo table, IReadOnlyDictionary<string, object?> key)
     {
         RequireEditable(table);
@@ -911,7 +939,7 @@ public sealed partial class QueryBuilder
             // Las columnas de texto se filtran por contenido; las demás por igualdad, o por la descripción de la fila
             // a la que apuntan.
             var expr = Base + "." + _dialect.Quote(column.Name);
-            if (column.Type is LogicalType.Text or LogicalType.Uuid)
+            if (column.Type is LogicalType.String or LogicalType.Text or LogicalType.Uuid)
             {
                 predicates.Add(_dialect.Contains(expr, p.Add(LikePattern(raw)), IsText(column)));
                 continue;
@@ -945,7 +973,7 @@ public sealed partial class QueryBuilder
         {
             // Only selectable text and UUID columns are searched; a table with none ignores the
             // search.
-            var searchable = table.Columns.Where(c => c.IsSelectable && c.Type is LogicalType.Text or LogicalType.Uuid).ToList();
+            var searchable = table.Columns.Where(c => c.IsSelectable && c.Type is LogicalType.String or LogicalType.Text or LogicalType.Uuid).ToList();
             if (searchable.Count > 0)
             {
                 // One parameter serves every searched column.
@@ -985,7 +1013,7 @@ public sealed partial class QueryBuilder
         }
 
         // The label must be a selectable text or UUID column, since it is matched with LIKE.
-        if (refTable.DisplayColumn is not { } disp || refTable.FindColumn(disp) is not { IsSelectable: true, Type: LogicalType.Text or LogicalType.Uuid } refLabel)
+        if (refTable.DisplayColumn is not { } disp || refTable.FindColumn(disp) is not { IsSelectable: true, Type: LogicalType.String or LogicalType.Text or LogicalType.Uuid } refLabel)
         {
             return null;
         }
@@ -993,6 +1021,9 @@ public sealed partial class QueryBuilder
         // Si la columna referida es la misma descripción, no hay nada que unir.
         return string.Equals(refLabel.Name, fk.RefColumns[0], StringComparison.OrdinalIgnoreCase) ? null : (fk, refTable, refLabel);
     }
+
+    /// <summary>Si un filtro escrito sobre la columna puede buscar también en la descripción de la fila a la que apunta.</summary>
+    private static bool CanFilterByLabel(DatabaseSchema schema, TableInfo table, ColumnInfo col) => LabelTarget(schema, table, col) is not null;
 
     private string BuildOrderBy(TableInfo table, IReadOnlyList<SortSpec> sort)
     {
@@ -1092,7 +1123,7 @@ public sealed partial class QueryBuilder
         }
     }
 
-    private static bool IsText(ColumnInfo c) => c.Type is LogicalType.Text or LogicalType.Uuid && !c.TextCast;
+    private static bool IsText(ColumnInfo c) => c.Type is LogicalType.String or LogicalType.Text && !c.TextCast;
 
     /// <summary>Acumula parámetros con nombres únicos (p0, p1...).</summary>
     private sealed class ParamBag(string prefix)

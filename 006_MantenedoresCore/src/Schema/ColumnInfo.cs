@@ -246,7 +246,7 @@ public sealed record ColumnInfo
     public bool IsFilterable =>
         IsSelectable
         && Type is not (LogicalType.Binary or LogicalType.Json or LogicalType.Array)
-        && (Filterable || Type is LogicalType.Text or LogicalType.Text);
+        && (Filterable || Type is LogicalType.String or LogicalType.Text);
 
     /// <summary>
     /// A hidden primary key stays writable so it can still be supplied, while any other hidden

@@ -42,7 +42,7 @@ public static class DisplayColumnResolver
         if (selectable.Count == 0) return null;
 
         static bool IsTextual(ColumnInfo c) =>
-            c.Type is LogicalType.String or LogicalType.Spatial;
+            c.Type is LogicalType.String or LogicalType.Text or LogicalType.Spatial;
 
         // Every preferred name is tried for an exact match before any containment match. With
         // columns nombre_cliente and codigo, codigo wins.
@@ -60,13 +60,13 @@ public static class DisplayColumnResolver
             if (hit is not null) return hit.Name;
         }
 
-        // Only String counts here, not SpatialLike. PK and FK columns are skipped.
+        // Only String and Text count here, not SpatialLike. PK and FK columns are skipped.
         var firstPlain = selectable.FirstOrDefault(c =>
-            c.Type == LogicalType.String && !c.IsPrimaryKey && !fkColumns.Contains(c.Name, StringComparer.OrdinalIgnoreCase))?.Name;
+            c.Type is LogicalType.String or LogicalType.Text && !c.IsPrimaryKey && !fkColumns.Contains(c.Name, StringComparer.OrdinalIgnoreCase))?.Name;
         if (firstPlain is not null) return firstPlain;
 
-        // The middle fallback runs only when no selectable column is a PK and no String column
-        // qualified above, so it can only pick a SpatialLike column.
+        // The middle fallback runs only when no selectable column is a PK and no String or Text
+        // column qualified above, so it can only pick a SpatialLike column.
         return selectable.FirstOrDefault(c => c.IsPrimaryKey)?.Name
                ?? selectable.FirstOrDefault(c => IsTextual(c) && !c.IsPrimaryKey && !fkColumns.Contains(c.Name, StringComparer.OrdinalIgnoreCase))?.Name
                ?? selectable[0].Name;

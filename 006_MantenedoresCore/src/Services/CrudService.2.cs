@@ -48,7 +48,7 @@ public sealed partial class CrudService
     public async Task<IReadOnlyList<TreeNode>> TreeAsync(string conn, string? schema,
         string table, string? parent, int take, CancellationToken ct)
     {
-        var (ctx, info) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         var fk = info.SelfReference
                  ?? throw new OperationNotAllowedException(
                      info.FullName + " no tiene una relación consigo misma.");
@@ -94,7 +94,7 @@ public sealed partial class CrudService
         {
             // The walk starts at the proposed parent and climbs one ancestor per query; reaching
             // this record's own key means the new parent link would close a loop.
-            if (Key(current) == Key(self))
+            if (FormatKey(current) == FormatKey(self))
             {
                 throw new ValidationException(parentName,
                     "crearía un ciclo: el registro quedaría como su propio ancestro");
@@ -102,7 +102,7 @@ public sealed partial class CrudService
             // A key seen twice means the ancestors already loop without passing through this
             // record, so the walk stops without raising an error. The depth limit also bounds the
             // walk.
-            if (!seen.Add(Key(current)))
+            if (!seen.Add(FormatKey(current)))
             {
                 return; // ciclo preexistente fuera de este árbol: no es culpa de esta fila
             }
@@ -121,13 +121,13 @@ public sealed partial class CrudService
         string table, string actionName, IReadOnlyDictionary<string, string> key,
         IReadOnlyDictionary<string, JsonElement>? asked, CancellationToken ct)
     {
-        var (ctx, info) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         Require(info, DataOperation.Execute, "ejecutar acciones en");
 
         var action = info.Actions.FirstOrDefault(a =>
                          string.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase))
                      ?? throw new NotFoundException(info.FullName + " no tiene la acción '" + actionName + "'.");
-        var routines = await mq.GetRoutinesAsync(conn, ct);
+        var routines = await _schemas.GetRoutinesAsync(conn, ct);
         var unusable = OverrideApplier.ValidateActions(new[] { action }, routines)
                                       .Values.FirstOrDefault();
         if (unusable is not null)
@@ -251,7 +251,7 @@ public sealed partial class CrudService
         ResolveLinkAsync(string conn, string? schema, string table,
             IReadOnlyDictionary<string, string> key, string linkName, CancellationToken ct)
     {
-        var (ctx, owner) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, owner) = await _schemas.GetTableAsync(conn, schema, table, ct);
         var link = owner.ManyToMany.FirstOrDefault(l =>
                        string.Equals(l.Name, linkName, StringComparison.OrdinalIgnoreCase))
                    ?? throw new NotFoundException(owner.FullName + " no tiene la relación '" + linkName + "'.");
@@ -271,7 +271,7 @@ public sealed partial class CrudService
         string table, string? search, int take, CancellationToken ct,
         IReadOnlyDictionary<string, string>? equals = null)
     {
-        var (ctx, info) = await LookupTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await RecursoAsync(conn, schema, table, ct);
         var query = new QueryBuilder(ctx.Provider.Dialect).BuildLookup(info, search, take, equals);
         await using var db = await OpenAsync(ctx, ct);
         var rows = await db.QueryAsync(Command(query, ct));
@@ -290,7 +290,7 @@ public sealed partial class CrudService
     public async Task<IReadOnlyDictionary<string, string>> LabelsAsync(string conn, string? schema,
         string table, string column, IReadOnlyCollection<JsonElement> values, CancellationToken ct)
     {
-        var (ctx, info) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         // Without View permission, or for an unknown column, the result is an empty map rather
         // than an error.
         var target = info.Access.HasFlag(DataOperation.View) ? info.FindColumn(column) : null;

@@ -60,7 +60,7 @@ public sealed partial class CrudService
     /// A zero or negative setting still allows 1 MB. The `L` suffix keeps the product in long
     /// arithmetic, so 5 gives 5,242,880 bytes.
     /// </summary>
-    private long MaxFileBytes => Math.Max(1, mr.FileMaxMegabytes) * 1024L * 1024L;
+    private long MaxFileBytes => Math.Max(1, _options.FileMaxMegabytes) * 1024L * 1024L;
 
     private static Dictionary<string, object?> ParseValues(TableInfo table, IReadOnlyDictionary<string, JsonElement> body, long maxFileBytes)
     {
@@ -105,7 +105,7 @@ public sealed partial class CrudService
 
     private async Task<DbConnection> OpenAsync(ConnectionContext ctx, CancellationToken ct)
     {
-        var connection = ctx.Provider.CreateConnection(mq.ConnectionStringFor(ctx.Definition));
+        var connection = ctx.Provider.CreateConnection(_schemas.ConnectionStringFor(ctx.Definition));
         await connection.OpenAsync(ct);
         // La sesión se inicializa siempre, antes que cualquier consulta.
         await ctx.Provider.InitializeSessionAsync(connection, ct);
@@ -126,7 +126,7 @@ public sealed partial class CrudService
     }
 
     private CommandDefinition Command(SqlQuery q, CancellationToken ct, DbTransaction? tx = null)
-        => new(q.Sql, new DynamicParameters(q.Parameters), tx, mr.CommandTimeoutSeconds, cancellationToken: ct, flags: CommandFlags.Buffered);
+        => new(q.Sql, new DynamicParameters(q.Parameters), tx, _options.CommandTimeoutSeconds, cancellationToken: ct, flags: CommandFlags.Buffered);
 
     /// <summary>
     /// Los tipos de fecha y hora se entregan listos para el cliente: las fechas como <c>DateOnly</c>,
@@ -160,7 +160,7 @@ public sealed partial class CrudService
 
     public async Task<(TableInfo, IReadOnlyList<IDictionary<string, object?>>)> FeedAsync(string conn, string schema, string table, long skip, int top, IReadOnlyList<SortSpec> sort, CancellationToken ct)
     {
-        var (ctx, info) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         Require(info, DataOperation.Export, "exportar");
         // A top of 0 or less becomes 1, and larger values are capped at MaxFeedRows. Skip is not
         // bounded.
@@ -176,7 +176,7 @@ public sealed partial class CrudService
     /// <summary>Muestra de datos para la IA: hasta <paramref name="take"/> filas, las más recientes.</summary>
     public async Task<SampleResult> SampleAsync(string conn, string schema, string table, int take, CancellationToken ct)
     {
-        var (ctx, info) = await mq.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         if (!ctx.Definition.AllowSamples)
             throw new OperationNotAllowedException($"La conexión '{ctx.Definition.Name}' no permite ver una muestra de datos: actívelo en la conexión (muestra para la IA).");
         var order = RecencyOrder(info);
@@ -190,6 +190,14 @@ public sealed partial class CrudService
         // The sort columns are returned so the caller knows what "recent" meant for this table.
         return new SampleResult(rows, order.Select(o => o.Column).ToList());
     }
+
+    // Nombres de columna que indican la última modificación y la creación, en orden de preferencia.
+    private static readonly string[] ModifiedNames =
+        ["updated_at", "modified_at", "updatedat", "modifiedat", "last_modified", "updated_on", "modified_on",
+         "fecha_modificacion", "fecha_actualizacion", "fechamodificacion", "fechaactualizacion"];
+    private static readonly string[] CreatedNames =
+        ["created_at", "createdat", "created_on", "creation_date", "fecha_creacion", "fecha_alta", "fecha_registro",
+         "fechacreacion", "fechaalta", "fecharegistro"];
 
     /// <summary>Orden de «lo más reciente»: la columna de modificación (o de creación) descendente, seguida de la clave como desempate.</summary>
     public static IReadOnlyList<SortSpec> RecencyOrder(TableInfo table)
@@ -213,12 +221,12 @@ public sealed partial class CrudService
     }
 
     public Task<ImportResult> PreviewImportAsync(string conn, string schema, string table, Stream file,
-        TransferFormat format, IReadOnlyDictionary<string, string> mapping, CancellationToken ct,
+        TransferFormat format, IReadOnlyDictionary<string, string>? mapping, CancellationToken ct,
         ImportMode mode = ImportMode.Insert)
         => ImportCoreAsync(conn, schema, table, file, format, mapping, mode, apply: false, ct);
 
     public Task<ImportResult> ImportAsync(string conn, string schema, string table, Stream file,
-        TransferFormat format, IReadOnlyDictionary<string, string> mapping, CancellationToken ct,
+        TransferFormat format, IReadOnlyDictionary<string, string>? mapping, CancellationToken ct,
         ImportMode mode = ImportMode.Insert)
         => ImportCoreAsync(conn, schema, table, file, format, mapping, mode, apply: true, ct);
 }

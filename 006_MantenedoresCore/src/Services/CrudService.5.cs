@@ -6,6 +6,7 @@ using Mantenedores.Core.Audit;
 using Mantenedores.Core.Errors;
 using Mantenedores.Core.Query;
 using Mantenedores.Core.Schema;
+using Mantenedores.Core.Security;
 using Mantenedores.Core.Transfer;
 
 namespace Mantenedores.Core.Services;
@@ -132,8 +133,8 @@ public sealed partial class CrudService
             await using DbConnection check = await OpenAsync(ctx, ct);
             QueryBuilder qb0 = new(ctx.Provider.Dialect);
             // Rows without a key are never matched. Chunk size depends on the number of key
-            // columns, which keeps each existence query's parameter count bounded.
-            foreach (ImportRow[] chunk in prepared.Where(p => p.Key != null).Chunk(CheckChunk(keyColumns.Count)))
+            // columns and fixed filters, which keeps each existence query's parameter count bounded.
+            foreach (ImportRow[] chunk in prepared.Where(p => p.Key != null).Chunk(CheckChunk(info.PrimaryKey.Count + info.Columns.Count(c => c.FixedValue is not null))))
             {
                 IEnumerable<dynamic> exist = await check.QueryAsync(
                     Command(qb0.BuildExistingKeys(info, chunk.Select(r => r.Key!).ToList()),
@@ -202,6 +203,89 @@ public sealed partial class CrudService
         return Result(created + updated, errors, created, updated);
     }
 
+    /// <summary>
+    /// Lee el archivo en su formato, impone el tope de filas y, sin mapeo, asigna cada encabezado a la columna
+    /// escribible del mismo nombre; después valida (vista previa) o aplica la importación.
+    /// </summary>
+    private async Task<ImportResult> ImportCoreAsync(string conn, string schema, string table, Stream file,
+        TransferFormat format, IReadOnlyDictionary<string, string>? mapping, ImportMode mode, bool apply,
+        CancellationToken ct)
+    {
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
+        Require(info, DataOperation.Import, "importar en");
+        ImportFile data = TransferFormats.Read(format, file);
+        // A zero or negative setting still allows one row.
+        var tope = Math.Max(1, _options.ImportMaxRows);
+        if (data.Rows.Count > tope)
+            throw new ValidationException("file", $"hay {data.Rows.Count} filas y el máximo por importación es {tope} (Crud:ImportMaxRows)");
+
+        var map = mapping?.ToDictionary(m => m.Key, m => m.Value) ?? new Dictionary<string, string>();
+        if (mapping is null)
+        {
+            List<ColumnInfo> writable = LoadWritableColumns(info).ToList();
+            // Each column takes the first header that names it.
+            foreach (string header in data.Headers)
+                if (writable.FirstOrDefault(c => string.Equals(c.Name, header.Trim(), StringComparison.OrdinalIgnoreCase)) is { } column
+                    && !map.ContainsValue(column.Name))
+                    map.TryAdd(header, column.Name);
+        }
+
+        return await ImportAsync(ctx, info, data, map,
+            new ImportOptions { Mode = mode, KeyColumns = info.PrimaryKey, ValidateOnly = !apply }, ct);
+    }
+
+    /// <summary>Las columnas que una importación puede escribir: ni de solo lectura ni fijas de la conexión.</summary>
+    private static IEnumerable<ColumnInfo> LoadWritableColumns(TableInfo info) =>
+        info.Columns.Where(c => !c.IsReadOnly && c.FixedValue is null);
+
+    /// <summary>Una fila del archivo ya convertida, o el primer error que tuvo.</summary>
+    private sealed record ImportPrepared(ImportRow? Row, ImportError? Error);
+
+    /// <summary>
+    /// Convierte cada celda mapeada al tipo de su columna. Al cotejar, la clave primaria de la fila va en
+    /// <c>Key</c>; queda nula si le falta alguna parte.
+    /// </summary>
+    private static ImportPrepared Prepare(ConnectionContext ctx, TableInfo info, IReadOnlyDictionary<string, string> cells,
+        long line, Dictionary<string, string> mapping, List<ColumnInfo> writable, List<ColumnInfo> keyColumns, bool upsert)
+    {
+        var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (header, target) in mapping)
+        {
+            // Headers mapped to nothing, or to a column that can't be written, are skipped.
+            ColumnInfo? column = writable.FirstOrDefault(c => string.Equals(c.Name, target, StringComparison.OrdinalIgnoreCase));
+            if (column is null) continue;
+            string? raw = cells.GetValueOrDefault(header);
+            try
+            {
+                values[column.Name] = ValueConverter.FromString(column, raw);
+            }
+            catch (ValidationException ex)
+            {
+                return new ImportPrepared(null, new ImportError((int)line, column.Name, string.Join(" ", ex.Errors.Values), raw));
+            }
+        }
+
+        Dictionary<string, object?>? key = upsert && info.PrimaryKey.All(k => values.GetValueOrDefault(k) is not null)
+            ? info.PrimaryKey.ToDictionary(k => k, k => values[k], StringComparer.OrdinalIgnoreCase)
+            : null;
+        return new ImportPrepared(new ImportRow((int)line, values, key!), null);
+    }
+
+    /// <summary>
+    /// Filas por consulta de existencia: cada una lleva un parámetro por columna de la clave y por filtro fijo,
+    /// y el total queda bajo el límite más bajo de los motores (2100 en SQL Server).
+    /// </summary>
+    private static int CheckChunk(int parametersPerKey) => Math.Max(1, 2000 / Math.Max(1, parametersPerKey));
+
+    /// <summary>El texto de una clave compuesta, con sus partes en el orden de las columnas clave.</summary>
+    private static string Key(IReadOnlyDictionary<string, object?> row, IReadOnlyList<ColumnInfo> keyColumns) =>
+        string.Join("\u001F", keyColumns.Select(c => FormatKey(ValueOf(row, c.Name))));
+
+    /// <summary>Registra las filas importadas en la auditoría y avisa del cambio, como lo hace <c>AuditAsync</c>.</summary>
+    private Task AuditInsertsAsync(ConnectionContext ctx, DbConnection db, DbTransaction tx, TableInfo info,
+        IReadOnlyList<(string? Key, string? Old, string? New)> rows, AuditContext? audit, CancellationToken ct) =>
+        AuditAsync(ctx, info, AuditOperation.Import, rows!, ct);
+
     // ------------------------------------------------------------ integridad
 
     private async Task ValidateLookupFiltersAsync(
@@ -210,7 +294,7 @@ public sealed partial class CrudService
         IReadOnlyDictionary<string, object?> values,
         IReadOnlyDictionary<string, object?>? key,
         DbConnection db,
-        DbTransaction tx,
+        DbTransaction? tx,
         CancellationToken ct)
     {
         List<ForeignKeyInfo> filtered = table.ForeignKeys.Where(f => f.LookupFilters.Count > 0).ToList();
@@ -246,7 +330,7 @@ public sealed partial class CrudService
             if (fk.LookupFilters.Any(f => ValueOf(f.LocalColumn) == null))
                 throw new ValidationException(fk.LabelColumn, "elija primero " + filterColumns);
 
-            DatabaseSchema schema = await _schemaService.GetRawSchemaAsync(ctx.Definition.Id, ct);
+            DatabaseSchema schema = await _schemas.GetRawSchemaAsync(ctx.Definition.Id, ct);
             TableInfo? referenced = schema.FindTable(fk.RefSchema, fk.RefTable);
             if (referenced is null) continue;
 

@@ -16,26 +16,26 @@ public sealed partial class CrudService
     /// <summary>El contexto y la tabla: la del esquema etiquetado (con sus columnas copiadas) si sólo existe allí, o la que devuelve la búsqueda.</summary>
     private async Task<(ConnectionContext ctx, TableInfo info)> RecursoAsync(string conn, string schema, string table, CancellationToken ct)
     {
-        var ctx = await metadata.GetContextAsync(conn, ct);
+        var ctx = await _schemas.GetContextAsync(conn, ct);
         // [Alias:] ya enseña su esquema enriquecido; el resto resuelve por búsqueda.
         if (ctx.Schema.FindTable(schema, table) is null)
         {
             var target = ctx.LabelSchema.FindTable(schema, table);
             // The list and each column are copied with `with`, so the returned table can be
             // changed without touching the label schema's instance.
-            if (target is not null && ctx.Schema.Tables.Any(t => t.Schema.EqualsIgnoreCase(schema) && t.Name.EqualsIgnoreCase(table)))
-                return (ctx, target with { Columns = new([.. target.Columns.Select(c => c with { })]) });
+            if (target is not null)
+                return (ctx, target with { Columns = [.. target.Columns.Select(c => c with { })] });
         }
-        return await metadata.GetTableAsync(conn, schema, table, ct);
+        return await _schemas.GetTableAsync(conn, schema, table, ct);
     }
 
     /// <summary>El plan de exportar la tabla con el formato dado: comprueba el permiso, impone el tope de filas, elige las columnas visibles y deja la escritura de los datos para cuando se pida.</summary>
     public async Task<ExportPlan> PrepararExportacionAsync(string conn, string schema, string table, ListRequest request, TransferFormat format, CancellationToken ct)
     {
-        var (ctx, info) = await metadata.GetTableAsync(conn, schema, table, ct);
+        var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
         Require(info, DataOperation.Export, "exportar");
         // A zero or negative setting still allows one row.
-        var tope = Math.Max(1, opts.ExportMaxRows);
+        var tope = Math.Max(1, _options.ExportMaxRows);
         // PageSize = tope also caps the later read, so rows added between the count and the write
         // can't push the export past tope.
         var (data, count) = new QueryBuilder(ctx.Provider.Dialect).BuildList(ctx.LabelSchema, info, request with { Page = 1, PageSize = tope }, tope);
@@ -60,7 +60,51 @@ public sealed partial class CrudService
             // The writer runs after this method returns and the counting connection is closed, so
             // it opens its own connection and uses the export's token.
             await using var con = await OpenAsync(ctx, ctExport);
-            await new TransferFormats().ExportarAsync(format, stream, con.ExecuteReader(Command(data, ctExport)), columns, ti: data.Temporales is { } tt ? $"SAP {ctx.Provider.Dialect.Comilla}{tt.Receptor}{ctx.Provider.Dialect.Comilla}" : null, ct: ctExport);
+            // The reader carries the query's raw aliases (__lbl0...); Renamed gives them the <Columna>__label names listed above.
+            await new TransferFormats().ExportarAsync(format, stream, new Renamed(con.ExecuteReader(Command(data, ctExport)), data.Renames), columns, ct: ctExport);
         });
+    }
+
+    /// <summary>El lector de la consulta con cada alias auxiliar nombrado como la columna que representa, según el mapa de la consulta.</summary>
+    private sealed class Renamed(IDataReader r, IReadOnlyDictionary<string, string>? renames) : IDataReader
+    {
+        public string GetName(int i) => renames is not null && renames.TryGetValue(r.GetName(i), out var to) ? to : r.GetName(i);
+        public int GetOrdinal(string name)
+        {
+            for (var i = 0; i < r.FieldCount; i++)
+                if (string.Equals(GetName(i), name, StringComparison.OrdinalIgnoreCase)) return i;
+            throw new IndexOutOfRangeException(name);
+        }
+        public object this[int i] => r[i];
+        public object this[string name] => r[GetOrdinal(name)];
+        public int FieldCount => r.FieldCount;
+        public int Depth => r.Depth;
+        public bool IsClosed => r.IsClosed;
+        public int RecordsAffected => r.RecordsAffected;
+        public bool Read() => r.Read();
+        public bool NextResult() => r.NextResult();
+        public void Close() => r.Close();
+        public void Dispose() => r.Dispose();
+        public DataTable? GetSchemaTable() => r.GetSchemaTable();
+        public bool GetBoolean(int i) => r.GetBoolean(i);
+        public byte GetByte(int i) => r.GetByte(i);
+        public long GetBytes(int i, long offset, byte[]? buffer, int bufferOffset, int length) => r.GetBytes(i, offset, buffer, bufferOffset, length);
+        public char GetChar(int i) => r.GetChar(i);
+        public long GetChars(int i, long offset, char[]? buffer, int bufferOffset, int length) => r.GetChars(i, offset, buffer, bufferOffset, length);
+        public IDataReader GetData(int i) => r.GetData(i);
+        public string GetDataTypeName(int i) => r.GetDataTypeName(i);
+        public DateTime GetDateTime(int i) => r.GetDateTime(i);
+        public decimal GetDecimal(int i) => r.GetDecimal(i);
+        public double GetDouble(int i) => r.GetDouble(i);
+        public Type GetFieldType(int i) => r.GetFieldType(i);
+        public float GetFloat(int i) => r.GetFloat(i);
+        public Guid GetGuid(int i) => r.GetGuid(i);
+        public short GetInt16(int i) => r.GetInt16(i);
+        public int GetInt32(int i) => r.GetInt32(i);
+        public long GetInt64(int i) => r.GetInt64(i);
+        public string GetString(int i) => r.GetString(i);
+        public object GetValue(int i) => r.GetValue(i);
+        public int GetValues(object[] values) => r.GetValues(values);
+        public bool IsDBNull(int i) => r.IsDBNull(i);
     }
 }

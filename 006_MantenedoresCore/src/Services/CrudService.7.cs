@@ -68,16 +68,16 @@ public sealed partial class CrudService
             //DELETE (all current FK w/o wanted) & INSERT (all wanted w/o current FKs)
             foreach (var fk in allFks.Where(fk => !wanted.ContainsKey(FormatKey(fk))))
             {
-                var delete = builder.BuildDelete(linked, new() { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
+                var delete = builder.BuildDelete(linked, new Dictionary<string, object?> { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
                 await Translated(ctx, linked, DbOperation.Delete,
                     () => db.ExecuteAsync(Command(delete, ct, tx)));
             }
 
             foreach (var (_, fk) in wanted.Where(w => !currentKeys.Contains(w.Key)))
             {
-                var insert = builder.BuildInsert(linked, new() { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
+                var insert = builder.BuildInsert(linked, new Dictionary<string, object?> { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
                 await Translated(ctx, linked, DbOperation.Insert,
-                    () => db.ExecuteAsync(Command(insert, ct, tx)));
+                    () => db.ExecuteAsync(Command(insert.Query, ct, tx)));
             }
 
             // Deletes and inserts are kept or dropped together.
@@ -99,4 +99,8 @@ public sealed partial class CrudService
 
         return await GetLinksAsync(conn, schema, table, key, linkName, ct);
     }
+
+    /// <summary>El texto de un valor de clave, en cultura invariante, para comparar valores de distinto origen.</summary>
+    private static string FormatKey(object? value) =>
+        Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
 }

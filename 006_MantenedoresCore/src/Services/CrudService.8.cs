@@ -102,4 +102,4 @@ public sealed record ExportPlan(
     long Rows,
     Func<Stream, CancellationToken, Task> WriteAsync);
 
-public sealed record ImportError(int Line, string Column, string Message);
+public sealed record ImportError(int Line, string Column, string Message, string? Value);

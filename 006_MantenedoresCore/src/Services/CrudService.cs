@@ -40,6 +40,9 @@ public sealed partial class CrudService
     private readonly ConcurrentDictionary<(string Conn, string Schema, string Name),
         (long? Rows, DateTimeOffset At)> _estimates = new();
 
+    // Cuánto se guarda una estimación de filas antes de volver a pedirla.
+    private static readonly TimeSpan EstimateTtl = TimeSpan.FromMinutes(5);
+
     public CrudService(SchemaService schemas, CrudOptions options,
         AuditService? audit = null, IChangeNotifier? notifier = null)
     {
@@ -109,7 +112,7 @@ public sealed partial class CrudService
     }
 
     /// <summary>
-    /// The result is passed to WriteAsync. A null "before" row from it means no audit entry and no
+    /// The result is passed to ExecuteMutationAsync. A null "before" row from it means no audit entry and no
     /// notice are written.
     /// </summary>
     private bool TracksChanges(TableInfo info)
@@ -167,6 +170,10 @@ public sealed partial class CrudService
                 info.Label, notify, entries));
         }
     }
+
+    /// <summary>El valor de la columna en la fila, sin distinguir mayúsculas; null si la fila no la trae.</summary>
+    private static object? ValueOf(IEnumerable<KeyValuePair<string, object?>> row, string name) =>
+        row.FirstOrDefault(kv => string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
 
     private Task AuditAsync(ConnectionContext ctx, TableInfo info, AuditOperation op,
         string key, string? old, string? @new, CancellationToken ct) =>
@@ -316,7 +323,7 @@ public sealed partial class CrudService
         {
             // The same lookup-side filter as on the form: otherwise importing a CSV
             // or calling the API would save rows that pickers never offer.
-            await CheckLookupFiltersAsync(ctx, info, db, values, null, ct);
+            await ValidateLookupFiltersAsync(ctx, info, values, null, db, null, ct);
 
             // With provided keys, the key values came from the request. Otherwise the insert
             // returns the generated key row.
@@ -355,14 +362,14 @@ public sealed partial class CrudService
         var values = ParseValues(info, body, MaxFileBytes);
         var query = new QueryBuilder(ctx.Provider.Dialect).BuildUpdate(info, keyValues, values);
 
-        var before = await WriteAsync(ctx, info, keyValues, expectedVersion, TracksChanges(info),
+        var before = await ExecuteMutationAsync(ctx, info, keyValues, expectedVersion, TracksChanges(info),
             async (db, tx) =>
             {
                 // The cycle check and the edit's SELECTs run on this connection
                 // too — a transaction needs them to see the open transaction.
                 await CheckNoCycleAsync(ctx, info, db,
                     keyValues[info.PrimaryKey[0]]!, values, ct, tx);
-                await CheckLookupFiltersAsync(ctx, info, db, values, keyValues, ct, tx);
+                await ValidateLookupFiltersAsync(ctx, info, values, keyValues, db, tx, ct);
                 var rows = await Translated(ctx, info, DbOperation.Update,
                     () => db.ExecuteAsync(Command(query, ct, tx)));
                 // Zero affected rows means the key matched nothing. The throw happens inside the
@@ -399,7 +406,7 @@ public sealed partial class CrudService
 
         var keyValues = ParseKey(info, key);
         var query = new QueryBuilder(ctx.Provider.Dialect).BuildDelete(info, keyValues);
-        var before = await WriteAsync(ctx, info, keyValues, expectedVersion, TracksChanges(info),
+        var before = await ExecuteMutationAsync(ctx, info, keyValues, expectedVersion, TracksChanges(info),
             async (db, tx) =>
             {
                 var rows = await Translated(ctx, info, DbOperation.Delete,
