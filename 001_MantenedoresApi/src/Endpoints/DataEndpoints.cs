@@ -62,7 +62,7 @@ public static class DataEndpoints
 
         group.MapPut("/row/links/{link}", (string conn, string schema, string table, string link,
                 HttpRequest http, List<System.Text.Json.JsonElement> values, CrudService crud, CancellationToken ct) =>
-            crud.SetLinksAsync(conn, schema, table, Key(http.Query), link, values, ct));
+            crud.UpdateLinksAsync(conn, schema, table, Key(http.Query), values, link, ct));
 
         group.MapGet("/row/file/{column}", async (string conn, string schema, string table, string column,
                 HttpRequest http, CrudService crud, CancellationToken ct) =>
@@ -85,12 +85,12 @@ public static class DataEndpoints
             crud.TreeAsync(conn, schema, table, parent, take ?? 500, ct));
 
         // Exportar: pesado. El archivo se escribe directo a la respuesta.
-        group.MapGet("/export", async (string conn, string schema, string table, string format,
+        group.MapGet("/export", async (string conn, string schema, string table, string? format,
                 HttpContext http, CrudService crud, LicenseService license, CancellationToken ct) =>
             {
                 TransferFormat fmt = TransferFormats.Parse(format ?? "csv");
                 if (fmt != TransferFormat.Csv) await license.RequireAsync(Feature.AllFormats, ct);
-                ExportPlan plan = await crud.PrepareExportAsync(
+                ExportPlan plan = await crud.PrepararExportacionAsync(
                     conn, schema, table, ParseList(http.Request.Query), fmt, ct);
                 http.Response.ContentType = TransferFormats.ContentType(plan.Format);
                 // FileNameStar writes the name in the RFC 5987 filename* form, so names that are
@@ -151,7 +151,7 @@ public static class DataEndpoints
         group.MapGet("/lookup", (string conn, string schema, string table, string? q, int? take, HttpContext http,
                 CrudService crud, CancellationToken ct) =>
             crud.LookupAsync(conn, schema, table, q, take ?? 20, ct,
-                filters: http.Request.Query
+                equals: http.Request.Query
                     .Where(kv => kv.Key.StartsWith(ExactPrefix, StringComparison.Ordinal) && kv.Key.Length > ExactPrefix.Length)
                     .ToDictionary(kv => kv.Key[ExactPrefix.Length..], kv => kv.Value.ToString())));
     }

@@ -124,7 +124,7 @@ public static class MetaEndpoints
             await schemas.OverridesChangedAsync(conn, ct);
             // The response is the effective table metadata after the change, not the body that was
             // saved.
-            return (await schemas.GetTableAsync(conn, info.Schema, info.Name, ct)).Info;
+            return (await schemas.GetTableAsync(conn, info.Schema, info.Name, ct)).Table;
         }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
 
         // What the editor could set on each field of a table, derived from the schema: suggestions,
