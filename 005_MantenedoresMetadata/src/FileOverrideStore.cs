@@ -32,7 +32,7 @@ public sealed class FileOverrideStore : IOverrideStore
             .Where(e => Same(e.Connection, connectionId))
             .ToDictionary(e => (e.Schema, e.Table), e => e.Settings);
 
-    public Task SaveAsync(string connectionId, string schema, string table, TableOverride value, string user, CancellationToken ct)
+    public Task SaveAsync(string connectionId, string schema, string table, TableOverride value, string? user, CancellationToken ct)
         => Update(entries =>
         {
             // Matching trims and ignores case, so " DBO"/"clientes" replaces the entry saved as

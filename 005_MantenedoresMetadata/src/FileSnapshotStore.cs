@@ -27,7 +27,7 @@ public sealed class FileSnapshotStore : ISchemaSnapshotStore
             : null;
     }
 
-    public async Task SaveAsync(string connectionId, SchemaSnapshot snapshot, string user, CancellationToken ct)
+    public async Task SaveAsync(string connectionId, SchemaSnapshot snapshot, string? user, CancellationToken ct)
     {
         var path = PathFor(connectionId);
         // Temp file then move, so GetAsync reads either the previous snapshot or the new one, not

@@ -32,7 +32,7 @@ public static class LegacyConnectionImporter
         foreach (var e in entries)
             await store.SaveAsync(new Core.Connections.ConnectionDefinition
             {
-                Id = e.Id, Name = e.Name, Engine = e.Engine, Schemas = e.Schemas,
+                Id = e.Id, Name = e.Name, Engine = e.Engine, Schemas = e.Schemas, AllowSamples = e.AllowSamples,
                 ConnectionString = protector.Unprotect(e.ProtectedConnectionString)
             }, ct);
 
@@ -48,5 +48,6 @@ public static class LegacyConnectionImporter
         public Core.Providers.DatabaseEngine Engine { get; set; }
         public List<string> Schemas { get; set; } = [];
         public string ProtectedConnectionString { get; set; } = "";
+        public bool AllowSamples { get; set; }
     }
 }

@@ -38,7 +38,7 @@ public sealed class SqlOverrideStore : IOverrideStore
             r => OverrideJson.Deserialize(r.Settings));
     }
 
-    public async Task SaveAsync(string connectionId, string schema, string table, TableOverride value, string user, CancellationToken ct)
+    public async Task SaveAsync(string connectionId, string schema, string table, TableOverride value, string? user, CancellationToken ct)
     {
         // The timestamp comes from the clock at save time, not from the override. Settings are
         // stored as serialized JSON.

@@ -31,7 +31,7 @@ public sealed class SqlSnapshotStore : ISchemaSnapshotStore
             : new StoredSnapshot(SnapshotJson.Deserialize(row.Snapshot), ParseDate(row.TakenAt), row.TakenBy);
     }
 
-    public async Task SaveAsync(string connectionId, SchemaSnapshot snapshot, string user, CancellationToken ct)
+    public async Task SaveAsync(string connectionId, SchemaSnapshot snapshot, string? user, CancellationToken ct)
     {
         var args = new
         {
