@@ -6,4 +6,4 @@ namespace Mantenedores.Core.Schema;
 /// <param name="Snapshot"> La estructura: tablas, columnas, claves, relaciones. </param>
 /// <param name="TakenAt"> Cuándo se tomó. </param>
 /// <param name="TakenBy"> Quién la guardó. </param>
-public sealed record StoredSnapshot(SchemaSnapshot Snapshot, DateTimeOffset TakenAt, string TakenBy);
+public sealed record StoredSnapshot(SchemaSnapshot Snapshot, DateTimeOffset TakenAt, string? TakenBy);
