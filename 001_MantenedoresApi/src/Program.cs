@@ -224,7 +224,7 @@ foreach (var plugin in plugins)
 await MetadataSetup.InitializeMetadataAsync(app.Services, dataDirectory);
 
 // Plan efectivo de la licencia al arrancar.
-var licensePlan = await app.Services.GetRequiredService<LicenseService>().GetAsync();
+var licensePlan = await app.Services.GetRequiredService<LicenseService>().GetAsync(CancellationToken.None);
 app.Logger.LogInformation("Plan {Plan} ({Source}){Org}",
     LicenseService.PlanName(licensePlan.Plan), licensePlan.Source,
     licensePlan.License is { } lic ? $": {lic.Organization}" : "");

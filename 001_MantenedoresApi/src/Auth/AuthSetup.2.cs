@@ -42,7 +42,7 @@ public static class AuthSetup
         // Permission keys are matched case-insensitively against Permissions.All, and the first
         // unknown key stops startup. A misspelled permission fails here instead of quietly
         // granting nothing.
-        var unknown = auth.Permissions.Keys.FirstOrDefault(k => !Permissions.All.Contains(k, StringComparer.OrdinalIgnoreCase));
+        var unknown = auth.Permissions?.Keys.FirstOrDefault(k => !Permissions.All.Contains(k, StringComparer.OrdinalIgnoreCase));
         if (unknown is not null)
             throw new InvalidOperationException(
                 $"Auth:Permissions:{unknown} no existe. Permisos válidos: {string.Join(", ", Permissions.All)}.");

@@ -32,7 +32,7 @@ public static class Permissions
     {
         // Configured roles replace the default role only when the list is non-empty; a permission
         // outside All has no default and throws here.
-        var mapped = auth.Permissions.TryGetValue(permission, out var r) && r.Count > 0
+        var mapped = auth.Permissions?.TryGetValue(permission, out var r) == true && r.Count > 0
             ? r
             : new List<string> { DefaultRoles[permission] };
         // Admin roles grant every permission; duplicates are dropped ignoring case.

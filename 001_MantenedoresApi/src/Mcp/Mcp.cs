@@ -5,17 +5,8 @@ namespace Mantenedores.Api.Mcp
     using System.Text.Json;
     using System.Text.Json.Serialization.Metadata;
     using System.Threading.RateLimiting;
-    using Mantenedores.Api.Abstractions;
     using Mantenedores.Api.Auth;
-    using Mantenedores.Api.Dashboards;
-    using Mantenedores.Api.Dashboards.Mcp;
-    using Mantenedores.Api.Data;
-    using Mantenedores.Api.Descriptions.Mcp;
-    using Mantenedores.Api.Dictionaries.Mcp;
     using Mantenedores.Api.Infrastructure;
-    using Mantenedores.Api.Metadata;
-    using Mantenedores.Api.Settings;
-    using Mantenedores.Api.Settings.Mcp;
     using Mantenedores.Core;
     using Mantenedores.Metadata;
     using Microsoft.AspNetCore.Builder;
