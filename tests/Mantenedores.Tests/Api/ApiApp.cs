@@ -1,0 +1,136 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Mantenedores.Api.Auth;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using MySqlConnector;
+using Npgsql;
+
+namespace Mantenedores.Tests.Api;
+
+/// <summary>
+/// Una instalación propia del programa (carpeta de datos nueva, plan Gratis) servida en memoria,
+/// con el usuario administrador <c>admin</c> / <see cref="Password"/>.
+/// </summary>
+public sealed class ApiApp : WebApplicationFactory<Program>
+{
+    public const string Password = "Secreta123";
+    private static readonly string Hash = PasswordHasher.Hash(Password);
+    private readonly Dictionary<string, string?> _settings;
+
+    public string DataDirectory { get; } = Directory.CreateTempSubdirectory("mnt-api-").FullName;
+
+    public ApiApp(Dictionary<string, string?>? settings = null)
+    {
+        _settings = new()
+        {
+            ["Storage:DataDirectory"] = DataDirectory,
+            ["Auth:Mode"] = "Local",
+            ["Auth:JwtKey"] = "clave-de-pruebas-0123456789abcdef0123456789abcdef",
+            ["Auth:AdminRoles:0"] = "admin",
+            ["Auth:Users:0:Username"] = "admin",
+            ["Auth:Users:0:PasswordHash"] = Hash,
+            ["Auth:Users:0:Roles:0"] = "admin",
+        };
+        foreach (var (k, v) in settings ?? new()) _settings[k] = v;
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        foreach (var (k, v) in _settings) builder.UseSetting(k, v);
+    }
+
+    /// <summary>Un cliente con la sesión del usuario indicado.</summary>
+    public async Task<HttpClient> LoginAsync(string user = "admin", string password = Password)
+    {
+        var client = CreateClient();
+        var res = await client.PostAsJsonAsync("/api/auth/login", new { username = user, password });
+        res.EnsureSuccessStatusCode();
+        var token = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    /// <summary>Registra la conexión <paramref name="id"/> hacia la base de pruebas.</summary>
+    public static async Task AddConnectionAsync(HttpClient client, TestDatabase db, string id = "demo", bool allowSamples = false)
+    {
+        var res = await client.PutAsJsonAsync($"/api/connections/{id}", new
+        {
+            id, name = id, engine = db.Engine, connectionString = db.ConnectionString,
+            schemas = new[] { db.Schema }, allowSamples,
+        });
+        Assert.True(res.IsSuccessStatusCode, await res.Content.ReadAsStringAsync());
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>
+/// Una base nueva en el PostgreSQL o MariaDB de pruebas (scripts/services.sh), creada con el
+/// SQL que se le pase y borrada al final.
+/// </summary>
+public sealed class TestDatabase : IAsyncDisposable
+{
+    public required string Engine { get; init; }
+    public required string Name { get; init; }
+    public required string ConnectionString { get; init; }
+    private string AdminConnectionString { get; init; } = "";
+
+    /// <summary>Esquema donde quedan las tablas: public en PostgreSQL, la base en MariaDB.</summary>
+    public string Schema => Engine == "Postgres" ? "public" : Name;
+
+    public static async Task<TestDatabase> CreateAsync(string engine, string sql)
+    {
+        var name = "mnt_t_" + Guid.NewGuid().ToString("N")[..12];
+        var admin = Environment.GetEnvironmentVariable(engine == "Postgres" ? "MNT_TEST_PG" : "MNT_TEST_MYSQL")
+            ?? throw new InvalidOperationException("Faltan las variables MNT_TEST_*: use scripts/test.sh");
+        TestDatabase db;
+        if (engine == "Postgres")
+        {
+            db = new TestDatabase { Engine = engine, Name = name, AdminConnectionString = admin,
+                ConnectionString = new NpgsqlConnectionStringBuilder(admin) { Database = name }.ConnectionString };
+        }
+        else
+        {
+            db = new TestDatabase { Engine = engine, Name = name, AdminConnectionString = admin,
+                ConnectionString = new MySqlConnectionStringBuilder(admin) { Database = name, AllowUserVariables = true }.ConnectionString };
+        }
+        await db.AdminAsync($"CREATE DATABASE {name}");
+        if (sql.Length > 0) await db.ExecuteAsync(sql);
+        return db;
+    }
+
+    /// <summary>Ejecuta SQL en la base de pruebas (para sembrar o cambiar fuera del programa).</summary>
+    public async Task ExecuteAsync(string sql)
+    {
+        await using System.Data.Common.DbConnection c = Engine == "Postgres"
+            ? new NpgsqlConnection(ConnectionString) : new MySqlConnection(ConnectionString);
+        await c.OpenAsync();
+        await using var cmd = c.CreateCommand();
+        cmd.CommandText = sql;
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    private async Task AdminAsync(string sql)
+    {
+        await using System.Data.Common.DbConnection c = Engine == "Postgres"
+            ? new NpgsqlConnection(AdminConnectionString) : new MySqlConnection(AdminConnectionString);
+        await c.OpenAsync();
+        await using var cmd = c.CreateCommand();
+        cmd.CommandText = sql;
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        NpgsqlConnection.ClearAllPools();
+        MySqlConnection.ClearAllPools();
+        try { await AdminAsync(Engine == "Postgres" ? $"DROP DATABASE IF EXISTS {Name} WITH (FORCE)" : $"DROP DATABASE IF EXISTS {Name}"); }
+        catch (System.Data.Common.DbException) { }
+    }
+}
