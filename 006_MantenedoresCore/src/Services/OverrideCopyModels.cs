@@ -8,7 +8,7 @@ namespace Mantenedores.Core.Services;
 public sealed record OverrideCopyResult(IReadOnlyList<OverrideCopyItem> Items, bool Applied)
 {
     /// <summary>
-    /// Counts WouldCopy too, so a simulation reports the same total an applied copy would.
+    /// Counts New and Replace also in a simulation, so it reports the same total an applied copy would.
     /// </summary>
     public int Copied => Items.Count(i => i.Status is OverrideCopyStatus.New or OverrideCopyStatus.Replace);
 }
