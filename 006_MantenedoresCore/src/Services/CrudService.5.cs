@@ -166,7 +166,7 @@ public sealed partial class CrudService
                             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
                         SqlQuery update = qb.BuildUpdate(info, changes, row.Key!, writable);
                         // This adds affected-row counts, not file rows.
-                        updated += await db.ExecuteAsync(Command(update, ct, tx));
+                        updated += await Translated(ctx, info, DbOperation.Update, () => db.ExecuteAsync(Command(update, ct, tx)));
                         continue;
                     }
 
@@ -176,7 +176,7 @@ public sealed partial class CrudService
                         continue;
 
                     InsertQuery insert = qb.BuildInsert(info, row.Values);
-                    await db.ExecuteAsync(Command(insert.Query, ct, tx));
+                    await Translated(ctx, info, DbOperation.Insert, () => db.ExecuteAsync(Command(insert.Query, ct, tx)));
                     inserted.Add(row);
                     created++;
                 }
