@@ -106,20 +106,14 @@ public sealed class TestDatabase : IAsyncDisposable
     }
 
     /// <summary>Ejecuta SQL en la base de pruebas (para sembrar o cambiar fuera del programa).</summary>
-    public async Task ExecuteAsync(string sql)
-    {
-        await using System.Data.Common.DbConnection c = Engine == "Postgres"
-            ? new NpgsqlConnection(ConnectionString) : new MySqlConnection(ConnectionString);
-        await c.OpenAsync();
-        await using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        await cmd.ExecuteNonQueryAsync();
-    }
+    public Task ExecuteAsync(string sql) => RunAsync(ConnectionString, sql);
 
-    private async Task AdminAsync(string sql)
+    private Task AdminAsync(string sql) => RunAsync(AdminConnectionString, sql);
+
+    private async Task RunAsync(string connectionString, string sql)
     {
         await using System.Data.Common.DbConnection c = Engine == "Postgres"
-            ? new NpgsqlConnection(AdminConnectionString) : new MySqlConnection(AdminConnectionString);
+            ? new NpgsqlConnection(connectionString) : new MySqlConnection(connectionString);
         await c.OpenAsync();
         await using var cmd = c.CreateCommand();
         cmd.CommandText = sql;
