@@ -32,7 +32,7 @@ public sealed class PlanGateMiddleware
                 + ". Active una licencia Empresa en Plan o en License:Key.");
         // MCP is Business.
         if (path.StartsWithSegments("/api/mcp")) await license.RequireAsync(Core.Licensing.Feature.Ai, ct);
-        // Seats count only in Internal mode, for authenticated users with a non-empty name.
+        // Seats count only in Local mode, for authenticated users with a non-empty name.
         if (auth.Value.Mode == AuthMode.Local && http.User.Identity is { IsAuthenticated: true, Name: var u } && u is { Length: > 0 }
             && !EmbedSessionHandler.IsEmbedded(http.User))   // the embed consumes no seat
             await license.EnsureSeatAsync(u, ct);
