@@ -20,7 +20,7 @@ namespace Mantenedores.Api.Embed;
 ///
 /// Seguridad del lado lectura: el servidor resuelve el acceso SIEMPRE desde
 /// el dueño del dashboard (no desde el cliente), con los roles CONGELADOS al
-/// publicar; en modo Jwt se re-leen los roles vigentes del dueño y un dueño
+/// publicar; en modo Local se re-leen los roles vigentes del dueño y un dueño
 /// desactivado invalida el enlace.
 ///
 /// Caché 60s por token + widget + rango: la 1.ª visita computa; las

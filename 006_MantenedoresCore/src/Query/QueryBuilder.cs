@@ -195,6 +195,7 @@ public sealed partial class QueryBuilder
             }
             else
             {
+                // También el grupo "point" del mapa: el dialecto lee la columna espacial como texto (WKT: longitud y latitud).
                 expr = _dialect.SelectExpression(agrupador, valorColumna);
             }
 
