@@ -30,7 +30,7 @@ public sealed class PlanGateMiddleware
         if (status.RequiresBusiness.Count > 0)
             throw new PlanLimitException("Esta instalación usa funciones del plan Empresa: " + string.Join("; ", status.RequiresBusiness)
                 + ". Active una licencia Empresa en Plan o en License:Key.");
-        // MCP is Business.
+        // MCP needs the Ai feature (Pro).
         if (path.StartsWithSegments("/api/mcp")) await license.RequireAsync(Core.Licensing.Feature.Ai, ct);
         // Seats count only in Local mode, for authenticated users with a non-empty name.
         if (auth.Value.Mode == AuthMode.Local && http.User.Identity is { IsAuthenticated: true, Name: var u } && u is { Length: > 0 }
