@@ -60,51 +60,8 @@ public sealed partial class CrudService
             // The writer runs after this method returns and the counting connection is closed, so
             // it opens its own connection and uses the export's token.
             await using var con = await OpenAsync(ctx, ctExport);
-            // The reader carries the query's raw aliases (__lbl0...); Renamed gives them the <Columna>__label names listed above.
-            await new TransferFormats().ExportarAsync(format, stream, new Renamed(con.ExecuteReader(Command(data, ctExport)), data.Renames), columns, ct: ctExport);
+            // The reader carries the query's raw aliases (__lbl0...); the query's renames give them the <Columna>__label names listed above.
+            await new TransferFormats().ExportarAsync(format, stream, con.ExecuteReader(Command(data, ctExport)), columns, data.Renames, ct: ctExport);
         });
-    }
-
-    /// <summary>El lector de la consulta con cada alias auxiliar nombrado como la columna que representa, según el mapa de la consulta.</summary>
-    private sealed class Renamed(IDataReader r, IReadOnlyDictionary<string, string>? renames) : IDataReader
-    {
-        public string GetName(int i) => renames is not null && renames.TryGetValue(r.GetName(i), out var to) ? to : r.GetName(i);
-        public int GetOrdinal(string name)
-        {
-            for (var i = 0; i < r.FieldCount; i++)
-                if (string.Equals(GetName(i), name, StringComparison.OrdinalIgnoreCase)) return i;
-            throw new IndexOutOfRangeException(name);
-        }
-        public object this[int i] => r[i];
-        public object this[string name] => r[GetOrdinal(name)];
-        public int FieldCount => r.FieldCount;
-        public int Depth => r.Depth;
-        public bool IsClosed => r.IsClosed;
-        public int RecordsAffected => r.RecordsAffected;
-        public bool Read() => r.Read();
-        public bool NextResult() => r.NextResult();
-        public void Close() => r.Close();
-        public void Dispose() => r.Dispose();
-        public DataTable? GetSchemaTable() => r.GetSchemaTable();
-        public bool GetBoolean(int i) => r.GetBoolean(i);
-        public byte GetByte(int i) => r.GetByte(i);
-        public long GetBytes(int i, long offset, byte[]? buffer, int bufferOffset, int length) => r.GetBytes(i, offset, buffer, bufferOffset, length);
-        public char GetChar(int i) => r.GetChar(i);
-        public long GetChars(int i, long offset, char[]? buffer, int bufferOffset, int length) => r.GetChars(i, offset, buffer, bufferOffset, length);
-        public IDataReader GetData(int i) => r.GetData(i);
-        public string GetDataTypeName(int i) => r.GetDataTypeName(i);
-        public DateTime GetDateTime(int i) => r.GetDateTime(i);
-        public decimal GetDecimal(int i) => r.GetDecimal(i);
-        public double GetDouble(int i) => r.GetDouble(i);
-        public Type GetFieldType(int i) => r.GetFieldType(i);
-        public float GetFloat(int i) => r.GetFloat(i);
-        public Guid GetGuid(int i) => r.GetGuid(i);
-        public short GetInt16(int i) => r.GetInt16(i);
-        public int GetInt32(int i) => r.GetInt32(i);
-        public long GetInt64(int i) => r.GetInt64(i);
-        public string GetString(int i) => r.GetString(i);
-        public object GetValue(int i) => r.GetValue(i);
-        public int GetValues(object[] values) => r.GetValues(values);
-        public bool IsDBNull(int i) => r.IsDBNull(i);
     }
 }

@@ -24,13 +24,15 @@ public sealed class TransferFormats
     /// trae, va vacía. El lector se cierra al terminar.
     /// </summary>
     public async Task ExportarAsync(TransferFormat format, Stream stream, IDataReader reader,
-        IReadOnlyList<string> columns, CancellationToken ct = default)
+        IReadOnlyList<string> columns, IReadOnlyDictionary<string, string>? renames = null, CancellationToken ct = default)
     {
         using (reader)
         {
-            // Recorrida de atrás hacia adelante: con nombres repetidos gana la primera columna.
+            // Recorrida de atrás hacia adelante: con nombres repetidos gana la primera columna. Un
+            // alias de la consulta (renames) cuenta con el nombre de la columna que representa.
             var ordinals = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            for (var i = reader.FieldCount - 1; i >= 0; i--) ordinals[reader.GetName(i)] = i;
+            for (var i = reader.FieldCount - 1; i >= 0; i--)
+                ordinals[renames?.GetValueOrDefault(reader.GetName(i)) ?? reader.GetName(i)] = i;
 
             await using var writer = TableWriter.Create(format, stream, "datos");
             await writer.WriteHeaderAsync(columns, ct);

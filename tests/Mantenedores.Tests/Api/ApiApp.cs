@@ -52,6 +52,17 @@ public sealed class ApiApp : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>El cuerpo JSON de una respuesta que tiene que ser correcta.</summary>
+    public static async Task<JsonElement> JsonOf(HttpResponseMessage res)
+    {
+        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
+        return await res.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    /// <summary>Inicia la prueba Pro de 30 días por su ruta, como lo haría un usuario.</summary>
+    public static async Task StartTrialAsync(HttpClient admin) =>
+        Assert.Equal("trial", (await JsonOf(await admin.PostAsync("/api/license/trial", null))).GetProperty("source").GetString());
+
     /// <summary>Registra la conexión <paramref name="id"/> hacia la base de pruebas.</summary>
     public static async Task AddConnectionAsync(HttpClient client, TestDatabase db, string id = "demo", bool allowSamples = false)
     {

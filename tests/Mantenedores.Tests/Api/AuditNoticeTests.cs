@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Mantenedores.Core.Audit;
 using Microsoft.Extensions.DependencyInjection;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -69,7 +70,7 @@ public sealed class AuditNoticeTests
         });
         var client = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(client, db);
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
+        await StartTrialAsync(client);
         (await client.PutAsJsonAsync("/api/security/profiles/auditores", new
         {
             name = "Auditores", roles = new[] { "mnt-auditor" },
@@ -104,7 +105,7 @@ public sealed class AuditNoticeTests
         await app.Services.GetRequiredService<IAuditStore>().WriteAsync(old, default);
 
         Assert.Equal(0, (await client.GetFromJsonAsync<JsonElement>("/api/audit")).GetProperty("total").GetInt64());
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
+        await StartTrialAsync(client);
         Assert.Equal(["id=100", "id=10"], await KeysAsync(client));
 
         // Otro arranque sobre la misma carpeta de datos purga al empezar lo que pasa de 30 días.
@@ -140,7 +141,7 @@ public sealed class AuditNoticeTests
         // En Gratis los avisos están apagados: este alta no manda correo.
         Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/meta/notifications")).GetProperty("enabled").GetBoolean());
         (await client.PostAsJsonAsync(url, new { id = 10, cliente_id = 2, total = 4 })).EnsureSuccessStatusCode();
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
+        await StartTrialAsync(client);
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/meta/notifications")).GetProperty("enabled").GetBoolean());
         (await client.PutAsJsonAsync(url + "/row?id=10", new { total = 5 })).EnsureSuccessStatusCode();
 

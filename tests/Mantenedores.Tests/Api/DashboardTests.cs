@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Mantenedores.Core.Dashboards;
 using Microsoft.Extensions.DependencyInjection;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -16,15 +17,6 @@ public sealed class DashboardTests
         "INSERT INTO vendedores VALUES (1, 'Ana'), (2, 'Beto'); " +
         "INSERT INTO ventas VALUES (1, 1, '2024-01-05', 10, 'norte', point(-70.66, -33.45)), (2, 1, '2024-01-20', 30, 'sur', point(-70.66, -33.45)), " +
         "(3, 2, '2024-02-03', 5, 'norte', point(-71.6, -33.04)), (4, 2, '2024-02-10', 15, 'norte', point(-70.66, -33.45));";
-
-    internal static async Task<JsonElement> JsonOf(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    internal static async Task StartTrialAsync(HttpClient admin) =>
-        Assert.Equal("trial", (await JsonOf(await admin.PostAsync("/api/license/trial", null))).GetProperty("source").GetString());
 
     internal static object Widget(TestDatabase db, string id, string type, object query, string table = "ventas") =>
         new { id, title = id, type, connection = "demo", schema = db.Schema, table, query };

@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using static Mantenedores.Tests.Api.DashboardTests;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 

@@ -5,17 +5,12 @@ using System.Text.Json;
 using Mantenedores.Api.Infrastructure;
 using Mantenedores.Api.Licensing;
 using Mantenedores.Core.Licensing;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
 public sealed class LicenseTests
 {
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     /// <summary>Un par propio (que el programa no confía) y una clave Pro firmada con él.</summary>
     private static string UntrustedKey(string dir)
     {

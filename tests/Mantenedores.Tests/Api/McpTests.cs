@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Mantenedores.Api.Auth;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -116,7 +117,7 @@ public sealed class McpTests
         });
         var admin = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(admin, db);
-        Assert.True((await admin.PostAsync("/api/license/trial", null)).IsSuccessStatusCode);
+        await StartTrialAsync(admin);
         await ApiApp.AddConnectionAsync(admin, db, "otra", allowSamples: true);
         var profile = new { name = "Config", users = new[] { "eva" }, connections = new { otra = new { operations = new[] { "view" } } } };
         Assert.True((await admin.PutAsJsonAsync("/api/security/profiles/config", profile)).IsSuccessStatusCode);

@@ -4,17 +4,12 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
 public sealed class ODataTests
 {
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     /// <summary>Inicia la prueba Pro y devuelve un cliente que entra con un token de acceso, como Power BI.</summary>
     internal static async Task<HttpClient> ProTokenClientAsync(ApiApp app, HttpClient session)
     {

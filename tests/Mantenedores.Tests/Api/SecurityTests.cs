@@ -6,20 +6,12 @@ using System.Text.Json;
 using Mantenedores.Api.Auth;
 using Mantenedores.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
 public sealed class SecurityTests
 {
-    private static async Task<JsonElement> JsonOf(HttpResponseMessage res)
-    {
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode} {await res.Content.ReadAsStringAsync()}");
-        return await res.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    private static async Task StartTrialAsync(HttpClient admin) =>
-        Assert.Equal("trial", (await JsonOf(await admin.PostAsync("/api/license/trial", null))).GetProperty("source").GetString());
-
     private static HttpClient WithToken(ApiApp app, AuthenticationHeaderValue header)
     {
         var c = app.CreateClient();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -27,9 +28,6 @@ public sealed class SettingsTests
 
     static JsonElement Column(JsonElement table, string name) =>
         table.GetProperty("columns").EnumerateArray().First(c => c.GetProperty("name").GetString() == name);
-
-    static async Task StartTrialAsync(HttpClient client) =>
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
 
     [Theory]
     [InlineData("Postgres")]

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Mantenedores.Core.Services;
 using Mantenedores.Core.Transfer;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -45,7 +46,7 @@ public sealed class TransferApiTests
         Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
         Assert.Contains("plan Pro", await gated.Content.ReadAsStringAsync());
 
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
+        await StartTrialAsync(client);
         foreach (var format in new[] { TransferFormat.Xlsx, TransferFormat.Json, TransferFormat.Xml })
         {
             res = await client.GetAsync($"{url}?format={format}&e.cliente_id=1");
@@ -96,7 +97,7 @@ public sealed class TransferApiTests
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(url + "/import", Form("p.json", json, mapping: mapping))).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync(url + "/import", Form("p.csv", "id,total\r\n1,99\r\n", "upsert"))).StatusCode);
 
-        (await client.PostAsync("/api/license/trial", null)).EnsureSuccessStatusCode();
+        await StartTrialAsync(client);
         var upsert = await client.PostAsync(url + "/import", Form("p.json", json, "upsert", mapping));
         result = await upsert.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal((1, 1), (result.GetProperty("created").GetInt32(), result.GetProperty("updated").GetInt32()));
