@@ -466,7 +466,7 @@ public sealed class LicenseService : IPlanScope
                 ?? connections.FirstOrDefault()?.Id;
         }
 
-        // This relies on Enterprise being the highest value of Plan.
+        // This relies on Business being the highest value of Plan.
         var notPaid = plan < Plan.Business
             ? _businessFeaturesInUse
             : Array.Empty<string>();
