@@ -63,6 +63,13 @@ public sealed class ApiApp : WebApplicationFactory<Program>
     public static async Task StartTrialAsync(HttpClient admin) =>
         Assert.Equal("trial", (await JsonOf(await admin.PostAsync("/api/license/trial", null))).GetProperty("source").GetString());
 
+    /// <summary>Espera (hasta 10 s) a que se cumpla lo que hace otro proceso en segundo plano.</summary>
+    public static async Task Eventually(Func<Task<bool>> check)
+    {
+        for (var i = 0; i < 100 && !await check(); i++) await Task.Delay(100);
+        Assert.True(await check());
+    }
+
     /// <summary>Registra la conexión <paramref name="id"/> hacia la base de pruebas.</summary>
     public static async Task AddConnectionAsync(HttpClient client, TestDatabase db, string id = "demo", bool allowSamples = false)
     {

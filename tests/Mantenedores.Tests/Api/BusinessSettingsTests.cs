@@ -23,6 +23,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
+using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
 
@@ -76,12 +77,6 @@ public sealed class BusinessSettingsTests
         Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
         Assert.Contains(setting, await gated.Content.ReadAsStringAsync());
         Assert.Contains(sink.Lines, l => l.Contains("plan Empresa sin esa licencia") && l.Contains(setting));
-    }
-
-    static async Task Eventually(Func<Task<bool>> check)
-    {
-        for (var i = 0; i < 100 && !await check(); i++) await Task.Delay(100);
-        Assert.True(await check());
     }
 
     [Fact]

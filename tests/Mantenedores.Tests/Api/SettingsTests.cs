@@ -13,13 +13,6 @@ public sealed class SettingsTests
           nota TEXT, creado_por VARCHAR(30), created_at TIMESTAMP NULL, edad INT);
         """;
 
-    static async Task<JsonElement> Json(HttpResponseMessage res)
-    {
-        var text = await res.Content.ReadAsStringAsync();
-        Assert.True(res.IsSuccessStatusCode, $"{(int)res.StatusCode}: {text}");
-        return JsonDocument.Parse(text).RootElement;
-    }
-
     static async Task<JsonElement> Errors(HttpResponseMessage res)
     {
         Assert.Equal(HttpStatusCode.UnprocessableEntity, res.StatusCode);
@@ -40,7 +33,7 @@ public sealed class SettingsTests
         await ApiApp.AddConnectionAsync(client, db);
         var url = $"/api/meta/demo/overrides/{db.Schema}/clientes";
 
-        var put = await Json(await client.PutAsJsonAsync(url, new
+        var put = await JsonOf(await client.PutAsJsonAsync(url, new
         {
             label = "Clientes", displayColumn = "nombre",
             columns = new Dictionary<string, object>
@@ -53,12 +46,12 @@ public sealed class SettingsTests
         }));
         Assert.Equal("Clientes", put.GetProperty("label").GetString());
 
-        var list = await Json(await client.GetAsync("/api/meta/demo/overrides"));
+        var list = await JsonOf(await client.GetAsync("/api/meta/demo/overrides"));
         Assert.Equal("clientes", Assert.Single(list.EnumerateArray()).GetProperty("table").GetString());
-        var stored = await Json(await client.GetAsync(url));
+        var stored = await JsonOf(await client.GetAsync(url));
         Assert.True(stored.GetProperty("columns").GetProperty("nota").GetProperty("hidden").GetBoolean());
 
-        var table = await Json(await client.GetAsync($"/api/meta/demo/tables/{db.Schema}/clientes"));
+        var table = await JsonOf(await client.GetAsync($"/api/meta/demo/tables/{db.Schema}/clientes"));
         Assert.Equal("nombre", table.GetProperty("displayColumn").GetString());
         Assert.Equal(60, Column(table, "email").GetProperty("maxLength").GetInt32());
         Assert.Equal("[^@]+@[^@]+", Column(table, "email").GetProperty("pattern").GetString());
@@ -67,15 +60,15 @@ public sealed class SettingsTests
 
         // Una oculta no sale en la lista; una de solo lectura no se escribe.
         var data = $"/api/data/demo/{db.Schema}/clientes";
-        await Json(await client.PostAsJsonAsync(data, new { id = 1, nombre = "Ana", nota = "x", creado_por = "intruso" }));
-        var row = Assert.Single((await Json(await client.GetAsync(data))).GetProperty("rows").EnumerateArray());
+        await JsonOf(await client.PostAsJsonAsync(data, new { id = 1, nombre = "Ana", nota = "x", creado_por = "intruso" }));
+        var row = Assert.Single((await JsonOf(await client.GetAsync(data))).GetProperty("rows").EnumerateArray());
         Assert.False(row.TryGetProperty("nota", out _));
         Assert.Equal(JsonValueKind.Null, row.GetProperty("creado_por").ValueKind);
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync(url)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync(url)).StatusCode);
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
-        table = await Json(await client.GetAsync($"/api/meta/demo/tables/{db.Schema}/clientes"));
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
+        table = await JsonOf(await client.GetAsync($"/api/meta/demo/tables/{db.Schema}/clientes"));
         Assert.False(Column(table, "creado_por").GetProperty("isReadOnly").GetBoolean());
     }
 
@@ -104,20 +97,20 @@ public sealed class SettingsTests
         foreach (var key in new[] { "displayColumn", "columns.edad.pattern", "columns.email.pattern",
                      "columns.nombre.hidden", "columns.fantasma", "notify.emails" })
             Assert.True(errors.TryGetProperty(key, out _), key);
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
 
         // Las acciones se validan contra las rutinas de la base, también en la vista previa.
-        var preview = await Json(await client.PostAsJsonAsync(url + "/preview", bad));
+        var preview = await JsonOf(await client.PostAsJsonAsync(url + "/preview", bad));
         Assert.True(preview.GetProperty("errors").TryGetProperty("actions.0", out _));
         Assert.True(preview.GetProperty("errors").TryGetProperty("columns.edad.pattern", out _));
         var actionOnly = await Errors(await client.PutAsJsonAsync(url, new { actions = bad.actions }));
         Assert.True(actionOnly.TryGetProperty("actions.0", out _));
 
-        preview = await Json(await client.PostAsJsonAsync(url + "/preview", new { label = "Vista", columns = new { nota = new { hidden = true } } }));
+        preview = await JsonOf(await client.PostAsJsonAsync(url + "/preview", new { label = "Vista", columns = new { nota = new { hidden = true } } }));
         Assert.Empty(preview.GetProperty("errors").EnumerateObject());
         Assert.Equal("Vista", preview.GetProperty("table").GetProperty("label").GetString());
         Assert.True(Column(preview.GetProperty("table"), "nota").GetProperty("hidden").GetBoolean());
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/meta/demo/overrides/public/nada")).StatusCode);
     }
 
@@ -131,17 +124,17 @@ public sealed class SettingsTests
         var client = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(client, db);
 
-        var suggestions = await Json(await client.GetAsync($"/api/meta/demo/suggestions/{db.Schema}/clientes"));
+        var suggestions = await JsonOf(await client.GetAsync($"/api/meta/demo/suggestions/{db.Schema}/clientes"));
         var ids = suggestions.EnumerateArray().Select(s => s.GetProperty("id").GetString()).ToList();
         Assert.Contains("email:email", ids);
         Assert.Contains("technical:creado_por", ids);
         Assert.Contains("technical:created_at", ids);
         foreach (var s in suggestions.EnumerateArray())
-            await Json(await client.PutAsync($"/api/meta/demo/overrides/{db.Schema}/clientes",
+            await JsonOf(await client.PutAsync($"/api/meta/demo/overrides/{db.Schema}/clientes",
                 JsonContent.Create(s.GetProperty("patch"))));
 
         // Lo ya elegido no se vuelve a sugerir.
-        suggestions = await Json(await client.GetAsync($"/api/meta/demo/suggestions/{db.Schema}/clientes"));
+        suggestions = await JsonOf(await client.GetAsync($"/api/meta/demo/suggestions/{db.Schema}/clientes"));
         Assert.DoesNotContain(suggestions.EnumerateArray(), s => s.GetProperty("id").GetString() == "technical:created_at");
     }
 
@@ -159,11 +152,11 @@ public sealed class SettingsTests
 
         var ids = new List<string>();
         foreach (var label in new[] { "Uno", "Dos" })
-            ids.Add((await Json(await client.PostAsJsonAsync("/api/meta/demo/proposals", new
+            ids.Add((await JsonOf(await client.PostAsJsonAsync("/api/meta/demo/proposals", new
             {
                 schema = "PUBLIC", table = "Clientes", value = new { label }, reason = "  por claridad ",
             }))).GetProperty("id").GetString()!);
-        var pending = await Json(await client.GetAsync("/api/meta/demo/proposals"));
+        var pending = await JsonOf(await client.GetAsync("/api/meta/demo/proposals"));
         Assert.Equal(2, pending.GetArrayLength());
         Assert.Equal("clientes", pending[0].GetProperty("table").GetString());
         Assert.Equal("por claridad", pending[0].GetProperty("reason").GetString());
@@ -172,11 +165,11 @@ public sealed class SettingsTests
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync($"/api/meta/demo/proposals/{ids[1]}/discard", null)).StatusCode);
         Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PostAsync($"/api/meta/demo/proposals/{ids[1]}/aprobar", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/meta/demo/proposals/nada/accept", null)).StatusCode);
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/proposals"))).EnumerateArray());
-        var accepted = Assert.Single((await Json(await client.GetAsync("/api/meta/demo/proposals?status=accepted"))).EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/proposals"))).EnumerateArray());
+        var accepted = Assert.Single((await JsonOf(await client.GetAsync("/api/meta/demo/proposals?status=accepted"))).EnumerateArray());
         Assert.Equal("admin", accepted.GetProperty("resolvedBy").GetString());
         // Aceptar sólo marca: la anulación la escribe el PUT habitual.
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/overrides"))).EnumerateArray());
     }
 
     [Theory]
@@ -203,24 +196,24 @@ public sealed class SettingsTests
         await StartTrialAsync(client);
         await ApiApp.AddConnectionAsync(client, source, "origen");
         async Task Put(string conn, string schema, string table, object body) =>
-            await Json(await client.PutAsJsonAsync($"/api/meta/{conn}/overrides/{schema}/{table}", body));
+            await JsonOf(await client.PutAsJsonAsync($"/api/meta/{conn}/overrides/{schema}/{table}", body));
         await Put("origen", source.Schema, "clientes", new { label = "Clientes", columns = new { email = new { pattern = ".+@.+" } } });
         await Put("origen", source.Schema, "solo_origen", new { label = "Solo" });
         await Put("destino", target.Schema, "clientes", new { columns = new { nota = new { hidden = true } } });
         await Put("destino", target.Schema, "solo_destino", new { label = "Sobra" });
 
         // Sin aplicar: el informe cuenta, nada se escribe.
-        var dry = await Json(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", request with { apply = false }));
+        var dry = await JsonOf(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", request with { apply = false }));
         Assert.False(dry.GetProperty("applied").GetBoolean());
         Assert.Equal(1, dry.GetProperty("copied").GetInt32());
         var statuses = dry.GetProperty("items").EnumerateArray().ToDictionary(
             i => i.GetProperty("table").GetString()!, i => i.GetProperty("status").GetString());
         Assert.Equal("Replace", statuses["clientes"]);
         Assert.Equal("MissingTable", statuses["solo_origen"]);
-        Assert.Null((await Json(await client.GetAsync($"/api/meta/destino/overrides/{target.Schema}/clientes"))).GetProperty("label").GetString());
+        Assert.Null((await JsonOf(await client.GetAsync($"/api/meta/destino/overrides/{target.Schema}/clientes"))).GetProperty("label").GetString());
 
         // Sólo la parte "table" de una tabla: se conserva lo demás del destino.
-        var partial = await Json(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new
+        var partial = await JsonOf(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new
         {
             request.from, request.schemaMap, apply = true, replaceAll = true, parts = new[] { "table" },
             tables = new[] { source.Schema + ".clientes" },
@@ -228,17 +221,17 @@ public sealed class SettingsTests
         Assert.True(partial.GetProperty("applied").GetBoolean());
         Assert.Equal(1, partial.GetProperty("copied").GetInt32());
         Assert.Single(partial.GetProperty("items").EnumerateArray());
-        var table = await Json(await client.GetAsync($"/api/meta/destino/tables/{target.Schema}/clientes"));
+        var table = await JsonOf(await client.GetAsync($"/api/meta/destino/tables/{target.Schema}/clientes"));
         Assert.Equal("Clientes", table.GetProperty("label").GetString());
         Assert.Equal(JsonValueKind.Null, Column(table, "email").GetProperty("pattern").ValueKind);
         Assert.True(Column(table, "nota").GetProperty("hidden").GetBoolean());
 
         // Copia total que reemplaza todo: lo que sobra en el destino se borra.
-        var full = await Json(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new { request.from, request.schemaMap, apply = true, replaceAll = true }));
+        var full = await JsonOf(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new { request.from, request.schemaMap, apply = true, replaceAll = true }));
         Assert.Equal(1, full.GetProperty("copied").GetInt32());
         Assert.Contains(full.GetProperty("items").EnumerateArray(), i => i.GetProperty("status").GetString() == "Removed");
-        Assert.Equal("clientes", Assert.Single((await Json(await client.GetAsync("/api/meta/destino/overrides"))).EnumerateArray()).GetProperty("table").GetString());
-        table = await Json(await client.GetAsync($"/api/meta/destino/tables/{target.Schema}/clientes"));
+        Assert.Equal("clientes", Assert.Single((await JsonOf(await client.GetAsync("/api/meta/destino/overrides"))).EnumerateArray()).GetProperty("table").GetString());
+        table = await JsonOf(await client.GetAsync($"/api/meta/destino/tables/{target.Schema}/clientes"));
         Assert.Equal(".+@.+", Column(table, "email").GetProperty("pattern").GetString());
         Assert.False(Column(table, "nota").GetProperty("hidden").GetBoolean());
 
@@ -255,15 +248,15 @@ public sealed class SettingsTests
         await using var app = new ApiApp();
         var client = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(client, db);
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray());
 
         await db.ExecuteAsync("""
             CREATE TABLE nueva (id INT PRIMARY KEY); DROP TABLE vieja;
             ALTER TABLE clientes ADD telefono VARCHAR(20); ALTER TABLE clientes DROP COLUMN nota;
             """);
         await db.ExecuteAsync(engine == "Postgres" ? "ALTER TABLE clientes ALTER COLUMN edad TYPE BIGINT" : "ALTER TABLE clientes MODIFY edad BIGINT");
-        await Json(await client.PostAsync("/api/meta/demo/refresh", null));
-        var changes = (await Json(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray()
+        await JsonOf(await client.PostAsync("/api/meta/demo/refresh", null));
+        var changes = (await JsonOf(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray()
             .Select(c => (c.GetProperty("kind").GetString(), c.GetProperty("table").GetString(),
                 c.GetProperty("column").ValueKind == JsonValueKind.Null ? null : c.GetProperty("column").GetString()))
             .ToHashSet();
@@ -273,10 +266,10 @@ public sealed class SettingsTests
         Assert.Contains(("ColumnRemoved", "clientes", "nota"), changes);
         Assert.Contains(("ColumnTypeChanged", "clientes", "edad"), changes);
 
-        var accepted = await Json(await client.PostAsync("/api/meta/demo/diff/accept", null));
+        var accepted = await JsonOf(await client.PostAsync("/api/meta/demo/diff/accept", null));
         Assert.Empty(accepted.GetProperty("changes").EnumerateArray());
         Assert.Equal("admin", accepted.GetProperty("acceptedBy").GetString());
-        Assert.Empty((await Json(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray());
+        Assert.Empty((await JsonOf(await client.GetAsync("/api/meta/demo/diff"))).GetProperty("changes").EnumerateArray());
     }
 
     [Fact]
@@ -290,20 +283,14 @@ public sealed class SettingsTests
         await using var two = new ApiApp(new(sync) { ["Storage:DataDirectory"] = one.DataDirectory });
         var b = await two.LoginAsync();
         var table = "/api/meta/demo/tables/public/clientes";
-        Assert.Equal("", (await Json(await b.GetAsync(table))).GetProperty("label").GetString());
+        Assert.Equal("", (await JsonOf(await b.GetAsync(table))).GetProperty("label").GetString());
 
-        await Json(await a.PutAsJsonAsync("/api/meta/demo/overrides/public/clientes", new { label = "Cartera" }));
-        await Eventually(async () => (await Json(await b.GetAsync(table))).GetProperty("label").GetString() == "Cartera");
+        await JsonOf(await a.PutAsJsonAsync("/api/meta/demo/overrides/public/clientes", new { label = "Cartera" }));
+        await Eventually(async () => (await JsonOf(await b.GetAsync(table))).GetProperty("label").GetString() == "Cartera");
 
         await db.ExecuteAsync("ALTER TABLE clientes ADD telefono VARCHAR(20)");
-        await Json(await a.PostAsync("/api/meta/demo/refresh", null));
-        await Eventually(async () => (await Json(await b.GetAsync(table))).GetProperty("columns").EnumerateArray()
+        await JsonOf(await a.PostAsync("/api/meta/demo/refresh", null));
+        await Eventually(async () => (await JsonOf(await b.GetAsync(table))).GetProperty("columns").EnumerateArray()
             .Any(c => c.GetProperty("name").GetString() == "telefono"));
-    }
-
-    static async Task Eventually(Func<Task<bool>> check)
-    {
-        for (var i = 0; i < 100 && !await check(); i++) await Task.Delay(100);
-        Assert.True(await check());
     }
 }
