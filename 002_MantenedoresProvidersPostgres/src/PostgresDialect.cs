@@ -119,7 +119,7 @@ public sealed class PostgresDialect : ISqlDialect
             // Se muestra por su representación en texto; la cadena vacía se devuelve como nulo.
             return "NULLIF(format('%s', " + columnExpr + "), '')";
         }
-        if (column.Type is LogicalType.Spatial or LogicalType.Spatial)
+        if (column.Type is LogicalType.Spatial)
         {
             // El texto WKT es la forma estable de mostrar geometría/geografía en la app y en CSV.
             return "ST_AsText(" + columnExpr + ")";

@@ -73,7 +73,7 @@ public static class PostgresTypeMapper
         if (typeName is null) return null;
         // Null kind and category fall back to base kind "b" and no category.
         var type = Map(typeName, typeKind ?? "b", typeCategory ?? "").Type;
-        // This depends on the declaration order of LogicalType: every member from Bytes through
+        // This depends on the declaration order of LogicalType: every member from Binary through
         // Unsupported is rejected, so reordering the enum changes what arrays can hold.
         return type is LogicalType.Json or (>= LogicalType.Binary and <= LogicalType.Unsupported) ? null : type;
     }

@@ -31,11 +31,11 @@ public sealed partial class SqlServerDialect : ISqlDialect
         }
 
         string expression;
-        if (column.Type == LogicalType.Spatial && column.NativeType.Equals("hierarchyid", System.StringComparison.OrdinalIgnoreCase))
+        if (column.Type == LogicalType.ReadOnlyText && column.NativeType.Equals("hierarchyid", System.StringComparison.OrdinalIgnoreCase))
         {
             expression = columnExpr + ".ToString()";
         }
-        else if (column.Type is LogicalType.Spatial or LogicalType.Spatial)
+        else if (column.Type is LogicalType.Spatial)
         {
             expression = columnExpr + ".STAsText()";
         }

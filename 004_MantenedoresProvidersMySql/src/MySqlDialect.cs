@@ -53,7 +53,7 @@ public sealed class MySqlDialect : ISqlDialect
         // intact.
         if (column.IsLargeNumber) return $"CAST({columnExpr} AS CHAR)";
         if (column.Type == LogicalType.Spatial && column.Srid is > 0) return $"ST_AsText({columnExpr}, 'axis-order=long-lat')";
-        return column.Type is LogicalType.Spatial or LogicalType.Spatial ? $"ST_AsText({columnExpr})" : columnExpr;
+        return column.Type is LogicalType.Spatial ? $"ST_AsText({columnExpr})" : columnExpr;
     }
 
     public string CallRoutine(string routine, RoutineKind kind, IReadOnlyList<(RoutineParameter Param, string ValueSql)> args)

@@ -91,7 +91,7 @@ public sealed class JwtSettings
     /// alargar más allá de lo necesario (=superficie de ventana de
     /// replay).</summary>
     public int ClockSkewSeconds { get; set; } = 60;
-    /// <summary>SOLO el login interactivo con redirect (<c>AuthController</c>):
+    /// <summary>SOLO el login interactivo con redirect (<c>/api/auth/config</c>):
     /// id del App Registration (Azure AD / Authentik) del que la SPA inicia
     /// sesión con PKCE. El BEARER (modo oidc) NO consulta esto: valida por mode
     /// + Audience, así el rename del client_id no rompe tokens ya emitidos.</summary>

@@ -225,8 +225,8 @@ public static class DataEndpoints
     private static async Task RequireImportPlanAsync(
         LicenseService license, string fileName, ImportMode mode, CancellationToken ct)
     {
-        // Any import whose file name does not resolve to CSV needs the ExportExcel feature. An
-        // upsert also needs RowActions. Both preview and import check this before reading the
+        // Any import whose file name does not resolve to CSV needs the AllFormats feature. An
+        // upsert also needs ImportUpsert. Both preview and import check this before reading the
         // stream.
         if (TransferFormats.FromFileName(fileName) != TransferFormat.Csv)
             await license.RequireAsync(Feature.AllFormats, ct);

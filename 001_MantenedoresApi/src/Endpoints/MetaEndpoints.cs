@@ -16,7 +16,7 @@ namespace Mantenedores.Api.Endpoints;
 /// to stitch the tables list with every detail. <c>{conn}</c> is the registered connection.
 /// </para>
 /// <para>
-/// Every query runs in a short-lived <c>DbContext</c> inside <c>SchemaService</c>: dispose the
+/// Every query runs in a short-lived connection inside <c>SchemaService</c>: dispose the
 /// endpoints' contexts would do nothing since they are not what touches the database, and an error in
 /// the context closes it and breaks every request that follows until the <c>API</c> restarts.
 /// </para>

@@ -52,7 +52,7 @@ public sealed class ChangeSyncService(
     {
         try
         {
-            if (scope.StartsWith("security", StringComparison.Ordinal))
+            if (scope.StartsWith(SecurityService.Scope, StringComparison.Ordinal))
                 security.Invalidate();
             else if (!schema.ApplyRemoteChange(scope))
                 return;

@@ -279,7 +279,7 @@ public sealed class LicenseService : IPlanScope
         }
 
         var metadata = config.GetSection("Metadata").Get<MetadataOptions>();
-        // Metadata with no section, or stored in File or Sqlite, does not count as an Enterprise
+        // Metadata with no section, or stored in File or Sqlite, does not count as a Business
         // feature.
         if (metadata is not null
             && metadata.Provider is not (MetadataProvider.File or MetadataProvider.Sqlite))

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 namespace Mantenedores.Core.Dashboards;
 
 /// <summary>Persistencia de tableros.</summary>
-/// <summary>Persistence for dashboards.</summary>
 public interface IDashboardStore
 {
     Task<IReadOnlyList<Dashboard>> ListAsync(CancellationToken ct);

@@ -2,8 +2,8 @@ namespace Mantenedores.Core.Errors;
 
 /// <summary>
 /// Un error de base de datos ya leído: si fue de integridad, sobre qué constraint, y si fue de
-/// permiso o de estructura. Lo arma cada proveedor a su manera — <see cref="ISqlServerErrorParser"/>
-/// en SqlServer, <see cref="PgErrorParser"/> en PostgreSQL — y de acá en más es uno solo.
+/// permiso o de estructura. Lo arma cada proveedor a su manera — en su
+/// <see cref="Providers.IDatabaseProvider.ClassifyError"/> — y de acá en más es uno solo.
 /// </summary>
 public sealed record DbErrorInfo(DbErrorKind Kind, string? Constraint = null, string? Column = null)
 {

@@ -7,19 +7,18 @@ namespace Mantenedores.Core.Notifications;
 public sealed record ChangeNotice(string Connection, string Schema, string Table, string TableLabel,
     TableNotify Notify, IReadOnlyList<AuditEntry> Entries);
 
-/// <summary>Publica los cambios guardados.</summary>
 /// <summary>
-/// The hand-off from the handler paths to the delivery channel — one per
-/// host. Never throw from <see cref="Enqueue"/>. Never await delivery.
+/// Publica los cambios guardados: pasa lo que dejan las rutas al canal de entrega, uno por host.
+/// <see cref="Enqueue"/> nunca lanza y nunca espera la entrega.
 /// </summary>
 public interface IChangeNotifier
 {
     /// <summary>Si el notificador está activo.</summary>
     bool Enabled { get; }
 
-    /// <summary><b>Acumula</b> un aviso en el lote de lo guardado.</summary>
     /// <summary>
-    /// Returns nothing, so callers learn no delivery outcome and failures stay inside the notifier.
+    /// <b>Acumula</b> un aviso en el lote de lo guardado. No devuelve nada: quien llama no conoce el
+    /// resultado de la entrega y los fallos quedan dentro del notificador.
     /// </summary>
     void Enqueue(ChangeNotice notice);
 }

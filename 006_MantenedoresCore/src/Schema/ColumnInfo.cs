@@ -78,7 +78,7 @@ public sealed record ColumnInfo
 
     public bool Sortable { get; init; } = true;
     /// <summary>
-    /// Setting this to false does not stop filtering on Text or LargeText columns; IsFilterable
+    /// Setting this to false does not stop filtering on String or Text columns; IsFilterable
     /// still allows those.
     /// </summary>
     public bool Filterable { get; init; } = true;
@@ -132,7 +132,7 @@ public sealed record ColumnInfo
     private readonly int? _order;
 
     /// <summary>
-    /// Column has been overridden to read-only via ForceReadOnlyTransformation.
+    /// Column has been made read-only because the session fixes its value (FixedValue).
     /// Even if the DB column is writable, the OpenAPI surface excludes it from
     /// create/update payloads and the frontend receives a read-only widget hint.
     /// </summary>
@@ -140,7 +140,7 @@ public sealed record ColumnInfo
 
     /// <summary>
     /// A constant value injected by advanced endpoint/custom generation (e.g.
-    /// from FixedValuePerUserTransformation or schema state). Neither client
+    /// from the row filters of an embed token). Neither client
     /// payloads nor the DB default can override it.
     /// </summary>
     public object? FixedValue { get; init; }

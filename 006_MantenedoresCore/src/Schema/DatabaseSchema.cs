@@ -60,13 +60,13 @@ public static class DisplayColumnResolver
             if (hit is not null) return hit.Name;
         }
 
-        // Only String and Text count here, not SpatialLike. PK and FK columns are skipped.
+        // Only String and Text count here, not Spatial. PK and FK columns are skipped.
         var firstPlain = selectable.FirstOrDefault(c =>
             c.Type is LogicalType.String or LogicalType.Text && !c.IsPrimaryKey && !fkColumns.Contains(c.Name, StringComparer.OrdinalIgnoreCase))?.Name;
         if (firstPlain is not null) return firstPlain;
 
         // The middle fallback runs only when no selectable column is a PK and no String or Text
-        // column qualified above, so it can only pick a SpatialLike column.
+        // column qualified above, so it can only pick a Spatial column.
         return selectable.FirstOrDefault(c => c.IsPrimaryKey)?.Name
                ?? selectable.FirstOrDefault(c => IsTextual(c) && !c.IsPrimaryKey && !fkColumns.Contains(c.Name, StringComparer.OrdinalIgnoreCase))?.Name
                ?? selectable[0].Name;

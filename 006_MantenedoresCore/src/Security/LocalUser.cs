@@ -1,7 +1,7 @@
 namespace Mantenedores.Core.Security;
 
 /// <summary>
-/// Usuario local del modo standalone (appsetting AppSecurity.Mode = "Local").
+/// Usuario local del modo standalone (appsetting Auth:Mode = "Local").
 /// Se autentica contra la base de seguridad; en modo Remote los usuarios los
 /// gestiona el SSO central y este modelo no se usa.
 /// </summary>

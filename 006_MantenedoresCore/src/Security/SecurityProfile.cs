@@ -29,9 +29,8 @@ public sealed record SecurityProfile
     public IReadOnlyList<string> AppPermissions { get; init; } = [];
 
     /// <summary>
-    /// Tableros (dashboards) visibles para este perfil. Se comparan contra la clave
-    /// de DashboardSettings.AppName en configs/dashboards.json. Vacio = ninguno;
-    /// "*" = todos explicitamente.
+    /// Operaciones sobre los tableros (dashboards) que da este perfil, con los nombres
+    /// de <see cref="DataOperations.Names"/> (view, create, update, delete). Vacio = ninguna.
     /// </summary>
     public IReadOnlyList<string> Dashboards { get; init; } = [];
 

@@ -15,5 +15,5 @@ public sealed partial class CrudService
     /// One imported row; Exists is false unless passed as true, and Key and Values are separate
     /// parameters holding their own dictionaries.
     /// </summary>
-    private sealed record ImportRow(int Line, Dictionary<string, object?> Values, Dictionary<string, object?> Key, bool Exists = false);
+    private sealed record ImportRow(int Line, Dictionary<string, object?> Values, Dictionary<string, object?>? Key, bool Exists = false);
 }

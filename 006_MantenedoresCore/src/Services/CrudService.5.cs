@@ -71,9 +71,9 @@ public sealed partial class CrudService
             // count check below raises the error.
             keyColumns.AddRange(options.KeyColumns.Select(k => info.FindColumn(k)).OfType<ColumnInfo>());
             if (keyColumns.Any(k => !writable.Contains(k)))
-                throw new InvalidOperationException("Una columna clave es de solo lectura y no puede usarse para cotejar.");
+                throw new ValidationException("mode", "Una columna clave es de solo lectura y no puede usarse para cotejar.");
             if (keyColumns.Count == 0)
-                throw new InvalidOperationException("Para cotejar registros hay que indicar columnas clave.");
+                throw new ValidationException("mode", "Para cotejar registros hay que indicar columnas clave.");
         }
 
         List<ImportTarget> targets = writable
@@ -242,7 +242,7 @@ public sealed partial class CrudService
     private sealed record ImportPrepared(ImportRow? Row, ImportError? Error);
 
     /// <summary>
-    /// Convierte cada celda mapeada al tipo de su columna. Al cotejar, la clave primaria de la fila va en
+    /// Convierte cada celda mapeada al tipo de su columna. Al cotejar, las columnas clave de la fila van en
     /// <c>Key</c>; queda nula si le falta alguna parte.
     /// </summary>
     private static ImportPrepared Prepare(ConnectionContext ctx, TableInfo info, IReadOnlyDictionary<string, string> cells,
@@ -265,10 +265,10 @@ public sealed partial class CrudService
             }
         }
 
-        Dictionary<string, object?>? key = upsert && info.PrimaryKey.All(k => values.GetValueOrDefault(k) is not null)
-            ? info.PrimaryKey.ToDictionary(k => k, k => values[k], StringComparer.OrdinalIgnoreCase)
+        Dictionary<string, object?>? key = upsert && keyColumns.All(k => values.GetValueOrDefault(k.Name) is not null)
+            ? keyColumns.ToDictionary(k => k.Name, k => values[k.Name], StringComparer.OrdinalIgnoreCase)
             : null;
-        return new ImportPrepared(new ImportRow((int)line, values, key!), null);
+        return new ImportPrepared(new ImportRow((int)line, values, key), null);
     }
 
     /// <summary>

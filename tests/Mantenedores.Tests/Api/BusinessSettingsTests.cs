@@ -71,11 +71,23 @@ public sealed class BusinessSettingsTests
         await using var app = new ApiApp(settings);
         await using var logged = app.WithWebHostBuilder(b => b.ConfigureLogging(l => l.AddProvider(sink)));
         var client = logged.CreateClient();
+        string token = setting == "Auth:Mode=Jwt"
+            ? Token(new() { ["sub"] = "ana", ["role"] = "admin" })
+            : (await JsonOf(await client.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = ApiApp.Password }))).GetProperty("token").GetString()!;
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
+        // Salud, sesión y licencia quedan abiertas para poder activar una licencia Empresa.
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/health")).StatusCode);
-        var gated = await client.GetAsync("/api/connections");
-        Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
-        Assert.Contains(setting, await gated.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/auth/me")).StatusCode);
+        var plan = await JsonOf(await client.GetAsync("/api/license"));
+        Assert.Contains(setting, plan.GetProperty("requiresBusiness")[0].GetString());
+        foreach (var url in new[] { "/api/connections", "/api/security/users" })
+        {
+            var gated = await client.GetAsync(url);
+            Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
+            Assert.Contains("plan Empresa", await gated.Content.ReadAsStringAsync());
+            Assert.Contains(setting, await gated.Content.ReadAsStringAsync());
+        }
         Assert.Contains(sink.Lines, l => l.Contains("plan Empresa sin esa licencia") && l.Contains(setting));
     }
 
@@ -170,8 +182,7 @@ public sealed class BusinessSettingsTests
             ["Telemetry:ServiceName"] = "mnt-pruebas",
         }))
         {
-            var client = app.CreateClient();
-            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/connections")).StatusCode);
+            await app.CreateClient().GetAsync("/api/connections");
         }   // al cerrar, el programa vacía lo pendiente de trazas y métricas
 
         Assert.Contains("/api/connections", received.GetValueOrDefault(traces));

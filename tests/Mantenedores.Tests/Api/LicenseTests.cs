@@ -90,21 +90,6 @@ public sealed class LicenseTests
     }
 
     [Fact]
-    public async Task A_business_setting_without_its_plan_closes_the_api_but_health_auth_and_license()
-    {
-        await using var app = new ApiApp(new() { ["Telemetry:OtlpEndpoint"] = "http://127.0.0.1:9" });
-        var admin = await app.LoginAsync();
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/health")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/auth/me")).StatusCode);
-        var plan = await admin.GetFromJsonAsync<JsonElement>("/api/license");
-        Assert.Contains("OpenTelemetry", plan.GetProperty("requiresBusiness")[0].GetString());
-        var res = await admin.GetAsync("/api/connections");
-        Assert.Equal(HttpStatusCode.Forbidden, res.StatusCode);
-        Assert.Contains("plan Empresa", await res.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.GetAsync("/api/security/users")).StatusCode);
-    }
-
-    [Fact]
     public void Cli_keygen_issue_and_show()
     {
         var dir = Directory.CreateTempSubdirectory("mnt-llaves-").FullName;

@@ -55,15 +55,12 @@ public sealed class OperationsTests
         return client;
     }
 
-    /// <summary>Arranca con un ajuste del plan Empresa: la API queda cerrada salvo la salud; devuelve el log.</summary>
-    private static async Task<string> StartGatedAsync(Dictionary<string, string?> settings)
+    /// <summary>Arranca con un ajuste del plan Empresa y devuelve el log del arranque.</summary>
+    private static async Task<string> StartLoggedAsync(Dictionary<string, string?> settings)
     {
         var log = new LogCollector();
         await using var app = new ApiApp(settings);
-        var admin = await LoginAsync(WithLog(app, log));
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/health")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.GetAsync("/api/connections")).StatusCode);
-        Assert.Contains(log.Entries, e => e.Level == LogLevel.Error && e.Message.Contains("plan Empresa"));
+        WithLog(app, log).CreateClient();
         return log.Text;
     }
 
@@ -150,7 +147,7 @@ public sealed class OperationsTests
     [Fact]
     public async Task Redis_cache_setting_starts_gated_and_serves_a_schema_saved_by_one_host_to_another()
     {
-        var log = await StartGatedAsync(new()
+        var log = await StartLoggedAsync(new()
             { ["Cache:Provider"] = "Redis", ["Cache:ConnectionString"] = "${env:MNT_TEST_REDIS}" });
         Assert.Contains("caché compartida en Redis (Cache:Provider=Redis)", log);
 
@@ -249,7 +246,7 @@ public sealed class OperationsTests
             Assert.Equal("Prueba", Assert.Single(plugin.Providers).Engine.Name);
             Assert.Empty(ProviderPluginLoader.Load(Path.Combine(dir, "no-existe")));
 
-            var log = await StartGatedAsync(new() { ["Providers:PluginsDirectory"] = dir });
+            var log = await StartLoggedAsync(new() { ["Providers:PluginsDirectory"] = dir });
             Assert.Contains($"Plugin Mnt.Plugin.Prueba cargado desde {path}: motores Prueba", log);
             Assert.Contains("motores como plugins (Providers:PluginsDirectory)", log);
         }

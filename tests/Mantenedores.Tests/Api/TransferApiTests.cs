@@ -107,9 +107,10 @@ public sealed class TransferApiTests
     }
 
     [Fact]
-    public async Task Import_enforces_its_row_and_size_caps_and_refuses_a_bad_mapping_or_mode()
+    public async Task Import_enforces_its_row_and_size_caps_and_refuses_a_bad_mapping_mode_or_match_key()
     {
-        await using var db = await TestDatabase.CreateAsync("Postgres", Seed);
+        await using var db = await TestDatabase.CreateAsync("Postgres", Seed
+            + "CREATE TABLE folio (id serial PRIMARY KEY, nota text); CREATE TABLE bitacora (nota text);");
         await using var app = new ApiApp(new() { ["Crud:ImportMaxRows"] = "2", ["Crud:ImportMaxMegabytes"] = "1" });
         var client = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(client, db);
@@ -126,6 +127,15 @@ public sealed class TransferApiTests
         Assert.Contains("Crud:ImportMaxMegabytes", await RefusedAsync(Form("p.csv", "id,nota\r\n4," + new string('a', 1024 * 1024) + "\r\n")));
         Assert.Contains("\"mapping\"", await RefusedAsync(Form("p.csv", "id\r\n4\r\n", mapping: "[1]")));
         Assert.Contains("\"mode\"", await RefusedAsync(Form("p.csv", "id\r\n4\r\n", "merge")));
+
+        // Para cotejar hace falta una clave que se pueda escribir: un serial no sirve y una tabla sin clave tampoco.
+        await StartTrialAsync(client);
+        foreach (var (table, reason) in new[] { ("folio", "solo lectura"), ("bitacora", "indicar columnas clave") })
+            foreach (var route in new[] { "/import/preview", "/import" })
+            {
+                url = $"/api/data/demo/{db.Schema}/{table}{route}";
+                Assert.Contains(reason, await RefusedAsync(Form("p.csv", "id,nota\r\n1,a\r\n", "upsert")));
+            }
     }
 
     /// <summary>El multipart de importación: el archivo y, si se dan, el modo y el mapeo.</summary>

@@ -63,6 +63,18 @@ public class QueryBuilderTests
     }
 
     [Theory]
+    [InlineData("hierarchyid", "t0.[c].ToString()")]
+    [InlineData("geography", "t0.[c].STAsText()")]
+    [InlineData("int", "t0.[c]")]
+    public void SqlServer_SelectsHierarchyidAndSpatialColumnsAsText(string nativeType, string expected)
+    {
+        // El tipo lógico es el que le da el lector de esquema de SQL Server.
+        var column = new ColumnInfo { Name = "c", NativeType = nativeType, Type = SqlServerTypeMapper.Map(nativeType, null).LogicalType };
+
+        Assert.Equal(expected, new SqlServerDialect().SelectExpression(column, "t0.[c]"));
+    }
+
+    [Theory]
     [InlineData("postgres", "INSERT INTO \"ventas\".\"productos\" (\"codigo\", \"precio\") VALUES (@p0, @p1) RETURNING \"id\"")]
     [InlineData("mysql", """INSERT INTO `ventas`.`productos` (`codigo`, `precio`) VALUES (@p0, @p1); SELECT LAST_INSERT_ID() AS `id`""")]
     [InlineData("sqlserver", """DECLARE @__keys TABLE ([id] int); INSERT INTO [ventas].[productos] ([codigo], [precio]) OUTPUT INSERTED.[id] INTO @__keys VALUES (@p0, @p1); SELECT * FROM @__keys;""")]
