@@ -42,9 +42,12 @@ public sealed class ApiApp : WebApplicationFactory<Program>
     }
 
     /// <summary>Un cliente con la sesión del usuario indicado.</summary>
-    public async Task<HttpClient> LoginAsync(string user = "admin", string password = Password)
+    public Task<HttpClient> LoginAsync(string user = "admin", string password = Password) => LoginAsync(this, user, password);
+
+    /// <summary>Lo mismo sobre un host derivado (por ejemplo, con otro registro de log).</summary>
+    public static async Task<HttpClient> LoginAsync(WebApplicationFactory<Program> host, string user = "admin", string password = Password)
     {
-        var client = CreateClient();
+        var client = host.CreateClient();
         var res = await client.PostAsJsonAsync("/api/auth/login", new { username = user, password });
         res.EnsureSuccessStatusCode();
         var token = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();

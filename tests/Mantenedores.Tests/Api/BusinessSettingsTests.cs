@@ -70,11 +70,13 @@ public sealed class BusinessSettingsTests
         var sink = new LogSink();
         await using var app = new ApiApp(settings);
         await using var logged = app.WithWebHostBuilder(b => b.ConfigureLogging(l => l.AddProvider(sink)));
-        var client = logged.CreateClient();
-        string token = setting == "Auth:Mode=Jwt"
-            ? Token(new() { ["sub"] = "ana", ["role"] = "admin" })
-            : (await JsonOf(await client.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = ApiApp.Password }))).GetProperty("token").GetString()!;
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        HttpClient client;
+        if (setting == "Auth:Mode=Jwt")
+        {
+            client = logged.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(new() { ["sub"] = "ana", ["role"] = "admin" }));
+        }
+        else client = await ApiApp.LoginAsync(logged);
 
         // Salud, sesión y licencia quedan abiertas para poder activar una licencia Empresa.
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/health")).StatusCode);
@@ -85,8 +87,9 @@ public sealed class BusinessSettingsTests
         {
             var gated = await client.GetAsync(url);
             Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
-            Assert.Contains("plan Empresa", await gated.Content.ReadAsStringAsync());
-            Assert.Contains(setting, await gated.Content.ReadAsStringAsync());
+            var reason = await gated.Content.ReadAsStringAsync();
+            Assert.Contains("plan Empresa", reason);
+            Assert.Contains(setting, reason);
         }
         Assert.Contains(sink.Lines, l => l.Contains("plan Empresa sin esa licencia") && l.Contains(setting));
     }

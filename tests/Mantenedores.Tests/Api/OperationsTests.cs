@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Security.Claims;
-using System.Text.Json;
 using System.Threading.RateLimiting;
 using Mantenedores.Api.Infrastructure;
 using Mantenedores.Api.Infrastructure.ProviderPlugins;
@@ -44,16 +42,6 @@ public sealed class OperationsTests
 
     private static WebApplicationFactory<Program> WithLog(ApiApp app, LogCollector log) =>
         app.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<ILoggerProvider>(log)));
-
-    private static async Task<HttpClient> LoginAsync(WebApplicationFactory<Program> host)
-    {
-        var client = host.CreateClient();
-        var res = await client.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = ApiApp.Password });
-        res.EnsureSuccessStatusCode();
-        var token = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 
     /// <summary>Arranca con un ajuste del plan Empresa y devuelve el log del arranque.</summary>
     private static async Task<string> StartLoggedAsync(Dictionary<string, string?> settings)
@@ -131,7 +119,7 @@ public sealed class OperationsTests
         var log = new LogCollector();
         await using var app = new ApiApp(new() { ["Telemetry:SlowRequestMilliseconds"] = "10" });
         // El login calcula el hash de la contraseña (210 000 vueltas de PBKDF2): pasa de 10 ms.
-        await LoginAsync(WithLog(app, log));
+        await ApiApp.LoginAsync(WithLog(app, log));
         Assert.Contains(log.Entries, e => e is { Category: "Mantenedores.Lentas", Level: LogLevel.Warning }
             && e.Message.StartsWith("Solicitud lenta: POST /api/auth/login → 200 en "));
     }
