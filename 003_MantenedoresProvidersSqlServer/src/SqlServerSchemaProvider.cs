@@ -71,11 +71,12 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
         // The SQL reads every schema; includeSchemas is only handed on to the assembler.
         var rows = await connection.QueryAsync<RoutineRow>(new CommandDefinition(RoutinesSql, cancellationToken: ct));
         // Parameter names lose the leading @. A parameterless row has a null TypeName and skips
-        // Map, whose ToLowerInvariant would throw on null.
+        // Map, whose ToLowerInvariant would throw on null. The length goes through CharLength, as
+        // for columns, so MAX (-1) reaches Map as null.
         var params_ = rows.Select(r => new RawRoutineParameter(
             r.RoutineId, r.SchemaName, r.RoutineName, RoutineKind.Procedure,
             r.ParamName?.TrimStart('@'), r.Ordinal,
-            r.TypeName, r.TypeName is null ? LogicalType.Unsupported : SqlServerTypeMapper.Map(r.TypeName, r.MaxLength).LogicalType,
+            r.TypeName, r.TypeName is null ? LogicalType.Unsupported : SqlServerTypeMapper.Map(r.TypeName, r.MaxLength is { } bytes ? SqlServerTypeMapper.CharLength(r.TypeName, bytes) : null).LogicalType,
             r.IsOutput));
         return RoutineAssembler.Assemble(params_, includeSchemas);
     }

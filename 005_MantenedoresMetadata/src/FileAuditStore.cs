@@ -43,7 +43,7 @@ public sealed class FileAuditStore : IAuditStore
 
     public async Task<AuditPage> QueryAsync(AuditQuery q, CancellationToken ct)
     {
-        var all = await ReadAsync(ct);
+        var all = await ReadLockedAsync(ct);
         // A null filter matches everything. Text filters are case-sensitive. From is inclusive and
         // To is exclusive.
         static bool Eq(string? a, string? b) => a is null || string.Equals(a, b, StringComparison.Ordinal);
@@ -68,7 +68,7 @@ public sealed class FileAuditStore : IAuditStore
 
     public async Task<IReadOnlyList<AuditTable>> TablesAsync(CancellationToken ct)
     {
-        var all = await ReadAsync(ct);
+        var all = await ReadLockedAsync(ct);
         return all.Select(e => new AuditTable(e.Connection, e.Schema, e.Table)).Distinct().ToList();
     }
 
@@ -87,6 +87,20 @@ public sealed class FileAuditStore : IAuditStore
             await File.WriteAllLinesAsync(tmp, keep.Select(e => JsonSerializer.Serialize(e, Json)), ct);
             File.Move(tmp, _path, true);
             return all.Count - keep.Count;
+        }
+        finally
+        {
+            _lock.Release();
+        }
+    }
+
+    /// <summary>Reads under the write lock, so a line still being appended is never seen half written.</summary>
+    private async Task<List<AuditEntry>> ReadLockedAsync(CancellationToken ct)
+    {
+        await _lock.WaitAsync(ct);
+        try
+        {
+            return await ReadAsync(ct);
         }
         finally
         {

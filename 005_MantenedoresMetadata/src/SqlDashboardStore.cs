@@ -86,11 +86,14 @@ public sealed class SqlDashboardStore : IDashboardStore
     }
 
     /// <summary>
-    /// The dashboard is rebuilt entirely from the stored definition JSON, using the same options it
-    /// was written with.
+    /// The dashboard is rebuilt from the stored definition JSON, using the same options it was
+    /// written with; its creation time is the created_at column, which an update keeps.
     /// </summary>
     private static Dashboard ToDashboard(Row r) =>
-        JsonSerializer.Deserialize<Dashboard>(r.Definition, DashboardJson.Options)!;
+        JsonSerializer.Deserialize<Dashboard>(r.Definition, DashboardJson.Options)! with
+        {
+            CreatedAt = IsoDate.Read(r.CreatedAt) ?? default,
+        };
 
     private sealed class Row
     {

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
@@ -91,10 +92,11 @@ public sealed class EmbedAppService
     // (30 s); cambiarlo invalida.
     private readonly IServiceSettings? _settings;
     /// <summary>
-    /// Null means the next read goes to the store. A value older than Ttl is reloaded.
+    /// Null means the next read goes to the store. A value older than Ttl is reloaded. Each entry is
+    /// boxed whole, so a concurrent reader sees the old entry or the new one, never a mix of both.
     /// </summary>
-    private (DateTimeOffset At, bool Value)? _public;
-    private (DateTimeOffset At, IReadOnlyList<EmbedApp> Apps, int? Limit)? _cache;
+    private StrongBox<(DateTimeOffset At, bool Value)>? _public;
+    private StrongBox<(DateTimeOffset At, IReadOnlyList<EmbedApp> Apps, int? Limit)>? _cache;
 
     public EmbedAppService(
         IEmbedAppStore store, SecurityService security, IDashboardStore dashboards,
@@ -121,10 +123,10 @@ public sealed class EmbedAppService
     public async Task<bool> PublicDashboardsAsync(CancellationToken ct)
     {
         var now = _clock.GetUtcNow();
-        if (_public is { } cached && now - cached.At < Ttl) return cached.Value;
+        if (_public?.Value is { } cached && now - cached.At < Ttl) return cached.Value;
         var value = _settings is not null
             && await _settings.GetAsync("embed.public-dashboards", ct) == "true";
-        _public = (now, value);
+        _public = new((now, value));
         return value;
     }
 
@@ -552,12 +554,12 @@ public sealed class EmbedAppService
         CancellationToken ct, bool fresh = false)
     {
         var now = _clock.GetUtcNow();
-        if (!fresh && _cache is { } cached && now - cached.At < Ttl)
+        if (!fresh && _cache?.Value is { } cached && now - cached.At < Ttl)
             return (cached.Apps, cached.Limit);
         var apps = await _store.ListAsync(ct);
         // The limit comes from the licence. Null means no cap on apps.
         var limit = (await _license.GetAsync(ct)).Limits.EmbedApps;
-        _cache = (now, apps, limit);
+        _cache = new((now, apps, limit));
         return (apps, limit);
     }
 

@@ -22,9 +22,11 @@ public static partial class EmbedEndpoints
     [System.Text.RegularExpressions.GeneratedRegex("^/api/(data/.+|dashboards/[^/]+/widgets/[^/]+/data|embed/session|health(/.*)?)$")]
     private static partial Regex AnyMethodPaths();
 
-    /// <summary>The embed-session allow-list predicate.</summary>
+    /// <summary>The embed-session allow-list predicate. The profiles path is excluded in any letter case, as routing
+    /// matches it.</summary>
     public static bool Allowed(string method, string path) =>
-        AnyMethodPaths().IsMatch(path) || (HttpMethods.IsGet(method) && ReadOnlyPaths().IsMatch(path) && path != "/api/dashboards/profiles");
+        AnyMethodPaths().IsMatch(path) || (HttpMethods.IsGet(method) && ReadOnlyPaths().IsMatch(path)
+            && !string.Equals(path, "/api/dashboards/profiles", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Endpoint-level defense for embedded tokens: the token authenticates the session, but access is granted
     /// only through the allow-list above; anything else answers 403.</summary>

@@ -237,7 +237,8 @@ public static partial class ODataEndpoints
         {
             var p = es.Props.FirstOrDefault(x => string.Equals(x.Name, raw, StringComparison.OrdinalIgnoreCase))
                     ?? throw new ValidationException("$select", $"'{raw}' no es una propiedad de {es.Name}");
-            picked.Add(p);
+            // A property named twice (in any case) is listed once.
+            if (!picked.Contains(p)) picked.Add(p);
         }
         return picked;
     }

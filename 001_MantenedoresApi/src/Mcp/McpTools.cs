@@ -73,10 +73,11 @@ public sealed class McpTools(
             // user's context.
             var context = await schemas.GetUnrestrictedContextAsync(connection, ct);
 
-            // A warning is kept when its text contains "schema.name" from the catalog, ignoring
-            // case. For example, for sales.Orders, a warning that mentions SALES.ORDERS is kept.
+            // A warning is kept when it starts with "schema.name ·" from the catalog, ignoring case,
+            // as OverrideIssue writes it. For example, for sales.Orders, a warning for SALES.ORDERS
+            // is kept and one for sales.OrdersArchive is not.
             var warnings = context.Schema.OverrideWarnings
-                .Where(w => w.Contains($"{info.Schema}.{info.Name}", StringComparison.OrdinalIgnoreCase))
+                .Where(w => w.StartsWith($"{info.Schema}.{info.Name} ·", StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
             return new TableDetail(info, current, warnings);

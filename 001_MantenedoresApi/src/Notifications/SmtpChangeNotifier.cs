@@ -54,12 +54,14 @@ public sealed class SmtpChangeNotifier : BackgroundService, IChangeNotifier
     {
         await foreach (ChangeNotice notice in _queue.Reader.ReadAllAsync(stoppingToken))
         {
-            MailMessage message = Compose(notice);
             int attempt = 1;
             while (true)
             {
                 try
                 {
+                    // Compuesto dentro del try: un aviso que no se puede armar (dirección inválida,
+                    // valores ilegibles) se registra abajo y no detiene la cola.
+                    using MailMessage message = Compose(notice);
                     await SendAsync(message, stoppingToken);
                     break;
                 }

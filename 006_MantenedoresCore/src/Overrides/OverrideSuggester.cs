@@ -153,11 +153,12 @@ public static partial class OverrideSuggester
             // A column is never inferred to point at its own table.
             if (ReferenceEquals(t, owner) || (Same(t.Schema, owner.Schema) && Same(t.Name, owner.Name))) continue;
             // Scoring: 3 when the PK name equals the column name (a bare "id" PK never counts), 2
-            // when the singular table name equals the base name, else no match. Same-schema
-            // candidates get +1. Example: TipoID in dbo against dbo.Tipos with PK ID gives "tipo"
-            // = Singular("tipos"), so 2 + 1 = 3.
+            // when the singular table name equals the base name, or the table name is the base
+            // name plus "s" (ClienteID and Clientes, whose "es" Singular drops), else no match.
+            // Same-schema candidates get +1. Example: TipoID in dbo against dbo.Tipos with PK ID
+            // gives "tipo" = Singular("tipos"), so 2 + 1 = 3.
             var score = Same(Compact(pk.Name), Compact(c.Name)) && Compact(pk.Name) != "id" ? 3
-                      : Singular(Compact(t.Name)) == Singular(baseName) ? 2 : 0;
+                      : Singular(Compact(t.Name)) == Singular(baseName) || Compact(t.Name) == baseName + "s" ? 2 : 0;
             if (score == 0) continue;
             if (Same(t.Schema, owner.Schema)) score++; // dentro del mismo contenedor se infiere primero
             candidates.Add((t, pk, score));
@@ -241,8 +242,8 @@ public static partial class OverrideSuggester
                 Widget = existing.Widget ?? co.Widget
             };
         }
-        // The result carries everything else from current unchanged.
-        return current! with
+        // The result carries everything else from current unchanged; a null current counts as empty.
+        return (current ?? new TableOverride()) with
         {
             // Empty collections are written back as null.
             VirtualForeignKeys = vfk.Count > 0 ? vfk : null,

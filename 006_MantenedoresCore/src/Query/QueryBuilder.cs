@@ -789,10 +789,11 @@ public sealed partial class QueryBuilder
         var pk = table.FindColumn(table.PrimaryKey[0])!;
         var refCol = table.FindColumn(fk.Columns[0])!;
         // Returns one value, the parent key, which is null at the root; no row comes back when the
-        // key doesn't exist.
+        // key doesn't exist or the row lies outside the connection's fixed filters.
+        var scope = string.Concat(FixedPredicates(table, p, Base + ".").Select(f => " AND " + f));
         var sql =
             $"SELECT {_dialect.SelectExpression(refCol, Base + "." + _dialect.Quote(refCol.Name))} " +
-            $"FROM {_dialect.Table(table.Schema, table.Name)} {Base} WHERE {Base}.{_dialect.Quote(pk.Name)} = {_dialect.ParameterFor(pk, p.Add(key))}";
+            $"FROM {_dialect.Table(table.Schema, table.Name)} {Base} WHERE {Base}.{_dialect.Quote(pk.Name)} = {_dialect.ParameterFor(pk, p.Add(key))}{scope}";
         return new SqlQuery(sql, p.Snapshot());
     }
 

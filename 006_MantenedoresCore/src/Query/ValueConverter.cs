@@ -129,9 +129,10 @@ public static partial class ValueConverter
         var culture = System.Globalization.CultureInfo.InvariantCulture;
         // Arms are tried in order. For Decimal, the large-number arms come first, so those columns
         // never reach decimal.TryParse. Integer text with a decimal point, like "1.0", is
-        // rejected. Decimal accepts exponents, so "1e3" becomes 1000. Booleans are trimmed and
-        // lower-cased first. Date drops any time part. With a time zone, text without an offset is
-        // read as UTC, and an offset of -03:00 adds three hours.
+        // rejected. Decimal accepts exponents, so "1e3" becomes 1000, but no thousands separator,
+        // so "1,5" is refused instead of read as 15. Booleans are trimmed and lower-cased first.
+        // Date drops any time part. With a time zone, text without an offset is read as UTC, and
+        // an offset of -03:00 adds three hours.
         return column.Type switch
         {
             LogicalType.String or LogicalType.Text => column.MaxLength is int max && raw.Length > max
@@ -148,7 +149,7 @@ public static partial class ValueConverter
 
             LogicalType.Decimal when column.IsLargeNumber => throw Invalid(column, "debe ser un número (use punto como separador decimal)"),
 
-            LogicalType.Decimal when decimal.TryParse(raw, System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent, culture, out var number)
+            LogicalType.Decimal when decimal.TryParse(raw, (System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands) | System.Globalization.NumberStyles.AllowExponent, culture, out var number)
                 => IsFloat(column) ? (double)number : (object)number,
 
             LogicalType.Decimal => throw Invalid(column, "debe ser un número"),

@@ -158,9 +158,9 @@ public sealed class UserAccess
                     ? DataOperations.Parse(cols.Operations)
                     : effective.HasFlag(DataOperation.Create) ? effective | DataOperation.Update : effective;
             }
-        // Si el alcance embebido no permite escribir, se quita la Create.
+        // Si el alcance embebido no permite escribir, se quitan la Create y la Update.
         if (Embed is not null && (Embed.Operations & (DataOperation.Create | DataOperation.Update)) == 0)
-            ops &= ~DataOperation.Create;
+            ops &= ~(DataOperation.Create | DataOperation.Update);
         // Solo importan estas dos; el resto no se exige nunca en la columna.
         return ops & (DataOperation.View | DataOperation.Update);
     }

@@ -291,9 +291,10 @@ public sealed partial class CrudService
         string table, string column, IReadOnlyCollection<JsonElement> values, CancellationToken ct)
     {
         var (ctx, info) = await _schemas.GetTableAsync(conn, schema, table, ct);
-        // Without View permission, or for an unknown column, the result is an empty map rather
-        // than an error.
-        var target = info.Access.HasFlag(DataOperation.View) ? info.FindColumn(column) : null;
+        // Without View permission, or for an unknown column or one hidden from the user (a key
+        // column stays usable, as in actions), the result is an empty map rather than an error.
+        var target = info.Access.HasFlag(DataOperation.View)
+            && info.FindColumn(column) is { } found && (!found.Hidden || found.IsPrimaryKey) ? found : null;
         if (target is null)
         {
             return new Dictionary<string, string>();

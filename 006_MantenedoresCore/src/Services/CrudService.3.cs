@@ -106,9 +106,18 @@ public sealed partial class CrudService
     private async Task<DbConnection> OpenAsync(ConnectionContext ctx, CancellationToken ct)
     {
         var connection = ctx.Provider.CreateConnection(_schemas.ConnectionStringFor(ctx.Definition));
-        await connection.OpenAsync(ct);
-        // La sesión se inicializa siempre, antes que cualquier consulta.
-        await ctx.Provider.InitializeSessionAsync(connection, ct);
+        try
+        {
+            await connection.OpenAsync(ct);
+            // La sesión se inicializa siempre, antes que cualquier consulta.
+            await ctx.Provider.InitializeSessionAsync(connection, ct);
+        }
+        catch
+        {
+            // Nadie más tiene la conexión: se libera antes de propagar el error.
+            await connection.DisposeAsync();
+            throw;
+        }
         return connection;
     }
 

@@ -55,7 +55,8 @@ public sealed class OverrideCopier(SchemaService schemas)
     var fromSchema = fromCtx.Schema;
     var rawTo = await schemas.GetRawSchemaAsync(to, ct);
     var toOverrides = await schemas.Overrides.ListAsync(to, ct);
-    var routines = fromOverrides.Values.Any(o => o.Actions is { Count: > 0 })
+    // A selective copy keeps the target's own buttons, so those count too.
+    var routines = fromOverrides.Values.Concat(toOverrides.Values).Any(o => o.Actions is { Count: > 0 })
       ? await schemas.GetRoutinesAsync(to, ct) : Array.Empty<RoutineInfo>();
 
     // The key is matched ignoring case. A missing key or an empty mapped value keeps the schema as
@@ -75,6 +76,14 @@ public sealed class OverrideCopier(SchemaService schemas)
       // Every item starts as MissingTable. When the table is found, the target's own spelling of
       // its schema is used.
       var item = new OverrideCopyItem(schema, table, target?.Schema ?? tgtSchema, OverrideCopyStatus.MissingTable);
+      // Two source tables mapped onto one target table: the first in this order is copied and the
+      // next is reported as invalid.
+      if (target is not null && pending.Any(x => x.Target == target))
+      {
+        items.Add(item with { Status = OverrideCopyStatus.Invalid, Errors = new Dictionary<string, string>
+          { ["schemaMap"] = $"otra tabla del origen ya se copia a {target.Schema}.{target.Name}" } });
+        continue;
+      }
       var o = Remap(o0, MapSchema);
 
       // copia selectiva: sobre los ajustes que el destino ya tenía para esa tabla, solo se pisan
@@ -94,8 +103,7 @@ public sealed class OverrideCopier(SchemaService schemas)
     var byOverride = pending
       .Where(p => p.Target is not null)
       .ToDictionary(p => (p.Target!.Schema, p.Target!.Name), p => p.Override);
-    // The key is the target table, so two source tables landing on the same target table make
-    // ToDictionary throw.
+    // The key is the target table, which the loop above leaves to one source table each.
     var targetSchema = OverrideApplier.Apply(rawTo, byOverride);
 
     // relaciones del origen y del destino, para traducir nombres de relación

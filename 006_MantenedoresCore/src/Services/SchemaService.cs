@@ -517,9 +517,18 @@ public sealed class SchemaService
     private async Task<System.Data.Common.DbConnection> OpenAsync(ConnectionDefinition def, IDatabaseProvider provider, CancellationToken ct)
     {
         var conn = provider.CreateConnection(ConnectionStringFor(def));
-        await conn.OpenAsync(ct);
-        // The session is initialized right after opening, before any catalog query runs on it.
-        await provider.InitializeSessionAsync(conn, ct);
+        try
+        {
+            await conn.OpenAsync(ct);
+            // The session is initialized right after opening, before any catalog query runs on it.
+            await provider.InitializeSessionAsync(conn, ct);
+        }
+        catch
+        {
+            // Nobody else holds the connection, so it is released before the error goes on.
+            await conn.DisposeAsync();
+            throw;
+        }
         return conn;
     }
 }

@@ -61,7 +61,11 @@ public sealed class AuditNoticeTests
     [Fact]
     public async Task A_restricted_auditor_sees_only_the_columns_its_profile_lets_it_view()
     {
-        await using var db = await TestDatabase.CreateAsync("Postgres", TransferApiTests.Seed);
+        await using var db = await TestDatabase.CreateAsync("Postgres", TransferApiTests.Seed + """
+            CREATE TABLE sucursal (id int PRIMARY KEY, nombre varchar(30), codigo varchar(5) UNIQUE);
+            CREATE TABLE envio (id int PRIMARY KEY, sucursal_codigo varchar(5) REFERENCES sucursal(codigo));
+            INSERT INTO sucursal VALUES (1, 'Centro', 'S1');
+            """);
         await using var app = new ApiApp(new()
         {
             ["Auth:Users:1:Username"] = "auditor",
@@ -77,18 +81,28 @@ public sealed class AuditNoticeTests
             connections = new Dictionary<string, object>
             {
                 ["demo"] = new { tables = new Dictionary<string, object>
-                    { ["public.pedido"] = new { operations = new[] { "view" }, columns = new { total = new { operations = Array.Empty<string>() } } } } },
+                {
+                    ["public.pedido"] = new { operations = new[] { "view" }, columns = new { total = new { operations = Array.Empty<string>() } } },
+                    ["public.envio"] = new { operations = new[] { "view" } },
+                    ["public.sucursal"] = new { operations = new[] { "view" }, columns = new { codigo = new { operations = Array.Empty<string>() } } },
+                } },
             },
         })).EnsureSuccessStatusCode();
         var url = $"/api/data/demo/{db.Schema}/pedido";
         (await client.PostAsJsonAsync(url, new { id = 10, cliente_id = 2, total = 4 })).EnsureSuccessStatusCode();
         (await client.PutAsJsonAsync(url + "/row?id=10", new { total = 5 })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync($"/api/data/demo/{db.Schema}/envio", new { id = 1, sucursal_codigo = "S1" })).EnsureSuccessStatusCode();
 
         // La edición sólo cambió una columna que no ve: se omite; del alta se le quita esa columna.
         var auditor = await app.LoginAsync("auditor");
-        var entry = Assert.Single((await auditor.GetFromJsonAsync<JsonElement>("/api/audit")).GetProperty("entries").EnumerateArray());
+        var entry = Assert.Single((await auditor.GetFromJsonAsync<JsonElement>("/api/audit?table=pedido")).GetProperty("entries").EnumerateArray());
         Assert.Equal("Create", entry.GetProperty("operation").GetString());
         Assert.Equal("""{"id":10,"cliente_id":2,"nota":null}""", entry.GetProperty("newValues").GetString());
+        // La clave que apunta a una columna que no ve (sucursal.codigo) no se etiqueta; al administrador, sí.
+        static async Task<string> EnvioLabels(HttpClient c) => (await c.GetFromJsonAsync<JsonElement>("/api/audit?table=envio"))
+            .GetProperty("entries")[0].GetProperty("labels").GetRawText();
+        Assert.Contains("Centro", await EnvioLabels(client));
+        Assert.DoesNotContain("Centro", await EnvioLabels(auditor));
     }
 
     [Fact]
@@ -143,6 +157,12 @@ public sealed class AuditNoticeTests
         (await client.PostAsJsonAsync(url, new { id = 10, cliente_id = 2, total = 4 })).EnsureSuccessStatusCode();
         await StartTrialAsync(client);
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/meta/notifications")).GetProperty("enabled").GetBoolean());
+        // Un aviso que no se puede armar (la coma parte la dirección en dos) se descarta sin detener la cola.
+        (await client.PutAsJsonAsync($"/api/meta/demo/overrides/{db.Schema}/pedido",
+            new { notify = new { emails = new[] { "uno,dos@example.test" }, on = new[] { "create" } } })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync(url, new { id = 11, cliente_id = 2, total = 1 })).EnsureSuccessStatusCode();
+        (await client.PutAsJsonAsync($"/api/meta/demo/overrides/{db.Schema}/pedido",
+            new { notify = new { emails = new[] { to }, on = new[] { "create", "update" } } })).EnsureSuccessStatusCode();
         (await client.PutAsJsonAsync(url + "/row?id=10", new { total = 5 })).EnsureSuccessStatusCode();
 
         var maildir = Path.Combine(Environment.GetEnvironmentVariable("MNT_TEST_MAILDIR")!, "new");

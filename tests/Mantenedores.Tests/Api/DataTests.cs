@@ -187,6 +187,9 @@ public sealed class DataTests
         var created = await Json(await c.PostAsJsonAsync(env.Data("producto"), new { nombre = "Pera", precio = 7.5, categoria_id = 1 }));
         Assert.Equal(4, created.GetProperty("id").GetInt32());
         Assert.Equal("Frutas", created.GetProperty("categoria_id__label").GetString());
+        // La coma no es separador de miles: "1,5" se rechaza en vez de guardarse como 15.
+        var comma = await Json(await c.PostAsJsonAsync(env.Data("producto"), new { nombre = "Kiwi", precio = "1,5" }), HttpStatusCode.UnprocessableEntity);
+        Assert.True(comma.GetProperty("errors").TryGetProperty("precio", out _));
         var row = await Json(await c.GetAsync(env.Data("producto", "/row?id=4")));
         var version = row.GetProperty("__version").GetString();
 

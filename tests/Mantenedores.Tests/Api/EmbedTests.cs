@@ -123,6 +123,8 @@ public sealed class EmbedTests
         // Solo las rutas permitidas, las tablas del alcance (las del dashboard incluidas) y las filas del filtro.
         Assert.Equal(HttpStatusCode.Forbidden, (await emb.GetAsync("/api/security/users")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await emb.PutAsJsonAsync($"/api/dashboards/{dash}", new { name = "x" })).StatusCode);
+        // La ruta excluida lo está con cualquier mayúscula: la cierra la compuerta, no el endpoint.
+        Assert.Contains("embebida", await (await emb.GetAsync("/api/dashboards/Profiles")).Content.ReadAsStringAsync());
         // Una tabla del alcance donde ningún filtro cae en una columna no existe, salvo que la app la declare sin filtro.
         Assert.Equal(HttpStatusCode.NotFound, (await emb.GetAsync($"/api/data/demo/{db.Schema}/secretos")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await emb.GetAsync($"/api/data/demo/{db.Schema}/regiones")).StatusCode);
@@ -139,6 +141,11 @@ public sealed class EmbedTests
         await JsonOf(await emb.PutAsJsonAsync($"/api/data/demo/{db.Schema}/pedidos/row?id=1", new { total = 11 }));
         Assert.Equal(HttpStatusCode.NotFound, (await emb.PutAsJsonAsync($"/api/data/demo/{db.Schema}/pedidos/row?id=3", new { total = 31 })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await emb.DeleteAsync($"/api/data/demo/{db.Schema}/pedidos/row?id=4")).StatusCode);
+        // Un alcance de sólo ver deja de solo lectura las columnas que el perfil deja editar.
+        var viewer = Bearer(app, (await JsonOf(await anon.PostAsJsonAsync("/api/embed/session",
+            new { token = HostToken(kid, secret, scope, filters: filters, perm: ["view"]) }))).GetProperty("token").GetString()!);
+        var meta = await viewer.GetFromJsonAsync<JsonElement>($"/api/meta/demo/tables/{db.Schema}/clientes");
+        Assert.True(meta.GetProperty("columns").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "nombre").GetProperty("isReadOnly").GetBoolean());
 
         // Firma ajena, token vencido o app desconocida: 401; más de una hora: se rechaza.
         foreach (var bad in new[]

@@ -177,8 +177,12 @@ public sealed class SettingsTests
     [InlineData("MySql")]
     public async Task Copy_needs_pro_and_then_copies_and_counts_what_it_wrote(string engine)
     {
-        await using var source = await TestDatabase.CreateAsync(engine, Seed + "CREATE TABLE solo_origen (id INT PRIMARY KEY);");
-        await using var target = await TestDatabase.CreateAsync(engine, Seed + "CREATE TABLE solo_destino (id INT PRIMARY KEY);");
+        var pg = engine == "Postgres";
+        await using var source = await TestDatabase.CreateAsync(engine, Seed + "CREATE TABLE solo_origen (id INT PRIMARY KEY);"
+            + (pg ? "CREATE SCHEMA otro; CREATE TABLE otro.clientes (id INT PRIMARY KEY);" : ""));
+        await using var target = await TestDatabase.CreateAsync(engine, Seed + "CREATE TABLE solo_destino (id INT PRIMARY KEY);" + (pg
+            ? "CREATE PROCEDURE marcar(p_id int) LANGUAGE sql AS $$ UPDATE clientes SET edad = 1 WHERE id = p_id $$;"
+            : "CREATE PROCEDURE marcar(IN p_id int) UPDATE clientes SET edad = 1 WHERE id = p_id;"));
         await using var app = new ApiApp();
         var client = await app.LoginAsync();
         await ApiApp.AddConnectionAsync(client, target, "destino");
@@ -199,7 +203,11 @@ public sealed class SettingsTests
             await JsonOf(await client.PutAsJsonAsync($"/api/meta/{conn}/overrides/{schema}/{table}", body));
         await Put("origen", source.Schema, "clientes", new { label = "Clientes", columns = new { email = new { pattern = ".+@.+" } } });
         await Put("origen", source.Schema, "solo_origen", new { label = "Solo" });
-        await Put("destino", target.Schema, "clientes", new { columns = new { nota = new { hidden = true } } });
+        await Put("destino", target.Schema, "clientes", new
+        {
+            columns = new { nota = new { hidden = true } },
+            actions = new[] { new { name = "marcar", routine = $"{target.Schema}.marcar", parameters = new Dictionary<string, object> { ["p_id"] = new { column = "id" } } } },
+        });
         await Put("destino", target.Schema, "solo_destino", new { label = "Sobra" });
 
         // Sin aplicar: el informe cuenta, nada se escribe.
@@ -212,7 +220,7 @@ public sealed class SettingsTests
         Assert.Equal("MissingTable", statuses["solo_origen"]);
         Assert.Null((await JsonOf(await client.GetAsync($"/api/meta/destino/overrides/{target.Schema}/clientes"))).GetProperty("label").GetString());
 
-        // Sólo la parte "table" de una tabla: se conserva lo demás del destino.
+        // Sólo la parte "table" de una tabla: se conserva lo demás del destino, sus botones incluidos.
         var partial = await JsonOf(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new
         {
             request.from, request.schemaMap, apply = true, replaceAll = true, parts = new[] { "table" },
@@ -237,6 +245,20 @@ public sealed class SettingsTests
 
         var same = await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", request with { from = "destino" });
         Assert.True((await Errors(same)).TryGetProperty("from", out _));
+
+        if (!pg) return;
+        // Dos esquemas del origen hacia uno del destino, con la misma tabla: una se copia y la otra sale inválida en el informe.
+        await JsonOf(await client.PutAsJsonAsync("/api/connections/origen", new
+        {
+            id = "origen", name = "origen", engine, connectionString = source.ConnectionString, schemas = new[] { "public", "otro" },
+        }));
+        await Put("origen", "otro", "clientes", new { label = "Otros" });
+        var twoToOne = await JsonOf(await client.PostAsJsonAsync("/api/meta/destino/overrides/copy", new
+        {
+            request.from, schemaMap = new Dictionary<string, string> { ["public"] = "public", ["otro"] = "public" },
+        }));
+        var invalid = Assert.Single(twoToOne.GetProperty("items").EnumerateArray(), i => i.GetProperty("status").GetString() == "Invalid");
+        Assert.True(invalid.GetProperty("errors").TryGetProperty("schemaMap", out _));
     }
 
     [Theory]

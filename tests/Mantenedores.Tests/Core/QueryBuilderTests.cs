@@ -118,6 +118,29 @@ public class QueryBuilderTests
     }
 
     [Fact]
+    public void BuildParentOf_KeepsToTheFixedFiltersOfTheConnection()
+    {
+        // Un árbol por padre_id dentro del mundo de la conexión: la empresa fija es la 7.
+        var nodos = new TableInfo
+        {
+            Schema = "ventas", Name = "nodos", PrimaryKey = ["id"],
+            Columns =
+            [
+                new() { Name = "id", NativeType = "int", Type = LogicalType.Integer, IsPrimaryKey = true },
+                new() { Name = "padre_id", NativeType = "int", Type = LogicalType.Integer, IsNullable = true },
+                new() { Name = "empresa", NativeType = "int", Type = LogicalType.Integer, FixedValue = 7 },
+            ],
+            SelfReference = new() { Name = "fk_padre", Schema = "ventas", Table = "nodos", Columns = ["padre_id"],
+                RefSchema = "ventas", RefTable = "nodos", RefColumns = ["id"] },
+        };
+
+        var parent = Builder("postgres").BuildParentOf(nodos, 5);
+
+        Assert.Equal("""SELECT t0."padre_id" FROM "ventas"."nodos" t0 WHERE t0."id" = @p1 AND t0."empresa" = @p0""", parent.Sql);
+        Assert.Equal(Row(("p0", 7), ("p1", 5)), parent.Parameters);
+    }
+
+    [Fact]
     public void Writes_AreRefusedWhenTheyCannotBeBuilt()
     {
         var builder = Builder("postgres");
