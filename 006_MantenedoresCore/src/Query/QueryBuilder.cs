@@ -41,7 +41,10 @@ public sealed partial class QueryBuilder
         var countQuery = new SqlQuery("SELECT COUNT(*) FROM " + from + where, p.Snapshot());
 
         var (select, joins, labels) = BuildSelectWithLabels(schema, table);
-        var sort = request.Sort.Count > 0 ? request.Sort : SortSpec.ParseList(table.DefaultSort);
+        // The table's default sort skips the columns this user can't sort by (hidden to them), so
+        // the listing still opens.
+        var sort = request.Sort.Count > 0 ? request.Sort
+            : SortSpec.ParseList(table.DefaultSort).Where(s => table.FindColumn(s.Column) is { IsSortable: true }).ToList();
         var orderBy = BuildOrderBy(table, sort);
         // Page size stays between 1 and maxPageSize, or 200 when none is given; a request for 0
         // rows yields 1.

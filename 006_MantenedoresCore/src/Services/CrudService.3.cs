@@ -135,7 +135,18 @@ public sealed partial class CrudService
     }
 
     private CommandDefinition Command(SqlQuery q, CancellationToken ct, DbTransaction? tx = null)
-        => new(q.Sql, new DynamicParameters(q.Parameters), tx, _options.CommandTimeoutSeconds, cancellationToken: ct, flags: CommandFlags.Buffered);
+        => new(q.Sql, new DynamicParameters(q.Parameters.ToDictionary(kv => kv.Key, kv => Parameter(kv.Value))), tx, _options.CommandTimeoutSeconds, cancellationToken: ct, flags: CommandFlags.Buffered);
+
+    /// <summary>
+    /// Una fila leída y normalizada (ver <see cref="Normalize"/>) puede volver como parámetro, por ejemplo en una acción:
+    /// <c>DateOnly</c> y <c>TimeOnly</c>, que Dapper no acepta, pasan como <c>DateTime</c> y <c>TimeSpan</c>.
+    /// </summary>
+    private static object? Parameter(object? value) => value switch
+    {
+        DateOnly d => d.ToDateTime(TimeOnly.MinValue),
+        TimeOnly t => t.ToTimeSpan(),
+        _ => value,
+    };
 
     /// <summary>
     /// Los tipos de fecha y hora se entregan listos para el cliente: las fechas como <c>DateOnly</c>,

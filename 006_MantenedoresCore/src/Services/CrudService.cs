@@ -221,8 +221,9 @@ public sealed partial class CrudService
 
         var pageSize = Math.Clamp(request.PageSize, 1, MaxReportedErrors);
         var page = Math.Max(request.Page, 1);
-        // A short page already knows the end, so no count query is needed.
-        if (list.Count < pageSize && (list.Count > 0 || page == 1))
+        // A short page already knows the end, so no count query is needed; after a cursor it
+        // doesn't, since the rows before the cursor count too.
+        if (string.IsNullOrEmpty(request.After) && list.Count < pageSize && (list.Count > 0 || page == 1))
         {
             // For example, page 3 of 50 holding 12 rows gives a total of 2 * 50 + 12 = 112. The
             // long cast keeps the product from overflowing int.

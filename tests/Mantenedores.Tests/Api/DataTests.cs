@@ -172,6 +172,8 @@ public sealed class DataTests
         var after = await List("after=1&pageSize=1");
         Assert.Equal(["Manzana"], Names(after.GetProperty("rows")));
         Assert.Equal(3, after.GetProperty("total").GetInt64());
+        // La última página tras el cursor también cuenta las filas de antes.
+        Assert.Equal(3, (await List("after=1&pageSize=25")).GetProperty("total").GetInt64());
         var first = (await List("sort=id")).GetProperty("rows")[0];
         Assert.Equal("Cítricos", first.GetProperty("categoria_id__label").GetString());
         Assert.Equal(HttpStatusCode.UnprocessableEntity, (await env.Client.GetAsync(env.Data("producto", "?sort=nada"))).StatusCode);
@@ -290,6 +292,19 @@ public sealed class DataTests
         await Json(await c.PostAsJsonAsync(action, new { p_pct = 50 }));
         Assert.Equal(10m, (await Json(await c.GetAsync(env.Data("producto", "/row?id=2")))).GetProperty("precio").GetDecimal());
         Assert.Equal(HttpStatusCode.NotFound, (await c.PostAsJsonAsync(env.Data("producto", "/row/actions/otra?id=2"), new { })).StatusCode);
+
+        // Un parámetro que sale de una columna de fecha llega a la rutina como fecha.
+        await env.Db.ExecuteAsync("ALTER TABLE producto ADD alta date; UPDATE producto SET alta = '2026-01-02'; " + (engine == "Postgres"
+            ? "CREATE PROCEDURE fechar(p_id int, p_alta date) LANGUAGE sql AS $$ UPDATE producto SET nombre = p_alta::text WHERE id = p_id $$;"
+            : "CREATE PROCEDURE fechar(IN p_id int, IN p_alta date) UPDATE producto SET nombre = CAST(p_alta AS CHAR) WHERE id = p_id;"));
+        await Json(await c.PostAsync("/api/meta/demo/refresh", null));
+        await Json(await c.PutAsJsonAsync($"/api/meta/demo/overrides/{env.Db.Schema}/producto", new
+        {
+            actions = new[] { new { name = "fechar", routine = $"{env.Db.Schema}.fechar",
+                parameters = new Dictionary<string, object> { ["p_id"] = new { column = "id" }, ["p_alta"] = new { column = "alta" } } } },
+        }));
+        await Json(await c.PostAsJsonAsync(env.Data("producto", "/row/actions/fechar?id=2"), new { }));
+        Assert.Equal("2026-01-02", (await Json(await c.GetAsync(env.Data("producto", "/row?id=2")))).GetProperty("nombre").GetString());
     }
 
     [Theory]

@@ -146,6 +146,8 @@ public sealed class SecurityTests
         await JsonOf(await admin.PutAsJsonAsync("/api/security/profiles/ventas", profile));
         Assert.Equal("ventas", (await admin.GetFromJsonAsync<JsonElement>("/api/security/profiles"))[0].GetProperty("id").GetString());
 
+        // El orden por omisión de la tabla usa la columna que ana no ve: su listado abre igual.
+        await JsonOf(await admin.PutAsJsonAsync($"/api/meta/demo/overrides/{db.Schema}/clientes", new { defaultSort = "-nombre" }));
         var ana = await app.LoginAsync("ana", "Clave-de-ana1");
         var tables = await ana.GetFromJsonAsync<JsonElement>("/api/meta/demo/tables");
         Assert.Equal(["clientes"], tables.GetProperty("tables").EnumerateArray().Select(t => t.GetProperty("name").GetString()));
