@@ -186,7 +186,9 @@ public sealed class BusinessSettingsTests
         }))
         {
             await app.CreateClient().GetAsync("/api/connections");
-        }   // al cerrar, el programa vacía lo pendiente de trazas y métricas
+            // La traza se cierra tras la respuesta: se espera al envío por lotes antes de cerrar.
+            await ApiApp.Eventually(() => Task.FromResult(received.GetValueOrDefault(traces)?.Contains("/api/connections") == true));
+        }   // al cerrar, el programa vacía lo pendiente de métricas
 
         Assert.Contains("/api/connections", received.GetValueOrDefault(traces));
         Assert.Contains("mnt-pruebas", received.GetValueOrDefault(traces));
