@@ -23,6 +23,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
+using OpenTelemetry.Metrics;
+using OpenTelemetry.Trace;
 using static Mantenedores.Tests.Api.ApiApp;
 
 namespace Mantenedores.Tests.Api;
@@ -186,13 +188,13 @@ public sealed class BusinessSettingsTests
         }))
         {
             await app.CreateClient().GetAsync("/api/connections");
-            // La traza se cierra tras la respuesta: se espera al envío por lotes antes de cerrar.
-            await ApiApp.Eventually(() => Task.FromResult(received.GetValueOrDefault(traces)?.Contains("/api/connections") == true));
-        }   // al cerrar, el programa vacía lo pendiente de métricas
+            // La traza y la medida se cierran tras la respuesta: se vacían hasta que llegan al colector.
+            bool Sent(string path, string text) => received.GetValueOrDefault(path)?.Contains(text) == true;
+            await Eventually(() => Task.FromResult(app.Services.GetRequiredService<TracerProvider>().ForceFlush() && Sent(traces, "/api/connections")));
+            await Eventually(() => Task.FromResult(app.Services.GetRequiredService<MeterProvider>().ForceFlush() && Sent(metrics, "http.server.request.duration")));
+        }
 
-        Assert.Contains("/api/connections", received.GetValueOrDefault(traces));
         Assert.Contains("mnt-pruebas", received.GetValueOrDefault(traces));
-        Assert.Contains("http.server.request.duration", received.GetValueOrDefault(metrics));
     }
 
     static string Token(Dictionary<string, object> claims, string key = SigningKey) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
