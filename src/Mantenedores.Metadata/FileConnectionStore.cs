@@ -16,7 +16,7 @@ public sealed class FileConnectionStore : IConnectionStore
         _path = path;
         // This purpose string must stay the same. A protector made with a different one cannot
         // unprotect the strings already in the file.
-        _protector = dataProtection.CreateProtector("Mantenedores.ConnectionStrings.v1");
+        _protector = dataProtection.CreateProtector(SqlConnectionStore.ProtectorPurpose);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
     }
 

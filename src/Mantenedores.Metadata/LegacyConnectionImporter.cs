@@ -20,7 +20,7 @@ public static class LegacyConnectionImporter
         // was written, or Unprotect throws.
         var provider = DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(dataDirectory, "keys")),
             b => b.SetApplicationName(applicationName));
-        var protector = provider.CreateProtector("Mantenedores.ConnectionStrings.v1");
+        var protector = provider.CreateProtector(SqlConnectionStore.ProtectorPurpose);
 
         await using var stream = File.OpenRead(file);
         var entries = await System.Text.Json.JsonSerializer.DeserializeAsync<List<Entry>>(stream,
