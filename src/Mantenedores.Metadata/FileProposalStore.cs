@@ -14,10 +14,10 @@ public sealed class FileProposalStore : IProposalStore
 
     public async Task<IReadOnlyList<OverrideProposal>> ListAsync(string connection, string? status, CancellationToken ct)
     {
-        var awaited = await _file.ReadAsync(ct);
+        var proposals = await _file.ReadAsync(ct);
         // Connection is matched ignoring case and status exactly. A null status returns every
         // status, oldest first.
-        return awaited
+        return proposals
             .Where(p => string.Equals(p.Connection, connection, StringComparison.OrdinalIgnoreCase)
                 && (status is null || p.Status == status))
             .OrderBy(p => p.CreatedAt)
@@ -26,9 +26,9 @@ public sealed class FileProposalStore : IProposalStore
 
     public async Task<OverrideProposal?> GetAsync(string id, CancellationToken ct)
     {
-        var awaited = await _file.ReadAsync(ct);
+        var proposals = await _file.ReadAsync(ct);
         // Ids are compared exactly, unlike connection names.
-        return awaited.FirstOrDefault(p => p.Id == id);
+        return proposals.FirstOrDefault(p => p.Id == id);
     }
 
     public Task SaveAsync(OverrideProposal proposal, CancellationToken ct) =>

@@ -31,7 +31,7 @@ public sealed class MetadataDatabase
                 new SqliteConnectionStringBuilder { DataSource = Path.Combine(dataDirectory, "mantenedores.db") }.ToString(),
             MetadataProvider.Postgres or MetadataProvider.SqlServer when options.ConnectionString.Length == 0 =>
                 throw new InvalidOperationException($"Metadata:Provider={options.Provider}: configure Metadata:ConnectionString (variable de entorno Metadata__ConnectionString)."),
-            _ => options.ConnectionString!
+            _ => options.ConnectionString
         };
 
         // SQLite creates the database file but not its folder, so the folder of the resolved data

@@ -35,8 +35,8 @@ public static class MetadataSetup
     /// </summary>
     public static void AddMetadataStore(this IServiceCollection services, IConfiguration configuration, string dataDirectory)
     {
-        var options = configuration.GetSection("Metadata").Get<MetadataOptions>() ?? new MetadataOptions();
-        var protection = configuration.GetSection("DataProtection").Get<DataProtectionSettings>()
+        var options = configuration.GetSection(MetadataOptions.Section).Get<MetadataOptions>() ?? new MetadataOptions();
+        var protection = configuration.GetSection(DataProtectionSettings.Section).Get<DataProtectionSettings>()
             ?? new DataProtectionSettings();
 
         // KeyStore=Database needs SQL tables to hold the keyring, so this combination fails at
@@ -72,9 +72,9 @@ public static class MetadataSetup
         {
             // This uses a factory because the store needs the data protection provider from the
             // container. The other file stores are built right away.
-            services.AddSingleton<IConnectionStore>(_ =>
+            services.AddSingleton<IConnectionStore>(sp =>
                 new FileConnectionStore(Path.Combine(dataDirectory, "connections.json"),
-                    _.GetRequiredService<IDataProtectionProvider>()));
+                    sp.GetRequiredService<IDataProtectionProvider>()));
             services.AddSingleton<IOverrideStore>(new FileOverrideStore(Path.Combine(dataDirectory, "overrides.json")));
             services.AddSingleton<ISchemaSnapshotStore>(new FileSnapshotStore(Path.Combine(dataDirectory, "snapshots")));
             services.AddSingleton<ISecurityStore>(new FileSecurityStore(Path.Combine(dataDirectory, "security.json")));
