@@ -140,7 +140,7 @@ public sealed class AccessTokenHandler : AuthenticationHandler<AuthenticationSch
             var raw = System.Text.Encoding.UTF8.GetString(
                 Convert.FromBase64String(header["Basic ".Length..].Trim()));
             var pass = raw[(raw.IndexOf(':') + 1)..];
-            return pass.StartsWith("mnt_", StringComparison.Ordinal) ? pass : null;
+            return pass.StartsWith(AccessToken.SecretPrefix, StringComparison.Ordinal) ? pass : null;
         }
         catch (FormatException) { return null; }
     }

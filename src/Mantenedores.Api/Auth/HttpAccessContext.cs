@@ -58,10 +58,10 @@ public sealed class HttpAccessContext(
 
         // The admin flag is derived from these same roles compared with Auth:AdminRoles.
         var roles = Permissions.Roles(user);
-        var access2 = await security.AccessForAsync(user.Identity?.Name, roles,
+        var roleAccess = await security.AccessForAsync(user.Identity?.Name, roles,
             ClaimsMapper.IsAdmin(roles, auth.Value.AdminRoles), ct);
-        if (ctx is not null) ctx.Items[Key] = access2;
-        return access2;
+        if (ctx is not null) ctx.Items[Key] = roleAccess;
+        return roleAccess;
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ public static class Permissions
             ? r
             : new List<string> { DefaultRoles[permission] };
         // Admin roles grant every permission; duplicates are dropped ignoring case.
-        return mapped.Concat(auth.AdminRoles!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return mapped.Concat(auth.AdminRoles).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public static IReadOnlyList<string> Granted(AuthOptions auth, IEnumerable<string> roles)
