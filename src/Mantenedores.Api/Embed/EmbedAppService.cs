@@ -17,7 +17,7 @@ using Microsoft.IdentityModel.Tokens;
 namespace Mantenedores.Api.Embed;
 
 /// <summary>
-/// 1.3.0 — aplicaciones que llevan a los usuarios propios a mirar los datos del almacén
+/// Aplicaciones que llevan a los usuarios propios a mirar los datos del almacén
 /// con un enlace efímero (doc 44). El cliente firma un JWT recién llegado a la página
 /// para abrir un chat sobre los datos de un usuario de la otra app; este servicio lo
 /// valida, le da forma de sesión de Celdo y emite un token corto que el iframe consume
@@ -87,7 +87,7 @@ public sealed class EmbedAppService
     private readonly ITimeLimitedDataProtector _sessions;
     private readonly IReadOnlyList<string> _configuredOrigins;
     private readonly TimeProvider _clock;
-    // 1.3.1 — Ajuste `embed.public-dashboards`: los tableros marcados como públicos son
+    // Ajuste `embed.public-dashboards`: los tableros marcados como públicos son
     // accesibles sin sesión en /public/dashboards. Misma caché fina que la lista de apps
     // (30 s); cambiarlo invalida.
     private readonly IServiceSettings? _settings;
@@ -125,7 +125,7 @@ public sealed class EmbedAppService
         var now = _clock.GetUtcNow();
         if (_public?.Value is { } cached && now - cached.At < Ttl) return cached.Value;
         var value = _settings is not null
-            && await _settings.GetAsync("embed.public-dashboards", ct) == "true";
+            && await _settings.GetAsync(PublicDashboardEndpoints.SettingName, ct) == "true";
         _public = new((now, value));
         return value;
     }
@@ -138,7 +138,7 @@ public sealed class EmbedAppService
         if (_settings is null)
             throw new OperationNotAllowedException("Esta instalación no guarda ajustes del servicio.");
         // Off is stored as null, clearing the setting, which reads back as off.
-        await _settings.SetAsync("embed.public-dashboards", enabled ? "true" : null, ct);
+        await _settings.SetAsync(PublicDashboardEndpoints.SettingName, enabled ? "true" : null, ct);
         // Dropping the cached flag makes the change visible at once instead of after up to 30 s.
         _public = null;
     }

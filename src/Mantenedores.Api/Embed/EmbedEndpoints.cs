@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using Mantenedores.Api.Auth;
+using Mantenedores.Api.Infrastructure;
 
 namespace Mantenedores.Api.Embed;
 
@@ -10,7 +11,7 @@ namespace Mantenedores.Api.Embed;
 /// </summary>
 public sealed class EmbedTokenException(string message) : Exception(message);
 
-/// <summary>Application-bound embedding (spec 061). Creation/administration is protected by
+/// <summary>Application-bound embedding. Creation/administration is protected by
 /// <c>ManageSecurity</c>; the <c>session</c> endpoint is open and protected via rate limit.</summary>
 public static partial class EmbedEndpoints
 {
@@ -49,7 +50,7 @@ public static partial class EmbedEndpoints
 
     public static void MapEmbed(this IEndpointRouteBuilder app)
     {
-        var guard = Permissions.Policy("ManageSecurity");
+        var guard = Permissions.Policy(Permissions.ManageSecurity);
         // Every route in this group needs ManageSecurity. The session endpoint below is mapped on
         // app, not g, so it stays outside this policy.
         var g = app.MapGroup("/api/embed/apps").RequireAuthorization(guard);
@@ -86,7 +87,7 @@ public static partial class EmbedEndpoints
             // Only EmbedTokenException becomes a 401. Any other exception propagates.
             try { return Results.Ok(await apps.ExchangeAsync(body.Token.Trim(), ct)); }
             catch (EmbedTokenException e) { return Results.Problem(statusCode: 401, detail: e.Message); }
-        }).AllowAnonymous().RequireRateLimiting("login");
+        }).AllowAnonymous().RequireRateLimiting(RateLimiting.Login);
     }
 
     public sealed record SessionRequest(string Token);

@@ -41,7 +41,7 @@ public static class PublicDashboardEndpoints
         {
             await apps.SetPublicDashboardsAsync(body.PublicDashboards, ct);
             return new EmbedSettings(body.PublicDashboards);
-        }).RequireAuthorization(Permissions.Policy("ManageSecurity"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ManageSecurity));
 
         // Checkbox "Público" del dashboard
         app.MapPost("/api/dashboards/{id}/public",

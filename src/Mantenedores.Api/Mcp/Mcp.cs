@@ -84,7 +84,7 @@ namespace Mantenedores.Api.Mcp
         {
             if (!o.Enabled) return;
             // Modo integrado: el mismo JWT que todo lo demás.
-            app.MapMcp(Path).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            app.MapMcp(Path).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
         }
     }
 
