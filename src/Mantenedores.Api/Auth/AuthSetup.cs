@@ -1,182 +1,226 @@
-using System.Net.Http.Headers;
 using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json.Serialization;
+using Mantenedores.Api.Embed;
+using Mantenedores.Core.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.HttpOverrides;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.IdentityModel.Tokens;
-using Mantenedores.Core.Errors;
-using Mantenedores.Core.Security;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
+using StackExchange.Redis;
 
 namespace Mantenedores.Api.Auth;
 
 /// <summary>
-/// ISO 27001/27002 — Control de acceso. Autenticación con DOS modos:
-///  1) "oidc" (enterprise, producción): OIDC/JWT contra el IdP de la empresa
-///     (Azure AD/Entra ID, o Authentik por federación/OIDC). MANTENEDORES
-///     no guarda contraseñas: valida el token y mapea claims/roles → permisos.
-///  2) "jwt" (demo/desarrollo): login propio con BCrypt + JWT firmado.
-/// En ambos modos la API queda protegida y la BD conserva las dimensiones
-/// UserId / CreatedBy / ModifiedBy / DeletedBy poblados desde el principal
-/// autenticado.
+/// Autenticación y autorización del back de Mantenedores.
+///
+/// Un esquema selector reenvía cada request al manejador que corresponde:
+/// sesión embebida, access token o Bearer (JWT).
+///
+/// - Local: el back valida sus propios tokens JWT, firmados con Auth:JwtKey,
+///   con issuer y audience iguales a Auth:Issuer. En cada request se verifica
+///   además que el usuario siga activo (TokenService.IsActiveAsync).
+/// - Jwt: el back valida los tokens que emite un IdP externo (Authority,
+///   MetadataAddress o SigningKey simétrica), proyectando sus claims a nombre
+///   y roles; opcionalmente exige un scope (Auth:Jwt:RequiredScope).
 /// </summary>
-public sealed class AuthOptions
+public static class AuthSetup
 {
-    public const string Section = "Auth";
+    /// <summary>Política de administración: exige alguno de los roles de
+    /// Auth:AdminRoles.</summary>
+    public const string AdminPolicy = "admin";
+    private const string SelectorScheme = "Mantenedores";
 
-    public AuthMode Mode { get; set; } = AuthMode.Jwt;
-    public List<string> AdminRoles { get; set; } = new();
-    /// View → roles que pueden verla (opcional; si falta, todo autenticado).
-    public Dictionary<string, List<string>>? Permissions { get; set; }
-
-    // --- modo jwt (demo) ---
-    public string JwtKey { get; set; } = "";
-    public string Issuer { get; set; } = "Mantenedores";
-    public int TokenMinutes { get; set; } = 480;
-    public List<AuthUser> Users { get; set; } = new();
-
-    // --- modo oidc (Azure AD / Entra ID o Authentik por federación/OIDC) ---
-    public JwtSettings Jwt { get; set; } = new();
-}
-
-public sealed class AuthUser
-{
-    public string Username { get; set; } = "";
-    public string PasswordHash { get; set; } = "";
-    public List<string> Roles { get; set; } = new();
-}
-
-/// <summary>
-/// Validación nativa del access token OIDC/JWT contra el IdP
-/// (JwtBearer + metadatos OIDC + firma con JWKS). Autentica contra Azure AD /
-/// Entra ID o Authentik (federación u OIDC). Issuer/Audience/RequireHttpsMetadata
-/// se dejan configurables para que el cutover solo sea appsettings.
-/// </summary>
-public sealed class JwtSettings
-{
-    /// <summary>Authority OIDC del IdP (usado para descubrir issuer/JWKS si no se sobreescriben).</summary>
-    public string Authority { get; set; } = "";
-    /// <summary>Override opcional de la URL de metadatos OIDC (.well-known/openid-configuration).</summary>
-    public string MetadataAddress { get; set; } = "";
-    /// <summary>Clave de firma COMPARTIDA (modo HS256, hex ≥32 bytes). Si llega,
-    /// la API FIRMA sesiones propias y valida con ella — sin depender de que
-    /// el IdP emita tokens API (ForwardAuth solo reenvía ID tokens; Authentik
-    /// no tiene provider OAuth2 confiable). Si está vacía, valida tokens del
-    /// IdP por JWKS (RS/ES). Con la env var Auth__SigningKey basta: el cambio
-    /// de IdP no requiere build.</summary>
-    public string SigningKey { get; set; } = "";
-    /// <summary>Audience esperado. Vacío = no se valida audience (cutover flexible).</summary>
-    public string Audience { get; set; } = "";
-    /// <summary>Issuer esperado. Vacío = se deriva/valida contra metadatos.</summary>
-    public string Issuer { get; set; } = "";
-    /// <summary>Exigir HTTPS en metadatos OIDC (true a viva; false solo si se evita HTTP del IdP interno).</summary>
-    public bool RequireHttpsMetadata { get; set; } = true;
-    /// <summary>Claim del token a usar como usuario (vacío = Name/preferred_username/sub).</summary>
-    public string NameClaim { get; set; } = "";
-    /// <summary>Claim de roles IdP (rol del token y/o nombre de grupo: el admin
-    /// lista grupos en AdminRoles). Tanto roles como grupos pueden venir
-    /// multivalor → se desglosan TODOS; vacío = roles/groups/realm_access/
-    /// resource_access (Keycloak).</summary>
-    public string RoleClaim { get; set; } = "";
-    /// <summary>Scope obligatorio en el token ("scope" separado por espacios o
-    /// "scp" de Microsoft). VACÍO = no se exige. Déjalo vacío con IdPs que no
-    /// incluyen scopes custom por defecto (Authentik); fortalece con Authentik
-    /// usando una Scope Mapping (ver traefik.Authentik.CONFIGURACION.md).</summary>
-    public string RequiredScope { get; set; } = "";
-    /// <summary>Tolerancia de reloj entre Mantenedores y el IdP (segundos). No
-    /// alargar más allá de lo necesario (=superficie de ventana de
-    /// replay).</summary>
-    public int ClockSkewSeconds { get; set; } = 60;
-    /// <summary>SOLO el login interactivo con redirect (<c>/api/auth/config</c>):
-    /// id del App Registration (Azure AD / Authentik) del que la SPA inicia
-    /// sesión con PKCE. El BEARER (modo oidc) NO consulta esto: valida por mode
-    /// + Audience, así el rename del client_id no rompe tokens ya emitidos.</summary>
-    public string ClientId { get; set; } = "";
-    /// <summary>SOLO login interactivo: scopes a solicitar (OpenID Connect).</summary>
-    public string Scopes { get; set; } = "openid profile";
-    /// <summary>SOLO login interactivo: etiqueta del botón ("Entrar con Azure AD").</summary>
-    public string ProviderName { get; set; } = "";
-}
-
-public sealed class AccessTokenHandler : AuthenticationHandler<AuthenticationSchemeOptions>
-{
-    public const string SchemeName = "AccessToken";
-    public const string TokenClaim = "mnt_token";
-
-    private IAccessTokenStore _tokens;
-    private TokenService _users;
-    private IOptions<AuthOptions> _auth;
-
-    public AccessTokenHandler(IOptionsMonitor<AuthenticationSchemeOptions> options,
-        ILoggerFactory logger, UrlEncoder encoder,
-        IAccessTokenStore tokens, TokenService users, IOptions<AuthOptions> auth)
-        : base(options, logger, encoder)
+    /// <summary>
+    /// Valida la configuración de Auth: permisos conocidos y claves con el
+    /// largo mínimo según el modo.
+    /// </summary>
+    public static void Validate(AuthOptions auth)
     {
-        _tokens = tokens; _users = users; _auth = auth;
+        // Permission keys are matched case-insensitively against Permissions.All, and the first
+        // unknown key stops startup. A misspelled permission fails here instead of quietly
+        // granting nothing.
+        var unknown = auth.Permissions?.Keys.FirstOrDefault(k => !Permissions.All.Contains(k, StringComparer.OrdinalIgnoreCase));
+        if (unknown is not null)
+            throw new InvalidOperationException(
+                $"Auth:Permissions:{unknown} no existe. Permisos válidos: {string.Join(", ", Permissions.All)}.");
+
+        // Local mode checks only JwtKey. The Auth:Jwt settings are ignored and not validated.
+        if (auth.Mode == AuthMode.Local)
+        {
+            if (auth.JwtKey.Length < 32)
+                throw new InvalidOperationException(
+                    "Modo Local: configure Auth:JwtKey con al menos 32 caracteres (variable de entorno Auth__JwtKey).");
+            return;
+        }
+
+        var jwt = auth.Jwt;
+        // At least one key source is required. Authority and MetadataAddress supply keys through
+        // discovery, and SigningKey supplies a symmetric key directly.
+        if (jwt.Authority.Length is 0 && jwt.MetadataAddress.Length is 0 && jwt.SigningKey.Length is 0)
+            throw new InvalidOperationException(
+                "Modo Jwt: configure Auth:Jwt:Authority (emisor OIDC), Auth:Jwt:MetadataAddress o Auth:Jwt:SigningKey.");
+        // An empty SigningKey is allowed when discovery supplies the keys. Only a non-empty key
+        // shorter than 32 characters is rejected.
+        if (jwt.SigningKey.Length is > 0 and < 32)
+            throw new InvalidOperationException(
+                "Modo Jwt: Auth:Jwt:SigningKey debe tener al menos 32 caracteres.");
+    }
+
+    public static void AddMantenedoresAuth(this IServiceCollection services, AuthOptions auth)
+    {
+        // Validation runs before any scheme is registered, so a bad configuration throws at
+        // startup rather than on the first request.
+        Validate(auth);
+        // Order matters: an embedded session also arrives as "Bearer emb_…", so it must be tested
+        // before falling back to JwtBearer. Otherwise JwtBearer would try to read it as a JWT.
+        services.AddAuthentication(SelectorScheme)
+            .AddPolicyScheme(SelectorScheme, null, o => o.ForwardDefaultSelector = ctx =>
+                EmbedSessionHandler.HasToken(ctx.Request) ? EmbedSessionHandler.SchemeName
+                : AccessTokenHandler.HasToken(ctx.Request) ? AccessTokenHandler.SchemeName
+                : JwtBearerDefaults.AuthenticationScheme)
+            .AddScheme<AuthenticationSchemeOptions, AccessTokenHandler>(AccessTokenHandler.SchemeName, null)
+            .AddScheme<AuthenticationSchemeOptions, EmbedSessionHandler>(EmbedSessionHandler.SchemeName, null)
+            .AddJwtBearer(o =>
+            {
+                // El principal conserva los claim types nativos del JWT (name/role)
+                // y Normalize agrega los estándar .NET encima —
+                // MapInboundClaims=false evita el renombrado automático.
+                o.MapInboundClaims = false;
+                // These point Identity.Name and IsInRole at the standard claim types that
+                // Normalize adds, not at the raw JWT names.
+                o.TokenValidationParameters = new TokenValidationParameters
+                {
+                    NameClaimType = ClaimTypes.Name,
+                    RoleClaimType = ClaimTypes.Role,
+                };
+
+                if (auth.Mode == AuthMode.Local)
+                {
+                    // El emisor es este mismo back: issuer + audience coinciden con
+                    // Auth:Issuer y la firma se valida contra Auth:JwtKey.
+                    o.TokenValidationParameters.ValidIssuer = auth.Issuer;
+                    // This back is both issuer and audience of its own tokens, so both must equal
+                    // Auth:Issuer.
+                    o.TokenValidationParameters.ValidAudience = auth.Issuer;
+                    o.TokenValidationParameters.IssuerSigningKey = TokenService.SigningKey(auth.JwtKey);
+                    o.TokenValidationParameters.ClockSkew = TimeSpan.FromMinutes(1);
+                }
+                else
+                {
+                    var jwt = auth.Jwt;
+                    if (jwt.Authority.Length > 0) o.Authority = jwt.Authority;
+                    if (jwt.MetadataAddress.Length > 0) o.MetadataAddress = jwt.MetadataAddress;
+                    o.RequireHttpsMetadata = jwt.RequireHttpsMetadata;
+                    var tvp = o.TokenValidationParameters;
+                    // A value of zero makes expiry exact, with no tolerance.
+                    tvp.ClockSkew = TimeSpan.FromSeconds(jwt.ClockSkewSeconds);
+                    // The audience is checked only when one is configured; with an empty Audience
+                    // any aud value is accepted.
+                    tvp.ValidateAudience = jwt.Audience.Length > 0;
+                    if (jwt.Audience.Length > 0) tvp.ValidAudience = jwt.Audience;
+                    if (jwt.Issuer.Length > 0) tvp.ValidIssuer = jwt.Issuer;
+                    // Sin Issuer fijo: se acepta el propio del discovery document.
+                    tvp.ValidateIssuer = jwt.Issuer.Length > 0 || jwt.Authority.Length > 0 || jwt.MetadataAddress.Length > 0;
+                    // A symmetric key, if configured, is set here whether or not discovery is also
+                    // used.
+                    if (jwt.SigningKey.Length > 0) tvp.IssuerSigningKey = TokenService.SigningKey(jwt.SigningKey);
+                }
+
+                o.Events = new JwtBearerEvents
+                {
+                    OnTokenValidated = async ctx =>
+                    {
+                        // Normalize runs first so the active check reads the mapped name. The
+                        // ctx.Result test skips the database lookup when Normalize already failed
+                        // the token, for example for a missing scope.
+                        await Normalize(ctx, auth);
+
+                        // Modo Local: se rechaza el token de un usuario desactivado.
+                        if (auth.Mode == AuthMode.Local && ctx.Result is null
+                            && ctx.Principal?.Identity?.Name is { } username
+                            && !await ctx.HttpContext.RequestServices.GetRequiredService<TokenService>().IsActiveAsync(username, ctx.HttpContext.RequestAborted))
+                            ctx.Fail("El usuario fue desactivado.");
+                    },
+                };
+            });
+
+        // HttpAccessContext is a singleton that reads per-request state through
+        // IHttpContextAccessor and HttpContext.Items. IAccessContext resolves to that same
+        // instance.
+        services.AddHttpContextAccessor();
+        services.AddSingleton<HttpAccessContext>();
+        services.AddSingleton<IAccessContext>(sp => sp.GetRequiredService<HttpAccessContext>());
+        // A singleton is valid here because its only dependency, HttpAccessContext, is also a
+        // singleton.
+        services.AddSingleton<IAuthorizationHandler, PermissionHandler>();
+
+        // AdminRoles is read from the auth instance captured at registration.
+        services.AddAuthorization(o =>
+        {
+            // Exige un rol de Auth:AdminRoles, comparado sin distinguir mayúsculas.
+            o.AddPolicy(AdminPolicy, p => p.RequireAssertion(ctx =>
+                ClaimsMapper.IsAdmin(ctx.User.FindAll(ClaimTypes.Role).Select(c => c.Value), auth.AdminRoles)));
+
+            // Una política por permiso.
+            foreach (var permission in Permissions.All)
+                o.AddPolicy(Permissions.Policy(permission), p => p
+                    .RequireAuthenticatedUser()
+                    .AddRequirements(new PermissionRequirement(permission)));
+        });
     }
 
     /// <summary>
-    /// true si el request trae un token de acceso: por Bearer (REST) O por
-    /// Basic (MCP) — el mismo secreto viaja como password; el usuario es de
-    /// etiqueta.
+    /// Deja los claims en su forma nativa y agrega los tipos estándar .NET
+    /// (nombre + rol) para que [Authorize]/ClaimsPrincipal funcionen. En modo
+    /// Local se leen "preferred_username" y "role"; en modo Jwt los claims
+    /// configurados y, si corresponde, se exige el scope configurado.
     /// </summary>
-    public static bool HasToken(Microsoft.AspNetCore.Http.HttpRequest r) =>
-        Secret(r) is not null;
-
-    /// <summary>El secreto del token de acceso (Bearer directo o, para clientes
-    /// MCP/REST, password de Basic), o null.</summary>
-    public static string? Secret(Microsoft.AspNetCore.Http.HttpRequest r)
+    private static Task Normalize(TokenValidatedContext ctx, AuthOptions auth)
     {
-        var header = r.Headers.Authorization.ToString();
-        if (header.StartsWith("Bearer mnt_", StringComparison.Ordinal))
-            return header["Bearer ".Length..].Trim();
-        if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return null;
-        try
+        var principal = ctx.Principal!;
+        string nameClaim, roleClaim;
+        if (auth.Mode is AuthMode.Local)
         {
-            var raw = System.Text.Encoding.UTF8.GetString(
-                Convert.FromBase64String(header["Basic ".Length..].Trim()));
-            var pass = raw[(raw.IndexOf(':') + 1)..];
-            return pass.StartsWith("mnt_", StringComparison.Ordinal) ? pass : null;
+            // Local tokens use fixed claim names, independent of the Auth:Jwt settings.
+            nameClaim = "preferred_username";
+            roleClaim = "role";
         }
-        catch (FormatException) { return null; }
-    }
-
-    protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
-    {
-        var secret = Secret(Request);
-        if (secret is null) return AuthenticateResult.NoResult();
-        var token = await _tokens.FindByHashAsync(AccessToken.HashOf(secret), Context.RequestAborted);
-        if (token is null) return AuthenticateResult.Fail("Token de acceso inválido.");
-        var now = DateTimeOffset.UtcNow;
-                if (token.ExpiresAt is { } exp && exp <= now) return AuthenticateResult.Fail("El token de acceso venció.");
-
-        // En modo local los roles se RE-LEEN de la pertenencia VIGENTE
-        // (identidad en la base), nunca de los roles congelados en el token.
-        // En OIDC los roles son los del token: no se tocan.
-        IEnumerable<string> roles = token.Roles;
-        if (_auth.Value.Mode == AuthMode.Local)
+        else
         {
-            if (!await _users.IsActiveAsync(token.Owner, Context.RequestAborted))
-                return AuthenticateResult.Fail("El usuario del token está desactivado.");
-            roles = _users.RolesOf(token.Owner);
+            nameClaim = auth.Jwt.NameClaim;
+            roleClaim = auth.Jwt.RoleClaim;
         }
 
-        var identity = new ClaimsIdentity(SchemeName, ClaimTypes.Name, ClaimTypes.Role);
-        identity.AddClaim(new Claim(ClaimTypes.Name, token.Owner));
-        identity.AddClaim(new Claim(TokenClaim, token.Id));
-        foreach (var r in roles)
-            identity.AddClaim(new Claim(ClaimTypes.Role, r));
+        // The scope is only required in Jwt mode and only when RequiredScope is set.
+        if (auth.Mode == AuthMode.Jwt && auth.Jwt.RequiredScope.Length > 0)
+        {
+            // "scope" como string separado por espacios; algunos issuers usan
+            // "scp" — se soportan ambos.
+            var scopes = principal.FindAll("scope").Concat(principal.FindAll("scp")).SelectMany(c =>
+                c.Value.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            // The match is ordinal, so "Api.Read" does not satisfy "api.read".
+            if (!scopes.Contains(auth.Jwt.RequiredScope, StringComparer.Ordinal))
+            {
+                // Returning after Fail leaves the principal unchanged. The caller sees ctx.Result
+                // set and skips the active-user check.
+                ctx.Fail($"El token no trae el scope requerido '{auth.Jwt.RequiredScope}'.");
+                return Task.CompletedTask;
+            }
+        }
 
-        // Uso del token (auditoría): se registra solo si pasó más de 1
-        // minuto desde el último uso registrado.
-        if (token.LastUsedAt is not { } last || now - last > TimeSpan.FromMinutes(1))
-            await _tokens.TouchAsync(token.Id, now, CancellationToken.None);
+        // The copy keeps every original claim, including native "name"/"role", and switches the
+        // identity's name and role types to the standard ones.
+        var identity = new ClaimsIdentity(principal.Identity, authenticationType: principal.Identity?.AuthenticationType, nameType: ClaimTypes.Name, roleType: ClaimTypes.Role);
+        var name = ClaimsMapper.Name(principal, nameClaim);
+        if (name is not null)
+            identity.AddClaim(new Claim(ClaimTypes.Name, name));
+        foreach (var role in ClaimsMapper.Roles(principal, roleClaim))
+            identity.AddClaim(new Claim(ClaimTypes.Role, role));
 
-        return AuthenticateResult.Success(
-            new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
+        ctx.Principal = new ClaimsPrincipal(identity);
+        return Task.CompletedTask;
     }
 }
