@@ -41,7 +41,7 @@ public static class DbErrorTranslator
         var cmp = StringComparer.OrdinalIgnoreCase;
         // A null constraint matches nothing, so an unnamed error falls through to the generic
         // messages.
-        bool IsInfo(string? name) => info.Constraint is not null && cmp.Equals(info.Constraint, name);
+        bool IsConstraint(string? name) => info.Constraint is not null && cmp.Equals(info.Constraint, name);
 
         // Las FK y los CHECK pueden llegar sin distinguir: lo que cambia es quién los disparó.
         // Si el constraint es de alguna de las FK de esta tabla, fue la referencia; si no, un CHECK.
@@ -51,8 +51,8 @@ public static class DbErrorTranslator
             // On insert or update, it is one of this table's own ForeignKeys. An unknown name
             // counts as a CHECK.
             var isReference = operation == DbOperation.Delete
-                ? table.ReferencedBy.Any(r => IsInfo(r.Name))
-                : table.ForeignKeys.Any(f => IsInfo(f.Name));
+                ? table.ReferencedBy.Any(r => IsConstraint(r.Name))
+                : table.ForeignKeys.Any(f => IsConstraint(f.Name));
             // Rewrites the kind so the switch and the exception's Kind carry the resolved kind,
             // never ForeignKeyOrCheck.
             info = info with { Kind = isReference ? DbErrorKind.ForeignKey : DbErrorKind.Check };
@@ -65,9 +65,9 @@ public static class DbErrorTranslator
                 // The primary key is checked first. If neither it nor a unique key matches, cols
                 // stays null and the message is generic. Example: unique key on Code gives "Ya
                 // existe un registro con ese valor en Code." with the entry Code → message.
-                var cols = IsInfo(table.PrimaryKeyName)
-                    ? (IReadOnlyList<string>)table.PrimaryKey
-                    : table.UniqueKeys.FirstOrDefault(u => IsInfo(u.Name))?.Columns;
+                var cols = IsConstraint(table.PrimaryKeyName)
+                    ? table.PrimaryKey
+                    : table.UniqueKeys.FirstOrDefault(u => IsConstraint(u.Name))?.Columns;
 
                 return cols is null
                     ? new ConstraintViolationException(info.Kind, $"Ya existe un registro con esos valores.", Empty)
@@ -80,14 +80,14 @@ public static class DbErrorTranslator
                 if (operation == DbOperation.Delete)
                 {
                     // Alguien más lo usa.
-                    var refer = table.ReferencedBy.FirstOrDefault(r => IsInfo(r.Name));
+                    var referencing = table.ReferencedBy.FirstOrDefault(r => IsConstraint(r.Name));
                     return new ConstraintViolationException(info.Kind,
-                        refer is null ? "No se puede eliminar: otros registros lo usan." : $"No se puede eliminar: lo usan registros de {refer.Table}.",
+                        referencing is null ? "No se puede eliminar: otros registros lo usan." : $"No se puede eliminar: lo usan registros de {referencing.Table}.",
                         Empty);
                 }
 
                 // Insert/update: el valor que llega no existe en la tabla referenciada.
-                var fk = table.ForeignKeys.FirstOrDefault(f => IsInfo(f.Name));
+                var fk = table.ForeignKeys.FirstOrDefault(f => IsConstraint(f.Name));
                 if (fk is null)
                     return new ConstraintViolationException(info.Kind, "Uno de los valores no existe en la tabla referenciada.", Empty);
 

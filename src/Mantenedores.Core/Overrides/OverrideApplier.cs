@@ -104,7 +104,7 @@ public static partial class OverrideApplier
             var refs = incoming.TryGetValue(Key(t.Schema, t.Name), out var found) ? found : System.Array.Empty<ForeignKeyInfo>();
             var children = refs
                 .Where(f => !bridges.Contains(Key(f.Schema, f.Table)) ||
-                    tableLinks.Any(l => l.Display == "tab" && Same(l.BridgeSchema, f.Schema) && Same(l.BridgeTable, f.Table) && Same(l.LocalColumn, f.Columns[0])))
+                    tableLinks.Any(l => l.Display == LinkDisplay.Tab && Same(l.BridgeSchema, f.Schema) && Same(l.BridgeTable, f.Table) && Same(l.LocalColumn, f.Columns[0])))
                 .ToList();
             if (byKey.TryGetValue(Key(t.Schema, t.Name), out var o) && o.Children != null)
             {
@@ -115,14 +115,13 @@ public static partial class OverrideApplier
 
             var self = SelfReferences(t);
             var tp = own?.TreeParent;
-            var result = t with
+            return t with
             {
                 Children = children, ManyToMany = tableLinks,
                 SelfReference = (tp != null && tp.Length > 0 ? self.FirstOrDefault(f => Same(f.Name, tp)) : null)
                 ?? self.FirstOrDefault(),
                 IsBridge = bridges.Contains(Key(t.Schema, t.Name)),
             };
-            return result;
         }).ToList();
 
         return raw with
@@ -357,11 +356,11 @@ public static partial class OverrideApplier
         // Los correos se recortan y no se repiten; sin operaciones indicadas se avisa
         // al crear, editar y borrar.
         TableNotify? notify = null;
-        if (o.Notify is { } n2)
+        if (o.Notify is { } notifyOverride)
         {
-            var emails = (n2.Emails ?? System.Array.Empty<string>()).Select(e => e.Trim()).Where(e => e.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var emails = (notifyOverride.Emails ?? System.Array.Empty<string>()).Select(e => e.Trim()).Where(e => e.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var on = new HashSet<AuditOperation>();
-            foreach (var name in n2.On ?? System.Array.Empty<string>())
+            foreach (var name in notifyOverride.On ?? System.Array.Empty<string>())
             {
                 if (NotifyOps.TryGetValue(name.Trim(), out var op)) on.Add(op);
                 else issue("notify.on", $"'{name}' no es válido; use create, update, delete, import o links");
@@ -372,7 +371,7 @@ public static partial class OverrideApplier
                 {
                     Emails = emails,
                     On = on.Count > 0 ? on : new HashSet<AuditOperation> { AuditOperation.Create, AuditOperation.Update, AuditOperation.Delete },
-                    IncludeValues = n2.IncludeValues ?? true,
+                    IncludeValues = notifyOverride.IncludeValues ?? true,
                 };
         }
 

@@ -32,7 +32,7 @@ public sealed record OverrideProposal
     public DateTimeOffset CreatedAt { get; init; }
 
     /// <summary>pending | approved | rejected.</summary>
-    public string Status { get; init; } = "pending";
+    public string Status { get; init; } = ProposalStatus.Pending;
 
     /// <summary>Usuario que aprobó o rechazó.</summary>
     public string? ResolvedBy { get; init; }

@@ -108,14 +108,14 @@ public static partial class OverrideSuggester
         foreach (var column in table.Columns.Where(c => !c.IsPrimaryKey && !fkColumns.Contains(c.Name)))
         {
             // A missing key yields the default pair, whose Value is null.
-            var current_ = current.Columns is null ? null
+            var columnOverride = current.Columns is null ? null
                 : current.Columns.FirstOrDefault(kv => Same(kv.Key, column.Name)).Value;
             // Underscores and spaces are dropped, so "Fecha_Creacion" matches "fechacreacion".
             var name = Compact(column.Name);
             // Suggested only when the user set neither flag and the database does not already mark
             // the column read-only.
             if (TechnicalNames.Contains(name)
-                && current_?.ReadOnly == null && current_?.ShowInGrid == null && !column.IsReadOnly)
+                && columnOverride?.ReadOnly == null && columnOverride?.ShowInGrid == null && !column.IsReadOnly)
             {
                 all.Add(new Suggestion(
                     "technical:" + column.Name, SuggestionKind.Technical, column.Name,
@@ -127,7 +127,7 @@ public static partial class OverrideSuggester
             // The name is already lowercase, so the case-sensitive regex works. "email" and
             // "correo" match anywhere; "mail" matches only at the start.
             if (column.Type == LogicalType.String && EmailName().IsMatch(name)
-                && current_?.Pattern is null)
+                && columnOverride?.Pattern is null)
             {
                 all.Add(new Suggestion(
                     "email:" + column.Name, SuggestionKind.Email, column.Name,

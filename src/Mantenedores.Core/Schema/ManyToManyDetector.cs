@@ -51,8 +51,8 @@ public static class ManyToManyDetector
                 // single-column PK.
                 if (!byName.TryGetValue(Key(own.RefSchema, own.RefTable), out var target) ||
                     target.PrimaryKey.Count != 1 ||
-                    !byName.TryGetValue(Key(other.RefSchema, other.RefTable), out var wording) ||
-                    wording.PrimaryKey.Count != 1)
+                    !byName.TryGetValue(Key(other.RefSchema, other.RefTable), out var linked) ||
+                    linked.PrimaryKey.Count != 1)
                 {
                     continue;
                 }
@@ -63,7 +63,7 @@ public static class ManyToManyDetector
                 // If both FKs reference the same table, both links land in one list with the same
                 // Name.
                 links.Add(new ManyToManyLink(t.Name, t.Schema, t.Name, own.Columns[0], other.Columns[0],
-                    wording.Schema, wording.Name, other.RefColumns[0]));
+                    linked.Schema, linked.Name, other.RefColumns[0]));
             }
         }
 

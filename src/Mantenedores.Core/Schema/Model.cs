@@ -39,10 +39,10 @@ public static class SchemaAssembler
 
         foreach (var t in tables.Where(t => Include(t.Schema)))
         {
-            var colKey = Key(t.Schema, t.Name);
+            var tableKey = Key(t.Schema, t.Name);
             // A table with no column or key rows gets empty lists.
-            var cols = colsByTable.GetValueOrDefault(colKey) ?? new List<ColumnInfo>();
-            var tableKeys = keysByTable.GetValueOrDefault(colKey) ?? new List<RawKeyColumn>();
+            var cols = colsByTable.GetValueOrDefault(tableKey) ?? new List<ColumnInfo>();
+            var tableKeys = keysByTable.GetValueOrDefault(tableKey) ?? new List<RawKeyColumn>();
 
             var pkCols = tableKeys.Where(x => x.Kind == KeyKind.PrimaryKey).OrderBy(x => x.Position).ToList();
             var pk = pkCols.Select(x => x.Column).ToList();
@@ -66,7 +66,7 @@ public static class SchemaAssembler
                         RefColumns = parts.Select(x => x.RefColumn!).ToList(),
                     };
                 })
-                .Where(fk => Include(fk.RefSchema!)).ToList();
+                .Where(fk => Include(fk.RefSchema)).ToList();
 
             cols = cols.Select(c => c with { IsPrimaryKey = pk.Contains(c.Name, cmp) }).ToList();
 
@@ -89,7 +89,7 @@ public static class SchemaAssembler
         // Tablas referenciadas → referencias entrantes (inverso).
         var incoming = built
             .SelectMany(t => t.ForeignKeys)
-            .GroupBy(fk => Key(fk.RefSchema!, fk.RefTable!))
+            .GroupBy(fk => Key(fk.RefSchema, fk.RefTable))
             .ToDictionary(g => g.Key, g => (IReadOnlyList<ForeignKeyInfo>)g.ToList());
 
         // Sorting by schema then name makes the serialized tables, and so the hash, independent of
@@ -127,7 +127,7 @@ public sealed record SchemaSnapshot(IReadOnlyList<SnapshotTable> Tables)
             t.Columns.OrderBy(c => c.Ordinal)
                 .Select(c => new SnapshotColumn(c.Name, TypeText(c), c.IsNullable)).ToList(),
             t.HasVirtualPrimaryKey ? Array.Empty<string>() : t.PrimaryKey,
-            t.ForeignKeys.Select(f => new SnapshotForeignKey(f.Name, f.Columns, f.RefSchema!, f.RefTable!, f.RefColumns)).ToList())).ToList());
+            t.ForeignKeys.Select(f => new SnapshotForeignKey(f.Name, f.Columns, f.RefSchema, f.RefTable, f.RefColumns)).ToList())).ToList());
 
     private static string TypeText(ColumnInfo c)
     {

@@ -88,18 +88,18 @@ public static class SchemaDiff
             // --- Columna que existía y cambió ----------------------------
             foreach (SnapshotColumn c in a.Columns)
             {
-                if (!oldCols.TryGetValue(c.Name, out SnapshotColumn? old1))
+                if (!oldCols.TryGetValue(c.Name, out SnapshotColumn? oldColumn))
                 {
                     continue;
                 }
 
                 // Type names are compared ignoring case, so "INT" to "int" is not a change.
-                if (!string.Equals(old1.Type, c.Type, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(oldColumn.Type, c.Type, StringComparison.OrdinalIgnoreCase))
                 {
-                    Add(SchemaChangeKind.ColumnTypeChanged, c.Name, "Tipo: " + old1.Type + " → " + c.Type);
+                    Add(SchemaChangeKind.ColumnTypeChanged, c.Name, "Tipo: " + oldColumn.Type + " → " + c.Type);
                 }
 
-                if (old1.IsNullable != c.IsNullable)
+                if (oldColumn.IsNullable != c.IsNullable)
                 {
                     Add(SchemaChangeKind.ColumnNullabilityChanged, c.Name,
                         c.IsNullable ? "Ahora acepta vacíos" : "Ahora es obligatoria");
