@@ -1,3 +1,4 @@
+using Mantenedores.Core.Query;
 using Mantenedores.Core.Schema;
 using Mantenedores.Core.Security;
 using System.Globalization;
@@ -107,7 +108,7 @@ public static class AuditValues
                 // shapes carry the real size as "<column>__size".
                 if (TryGet(row, c.Name, out var v) && v is byte[] b)
                     part[c.Name] = $"({b.Length} bytes)";
-                else if (TryGet(row, c.Name + "__size", out var size) && size is not null)
+                else if (TryGet(row, c.Name + QueryBuilder.SizeSuffix, out var size) && size is not null)
                     part[c.Name] = $"({size} bytes)";
                 // A binary column with neither bytes nor a size entry is left out entirely.
                 continue;
@@ -127,8 +128,8 @@ public static class AuditValues
     {
         var left = Columns(table, before);
         var right = Columns(table, after);
-        var old = new Dictionary<string, object?>();
-        var neu = new Dictionary<string, object?>();
+        var oldValues = new Dictionary<string, object?>();
+        var newValues = new Dictionary<string, object?>();
         // The union keeps columns present on one side only, and the missing side counts as null.
         foreach (var name in left.Keys.Union(right.Keys))
         {
@@ -138,12 +139,12 @@ public static class AuditValues
             // count as unchanged.
             if (!Equals(Serialize(l), Serialize(r)))
             {
-                old[name] = l;
-                neu[name] = r;
+                oldValues[name] = l;
+                newValues[name] = r;
             }
         }
         // Example: Qty going from 1 to 2 with Name unchanged gives ({"Qty":1}, {"Qty":2}).
-        return old.Count > 0 ? (Serialize(old), Serialize(neu)) : null;
+        return oldValues.Count > 0 ? (Serialize(oldValues), Serialize(newValues)) : null;
     }
 
     /// <summary>Compact, culture-neutral scalars.</summary>

@@ -58,12 +58,11 @@ public static class AuditAccess
     public static AuditEntry Mask(AuditEntry entry, UserAccess access)
     {
         if (access.Unrestricted) return entry;
-        var masked = entry with
+        return entry with
         {
             OldValues = Filter(entry.OldValues),
             NewValues = Filter(entry.NewValues)
         };
-        return masked;
 
         string? Filter(string? json)
         {

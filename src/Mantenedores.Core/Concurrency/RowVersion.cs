@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
+using Mantenedores.Core.Query;
 using Mantenedores.Core.Schema;
 
 namespace Mantenedores.Core.Concurrency;
@@ -30,7 +31,7 @@ public static class RowVersion
         {
             // A file column is read from its "<name>__size" entry, so a file replaced by one of
             // equal size leaves the version unchanged.
-            var key = column.IsFile ? column.Name + "__size" : column.Name;
+            var key = column.IsFile ? column.Name + QueryBuilder.SizeSuffix : column.Name;
             sb.Append(column.Name).Append('=').Append(Text(Get(row, key))).Append('\x1');
         }
 

@@ -187,7 +187,7 @@ public sealed class DashboardService(IDashboardStore store, SchemaService schema
         var unlocked = Unlocked(all, await LimitsAsync(ct));
         // A locked dashboard answers like an unknown token. Its link is kept and resolves again
         // once the plan allows it.
-        return unlocked is { } ulset && !ulset.Contains(dashboard.Id) ? null : dashboard;
+        return unlocked is { } unlockedIds && !unlockedIds.Contains(dashboard.Id) ? null : dashboard;
     }
 
     /// <summary>
@@ -359,7 +359,7 @@ public sealed class DashboardService(IDashboardStore store, SchemaService schema
         if (input.Count > limits.Widgets)
             throw new PlanLimitException($"Su plan permite {limits.Widgets} tarjetas por dashboard.");
 
-        var checked_ = new List<DashboardWidget>();
+        var validated = new List<DashboardWidget>();
         for (var i = 0; i < input.Count; i++)
         {
             var w = input[i];
@@ -385,20 +385,20 @@ public sealed class DashboardService(IDashboardStore store, SchemaService schema
             // A new id is the first 12 hex characters of a GUID. Received ids are trimmed, so " a"
             // and "a" count as duplicates below. Example: a limit of 0 is stored as 1, and 10000
             // as 500.
-            checked_.Add(w with
+            validated.Add(w with
             {
                 Id = string.IsNullOrWhiteSpace(w.Id) ? Guid.NewGuid().ToString("N")[..12] : w.Id.Trim(),
                 Title = (w.Title ?? "").Trim(),
                 // El rango lo pone el dashboard al consultar: no se guarda en la tarjeta.
                 Query = w.Query with
                 {
-                    From = null, To = null, Limit = Math.Clamp(w.Query.Limit, 1, 500)
+                    From = null, To = null, Limit = Math.Clamp(w.Query.Limit, 1, AggregateRequest.MaxLimit)
                 }
             });
         }
-        if (checked_.Select(w => w.Id).Distinct().Count() != checked_.Count)
+        if (validated.Select(w => w.Id).Distinct().Count() != validated.Count)
             throw new ValidationException("widgets", "hay tarjetas con el mismo id");
-        return checked_;
+        return validated;
     }
 
     /// <summary>Comprueba el título y que las agrupaciones de la consulta casen con el tipo de tarjeta.</summary>

@@ -58,7 +58,7 @@ public sealed class UserAccess
             { Embed = scope };
 
     /// <summary>Acceso sin restricciones (administrador, sin seguridad o ruta abierta).</summary>
-    public static readonly UserAccess All = new(true, Array.Empty<SecurityProfile>(), true, null!, admin: true);
+    public static readonly UserAccess All = new(true, Array.Empty<SecurityProfile>(), true, null, admin: true);
 
     /// <summary>
     /// Resuelve los permisos de un usuario a partir de su identidad y roles.
@@ -98,14 +98,14 @@ public sealed class UserAccess
         // Example: profiles granting View and Create give View|Create; embedded, only View
         // remains.
         get => Unrestricted
-            ? DataOperation.View | DataOperation.Create | DataOperation.Update | DataOperation.Delete
+            ? DataOperation.DashboardAll
             : _profiles.Aggregate(DataOperation.None, (acc, p) => acc | DataOperations.Parse(p.Dashboards))
               & (Embed is null
-                  ? DataOperation.View | DataOperation.Create | DataOperation.Update | DataOperation.Delete
+                  ? DataOperation.DashboardAll
                   : DataOperation.View); // en un embebido solo «Ver»
     }
 
-    /// <summary>Códigos de las pantallas de aplicación (<c>"*"</c> = todas). No se filtran por tablas (ver mockup.md §2).</summary>
+    /// <summary>Códigos de las pantallas de aplicación (<c>"*"</c> = todas). No se filtran por tablas.</summary>
     public IReadOnlyCollection<string> AppPermissions
         => Embed is null
             ? _profiles.SelectMany(p => p.AppPermissions).ToHashSet(StringComparer.OrdinalIgnoreCase)
@@ -149,13 +149,13 @@ public sealed class UserAccess
                 // Tope de la tabla si tiene regla propia; si no, el de la conexión.
                 var effective = tableRule is not null
                     ? DataOperations.Parse(tableRule.Operations) : DataOperations.Parse(rule.Operations);
-                var cols = tableRule?.Columns.FirstOrDefault(kv =>
+                var columnRule = tableRule?.Columns.FirstOrDefault(kv =>
                     string.Equals(kv.Key, column, StringComparison.OrdinalIgnoreCase)).Value;
                 // A column without its own rule takes the cap, and Create implies Update so new
                 // rows can be filled in. Example: cap View|Create becomes View|Create|Update and
                 // returns View|Update.
-                ops |= cols is not null
-                    ? DataOperations.Parse(cols.Operations)
+                ops |= columnRule is not null
+                    ? DataOperations.Parse(columnRule.Operations)
                     : effective.HasFlag(DataOperation.Create) ? effective | DataOperation.Update : effective;
             }
         // Si el alcance embebido no permite escribir, se quitan la Create y la Update.
@@ -186,12 +186,12 @@ public sealed class UserAccess
             // El acceso SIEMPRE sale de la función de arriba —la misma que usan la
             // escritura, el alcance y la interfaz—, nunca de t.Access: la estructura
             // del caché no sabe de perfiles.
-            var t2 = t;
+            var scoped = t;
             if (Embed is { HasFilters: true })
             {
                 var filtered = Embed.WithRowFilter(t, editing: true);
                 if (filtered is null) continue;       // tabla confidencial: no existe
-                t2 = filtered;
+                scoped = filtered;
             }
 
             // Si el usuario puede escribir en esta tabla, las columnas obligatorias
@@ -203,9 +203,9 @@ public sealed class UserAccess
             var writesTable = (ops & (DataOperation.Create | DataOperation.Update)) != 0;
 
             // Cada columna se calcula una vez.
-            var columns = t2.Columns.Select(c =>
+            var columns = scoped.Columns.Select(c =>
             {
-                var colOps = Column(connectionId, t2.Schema, t2.Name, c.Name);
+                var colOps = Column(connectionId, scoped.Schema, scoped.Name, c.Name);
                 // Forcing overrides the column's own rule, so an insert never lacks a required
                 // value.
                 if (writesTable && IsRequired(c))
@@ -219,7 +219,7 @@ public sealed class UserAccess
                 };
             }).ToList();
 
-            tables.Add(t2 with { Columns = columns, Access = ops });
+            tables.Add(scoped with { Columns = columns, Access = ops });
         }
 
         // This is built after every table is filtered, so relations to tables dropped for lacking
@@ -250,7 +250,7 @@ public sealed class UserAccess
         return others.Select(o =>
         {
             // Unlike Restrict, a table the row filter rejects is kept here without a filter.
-            var buf = Embed.WithRowFilter(o, editing: false) ?? o;
+            var scoped = Embed.WithRowFilter(o, editing: false) ?? o;
             // El valor fijo de cada clave foránea de una sola columna que apunta
             // a esta tabla se traslada a la columna referenciada.
             foreach (var t in visible)
@@ -263,15 +263,15 @@ public sealed class UserAccess
                     // Only single-column keys with a fixed value apply. If several keys fix the
                     // same referenced column, the last one visited wins.
                     if (col?.FixedValue is not { } value || fk.RefColumns.Count != 1) continue;
-                    buf = buf with
+                    scoped = scoped with
                     {
-                        Columns = buf.Columns.Select(c =>
+                        Columns = scoped.Columns.Select(c =>
                             string.Equals(c.Name, fk.RefColumns[0], StringComparison.OrdinalIgnoreCase)
                                 ? c with { FixedValue = value, ForcedReadOnly = true }
                                 : c).ToList(),
                     };
                 }
-            return buf;
+            return scoped;
         }).ToList();
     }
 
