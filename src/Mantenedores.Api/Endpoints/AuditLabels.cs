@@ -70,7 +70,7 @@ public static class AuditLabels
     {
         // 1) Qué (tabla destino, campo) aparece en cuáles entradas, con sus ids.
         var wanted = new Dictionary<Target, Dictionary<string, JsonElement>>();
-        var uses = new List<(long Id, string Field, Target T, string Id2)>();
+        var uses = new List<(long Id, string Field, Target Target, string RawId)>();
         foreach (var group in entries.GroupBy(e => (e.Connection, e.Schema, e.Table)))
         {
             TableInfo table;
@@ -114,12 +114,12 @@ public static class AuditLabels
                         // Ids are keyed by their text, so 5 and "5" collapse to the same key "5".
                         // ValuesText looks labels up with the same form.
                         var rawId = Text(raw);
-                        if (!wanted.TryGetValue(target, out var ids2))
-                            wanted[target] = ids2 = new Dictionary<string, JsonElement>();
+                        if (!wanted.TryGetValue(target, out var targetIds))
+                            wanted[target] = targetIds = new Dictionary<string, JsonElement>();
                         // Clone is required because the document is disposed at the end of each
                         // iteration, while these elements are read later by LabelsAsync. TryAdd
                         // keeps the first element seen for each textual id.
-                        ids2.TryAdd(rawId, raw.Clone());
+                        targetIds.TryAdd(rawId, raw.Clone());
                         // Repeats are possible here; later writes to the same field and id store
                         // the same label.
                         uses.Add((e.Id, property.Name, target, rawId));
@@ -149,18 +149,18 @@ public static class AuditLabels
         foreach (var byEntry in uses.GroupBy(u => u.Id))
         {
             var byField = new Dictionary<string, IReadOnlyDictionary<string, string>>();
-            foreach (var byField1 in byEntry.GroupBy(u => u.Field))
+            foreach (var fieldUses in byEntry.GroupBy(u => u.Field))
             {
                 var labels = new Dictionary<string, string>();
-                foreach (var u in byField1)
+                foreach (var u in fieldUses)
                 {
                     // A target whose query failed is missing from found, so its ids stay raw.
-                    if (!found.TryGetValue(u.T, out var f)) continue;
-                    if (f.TryGetValue(u.Id2, out var label)) labels[u.Id2] = label;
+                    if (!found.TryGetValue(u.Target, out var f)) continue;
+                    if (f.TryGetValue(u.RawId, out var label)) labels[u.RawId] = label;
                 }
                 // Fields and entries with no label are left out, so callers must handle a missing
                 // entry or field.
-                if (labels.Count > 0) byField[byField1.Key] = labels;
+                if (labels.Count > 0) byField[fieldUses.Key] = labels;
             }
             if (byField.Count > 0) result[byEntry.Key] = byField;
         }
