@@ -67,14 +67,14 @@ var dataDirectory = System.IO.Path.GetFullPath(
     builder.Environment.ContentRootPath);
 
 // Detrás de un balanceador o reverse proxy: leer X-Forwarded-For/Proto/Host.
-var hosting = builder.Configuration.GetSection("Hosting").Get<HostingOptions>() ?? new HostingOptions();
+var hosting = builder.Configuration.GetSection(HostingOptions.Section).Get<HostingOptions>() ?? new HostingOptions();
 HostingSetup.ConfigureForwardedHeaders(builder.Services, hosting);
 
 // Opciones de la API
-builder.Services.Configure<AuthOptions>(builder.Configuration.GetSection("Auth"));
+builder.Services.Configure<AuthOptions>(builder.Configuration.GetSection(AuthOptions.Section));
 // The section is read twice. The eager copy is needed now by AddMantenedoresAuth and by
 // BusinessFeatures, while Configure makes the same values available as IOptions<AuthOptions>.
-var auth = builder.Configuration.GetSection("Auth").Get<AuthOptions>() ?? new AuthOptions();
+var auth = builder.Configuration.GetSection(AuthOptions.Section).Get<AuthOptions>() ?? new AuthOptions();
 builder.Services.AddSingleton<TokenService>();
 builder.Services.AddMantenedoresAuth(auth);
 
@@ -103,13 +103,13 @@ builder.Services.AddSingleton(builder.Configuration.GetSection("Crud").Get<CrudO
 
 // Resolución de secretos.
 var secretResolver = new SecretResolver(
-    builder.Configuration.GetSection("Secrets").Get<SecretOptions>() ?? new SecretOptions());
+    builder.Configuration.GetSection(SecretOptions.Section).Get<SecretOptions>() ?? new SecretOptions());
 builder.Services.AddSingleton(secretResolver);
 
 // Caché compartida entre réplicas: opcional por configuración (Cache).
 SharedCacheSetup.AddSharedCache(
     builder.Services,
-    builder.Configuration.GetSection("Cache").Get<CacheOptions>() ?? new CacheOptions(),
+    builder.Configuration.GetSection(CacheOptions.Section).Get<CacheOptions>() ?? new CacheOptions(),
     secretResolver);
 
 // Avisos de cambio a las demás instancias: un fallo al notificar se registra en el log
@@ -125,19 +125,19 @@ builder.Services.AddSingleton<ChangeStamps>(sp =>
 
 // Sincronización entre réplicas: servicio propio del host que mira esos avisos.
 builder.Services.AddSingleton<ChangeSyncOptions>(
-    builder.Configuration.GetSection("Metadata").Get<ChangeSyncOptions>() ?? new ChangeSyncOptions());
+    builder.Configuration.GetSection(MetadataOptions.Section).Get<ChangeSyncOptions>() ?? new ChangeSyncOptions());
 builder.Services.AddHostedService<ChangeSyncService>();
 
 // Seguridad, pool de conexiones y esquema (con refresco en segundo plano).
 builder.Services.AddSingleton<SecurityService>();
-builder.Services.AddSingleton(builder.Configuration.GetSection("Database:Pool").Get<PoolOptions>() ?? new PoolOptions());
+builder.Services.AddSingleton(builder.Configuration.GetSection(PoolOptions.Section).Get<PoolOptions>() ?? new PoolOptions());
 builder.Services.AddSingleton<SchemaService>();
-builder.Services.AddSingleton(builder.Configuration.GetSection("Schema").Get<SchemaRefreshOptions>() ?? new SchemaRefreshOptions());
+builder.Services.AddSingleton(builder.Configuration.GetSection(SchemaRefreshOptions.Section).Get<SchemaRefreshOptions>() ?? new SchemaRefreshOptions());
 builder.Services.AddHostedService<SchemaRefreshService>();
 
 // Auditoría. Best-effort: si una escritura no se registra no echa abajo el cambio;
 // se avisa por log.
-var auditOptions = builder.Configuration.GetSection("Audit").Get<AuditOptions>() ?? new AuditOptions();
+var auditOptions = builder.Configuration.GetSection(AuditOptions.Section).Get<AuditOptions>() ?? new AuditOptions();
 builder.Services.AddSingleton(auditOptions);
 builder.Services.AddSingleton(sp =>
 {
@@ -150,7 +150,7 @@ builder.Services.AddHostedService<AuditPurgeService>();
 
 // Notificaciones SMTP de cambios (plan Empresa): servicio hospedado que también atiende
 // como IChangeNotifier.
-var notificationOptions = builder.Configuration.GetSection("Notifications").Get<NotificationOptions>() ?? new NotificationOptions();
+var notificationOptions = builder.Configuration.GetSection(NotificationOptions.Section).Get<NotificationOptions>() ?? new NotificationOptions();
 builder.Services.AddSingleton(notificationOptions);
 builder.Services.AddSingleton(sp => new SmtpChangeNotifier(
     notificationOptions,
@@ -171,22 +171,22 @@ builder.Services.ConfigureHttpJsonOptions(o =>
     o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
 // Anti abuso: límites de peticiones.
-var rateLimit = builder.Configuration.GetSection("RateLimit").Get<RateLimitOptions>() ?? new RateLimitOptions();
+var rateLimit = builder.Configuration.GetSection(RateLimitOptions.Section).Get<RateLimitOptions>() ?? new RateLimitOptions();
 builder.Services.AddMantenedoresRateLimiting(rateLimit);
 
 // MCP (Model Context Protocol).
-var mcpOptions = builder.Configuration.GetSection("Mcp").Get<McpOptions>() ?? new McpOptions();
+var mcpOptions = builder.Configuration.GetSection(McpOptions.Section).Get<McpOptions>() ?? new McpOptions();
 // mcpOptions is a snapshot for wiring at startup; this binding also exposes the section as
 // IOptions<McpOptions>.
-builder.Services.Configure<McpOptions>(builder.Configuration.GetSection("Mcp"));
+builder.Services.Configure<McpOptions>(builder.Configuration.GetSection(McpOptions.Section));
 builder.Services.AddMantenedoresMcp(mcpOptions, rateLimit);
 
 // Observabilidad: OpenTelemetry.
-builder.Services.AddMantenedoresTelemetry(builder.Configuration.GetSection("Telemetry").Get<TelemetryOptions>() ?? new TelemetryOptions());
+builder.Services.AddMantenedoresTelemetry(builder.Configuration.GetSection(TelemetryOptions.Section).Get<TelemetryOptions>() ?? new TelemetryOptions());
 
 // Embed: valida los orígenes configurados y monta el servicio de las aplicaciones
 // incrustadas.
-var embedOrigins = EmbedSetup.Validate(builder.Configuration.GetSection("Embed").Get<EmbedOptions>() ?? new EmbedOptions());
+var embedOrigins = EmbedSetup.Validate(builder.Configuration.GetSection(EmbedOptions.Section).Get<EmbedOptions>() ?? new EmbedOptions());
 builder.Services.AddSingleton(sp => new EmbedAppService(
     sp.GetRequiredService<IEmbedAppStore>(), sp.GetRequiredService<SecurityService>(),
     sp.GetRequiredService<IDashboardStore>(), sp.GetRequiredService<LicenseService>(),

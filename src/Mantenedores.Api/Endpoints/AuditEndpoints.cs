@@ -46,7 +46,7 @@ public static class AuditEndpoints
             return new AuditPageResponse(
                 entries.Select(e => new AuditEntryResponse(e, labels.GetValueOrDefault(e.Id))).ToList(),
                 page.Total, page.Page, page.PageSize);
-        }).RequireAuthorization(Permissions.Policy("ViewAudit"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ViewAudit));
 
         // El volcado recorre la misma lectura enmascarada por página, con tope de filas, y los
         // valores pasan a texto. Se escribe por flujo, con el formato pedido y las cabeceras en el
@@ -76,7 +76,7 @@ public static class AuditEndpoints
                     // The export never reads page.Total; it pages until a short or empty page
                     // instead.
                     CountTotal = false,
-                    PageSize = 200,
+                    PageSize = AuditQuery.MaxPageSize,
                 };
                 var max = config.GetValue("Audit:ExportMaxRows", DefaultExportMax);
                 // This one language picks the column headers, the operation names and the file
@@ -131,8 +131,8 @@ public static class AuditEndpoints
                 // The body has already been streamed, so nothing more is written.
                 return Results.Empty;
             })
-            .RequireAuthorization(Permissions.Policy("ViewAudit"))
-            .RequireRateLimiting("heavy");
+            .RequireAuthorization(Permissions.Policy(Permissions.ViewAudit))
+            .RequireRateLimiting(RateLimiting.Heavy);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Microsoft.Extensions.Options;
 using Mantenedores.Api.Auth;
+using Mantenedores.Api.Infrastructure;
 using Mantenedores.Api.Licensing;
 using Mantenedores.Core.Security;
 
@@ -55,7 +56,7 @@ public static class AuthEndpoints
             return Results.Ok(new LoginResponse(token, exp, user.Username));
         })
         .AllowAnonymous()
-        .RequireRateLimiting("login");
+        .RequireRateLimiting(RateLimiting.Login);
 
         // Abierto (logueado): el cliente lee su identidad y qué puede hacer
         app.MapGet("/api/auth/me", async (

@@ -16,7 +16,7 @@ public static partial class ConnectionEndpoints
 {
     // Permiso necesario para administrar conexiones (crear, editar, borrar, probar).
     private static readonly string ManageConnectionsPolicy =
-        Permissions.Policy("ManageConnections");
+        Permissions.Policy(Permissions.ManageConnections);
 
     public static void MapConnections(this IEndpointRouteBuilder app)
     {
@@ -132,7 +132,7 @@ public static partial class ConnectionEndpoints
     {
         // Users with the manage permission see every connection; everyone else is limited by
         // CanSeeConnection.
-        if (await access.HasAsync(http.User, http, "ManageConnections", ct))
+        if (await access.HasAsync(http.User, http, Permissions.ManageConnections, ct))
             return _ => true;
         var ua = await access.ForAsync(http.User, http, ct);
         return ua.CanSeeConnection;

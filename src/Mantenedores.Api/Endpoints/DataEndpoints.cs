@@ -1,3 +1,4 @@
+using Mantenedores.Api.Infrastructure;
 using Mantenedores.Api.Licensing;
 using Mantenedores.Core.Errors;
 using Mantenedores.Core.Licensing;
@@ -52,8 +53,7 @@ public static class DataEndpoints
             // with no length gets a null body.
             Dictionary<string, System.Text.Json.JsonElement>? body = http.ContentLength is > 0
                 ? await http.ReadFromJsonAsync<Dictionary<string, System.Text.Json.JsonElement>>(ct) : null;
-            var result = await crud.ExecuteActionAsync(conn, schema, table, action, Key(http.Query), body, ct);
-            return Results.Ok(result);
+            return Results.Ok(await crud.ExecuteActionAsync(conn, schema, table, action, Key(http.Query), body, ct));
         });
 
         group.MapGet("/row/links/{link}", (string conn, string schema, string table, string link,
@@ -106,7 +106,7 @@ public static class DataEndpoints
                 await plan.WriteAsync(http.Response.Body, ct);
                 return Results.Empty;
             })
-            .RequireRateLimiting("heavy");
+            .RequireRateLimiting(RateLimiting.Heavy);
 
         // Importar: pesado (rate limit). La licencia depende del formato y del modo.
         group.MapPost("/import/preview",
@@ -121,7 +121,7 @@ public static class DataEndpoints
                         conn, schema, table, stream, TransferFormats.FromFileName(file.FileName), mapping, ct, mode);
                     return Results.Ok(preview);
                 })
-            .RequireRateLimiting("heavy");
+            .RequireRateLimiting(RateLimiting.Heavy);
 
         group.MapPost("/import",
                 async (string conn, string schema, string table, HttpRequest http, CrudService crud,
@@ -140,12 +140,12 @@ public static class DataEndpoints
                         ? Results.Ok(result)
                         : Results.Json(result, statusCode: StatusCodes.Status400BadRequest);
                 })
-            .RequireRateLimiting("heavy");
+            .RequireRateLimiting(RateLimiting.Heavy);
 
         group.MapGet("/sample", (string conn, string schema, string table, int? take,
                 CrudService crud, CancellationToken ct) =>
                 crud.SampleAsync(conn, schema, table, take ?? 1000, ct))
-            .RequireRateLimiting("heavy");
+            .RequireRateLimiting(RateLimiting.Heavy);
 
         // FK lookup: '?q=' + exactos 'e.'.
         group.MapGet("/lookup", (string conn, string schema, string table, string? q, int? take, HttpContext http,

@@ -30,7 +30,7 @@ public static class MetaEndpoints
         app.MapGet("/api/meta/notifications",
             (IChangeNotifier notifier) =>
                 new { enabled = notifier.Enabled })
-            .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
         // Everything in this group needs only an authenticated user. Routes that add the
         // ConfigureTables policy narrow that further; /tables, /tables/{schema}/{table}, /refresh
         // and /diff do not.
@@ -59,11 +59,11 @@ public static class MetaEndpoints
         conn.MapPost("/diff/accept", (string conn, SchemaService schemas,
                 System.Security.Claims.ClaimsPrincipal user, CancellationToken ct)
             => schemas.AcceptSchemaAsync(conn, user.Identity?.Name, ct))
-            .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         conn.MapGet("/routines", (string conn, SchemaService schemas, CancellationToken ct)
             => schemas.GetRoutinesAsync(conn, ct))
-            .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // Todas las anulaciones guardadas de esta conexión. Sólo entrega lo que un redactor ya conoce a
         // través de <c>/tables</c>, más la anulación misma.
@@ -75,7 +75,7 @@ public static class MetaEndpoints
             // depend on the store's order.
             return all.Select(static kv => new OverrideEntry(kv.Key.Schema, kv.Key.Table, kv.Value))
                       .OrderBy(static e => e.Schema).ThenBy(static e => e.Table).ToList();
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         conn.MapGet("/overrides/{schema}/{table}", async (
             string conn, string schema, string table, SchemaService schemas, CancellationToken ct) =>
@@ -84,7 +84,7 @@ public static class MetaEndpoints
             // An existing table with no override returns an empty TableOverride, not 404. A 404
             // comes only when the table is missing from the raw schema.
             return await FindAsync(schemas, conn, info, ct) ?? new TableOverride();
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         conn.MapPut("/overrides/{schema}/{table}", async (
             string conn, string schema, string table, TableOverride body,
@@ -108,9 +108,8 @@ public static class MetaEndpoints
             // Se agrupa todo en un único 400 por campo (igual que OverrideApplier).
             if (body.Actions is { Count: > 0 })
             {
-                var declared = body.Actions;
                 var routines = await schemas.GetRoutinesAsync(conn, ct);
-                var errors = OverrideApplier.ValidateActions(declared, routines);
+                var errors = OverrideApplier.ValidateActions(body.Actions, routines);
                 if (errors is { Count: > 0 })
                     throw new ValidationException(errors);
             }
@@ -125,14 +124,14 @@ public static class MetaEndpoints
             // The response is the effective table metadata after the change, not the body that was
             // saved.
             return (await schemas.GetTableAsync(conn, info.Schema, info.Name, ct)).Table;
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // What the editor could set on each field of a table, derived from the schema: suggestions,
         // never a mandate.
         conn.MapGet("/suggestions/{schema}/{table}", async (
             string conn, string schema, string table, SchemaService schemas, CancellationToken ct)
             => await SuggestionsAsync(schemas, conn, schema, table, ct))
-            .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // Preview WITHOUT writing. For the editor to see what will happen with the effective metadata
         // while it is being written, instead of having to save, look and redo: whether the body
@@ -142,7 +141,7 @@ public static class MetaEndpoints
             string conn, string schema, string table, TableOverride body,
             SchemaService schemas, CancellationToken ct) =>
             await PreviewAsync(schemas, conn, schema, table, body, ct))
-                .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+                .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // Proposals: an override that waits for someone else's OK. The candidate goes through the same
         // validations as <c>PUT</c> — a proposal whose body cannot be accepted would only break the day
@@ -152,15 +151,15 @@ public static class MetaEndpoints
         {
             await schemas.GetDefinitionAsync(conn, ct);
             // With no status query value, only pending proposals are listed.
-            return await proposals.ListAsync(conn, status ?? "pending", ct);
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+            return await proposals.ListAsync(conn, status ?? ProposalStatus.Pending, ct);
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         conn.MapPost("/proposals", async (
             string conn, ProposalRequest body, IProposalStore proposals,
             SchemaService schemas, System.Security.Claims.ClaimsPrincipal user, CancellationToken ct)
             => await ProposeAsync(schemas, proposals, conn, body.Schema, body.Table,
                 body.Value, body.Reason, user.Identity?.Name, ct))
-                .RequireAuthorization(Permissions.Policy("ConfigureTables"));
+                .RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // Acepta o descarta una solicitud. Aceptarla sólo la marca como resuelta; aplicarla queda para
         // el <c>PUT</c> habitual, así una solicitud que ya no aplica no escribe sobre una anulación que
@@ -179,8 +178,8 @@ public static class MetaEndpoints
             // so the stored proposal stays unchanged.
             var status = action switch
             {
-                "accept" => "accepted",
-                "discard" => "discarded",
+                "accept" => ProposalStatus.Accepted,
+                "discard" => ProposalStatus.Discarded,
                 _ => throw new ValidationException("action", "use accept o discard"),
             };
             await proposals.SaveAsync(proposal with
@@ -188,7 +187,7 @@ public static class MetaEndpoints
                 Status = status, ResolvedBy = user.Identity?.Name, ResolvedAt = DateTimeOffset.UtcNow,
             }, ct);
             return Results.NoContent();
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         // Copia las anulaciones de otra conexión (<c>from</c>) a ésta, de las tablas indicadas
         // (<c>tables</c>) o de todas. <c>apply</c> decide si escribe; <c>replaceAll</c> si reemplaza
@@ -203,7 +202,7 @@ public static class MetaEndpoints
             // the feature.
             return await copier.CopyAsync(body.From, conn, body.SchemaMap,
                 body.ReplaceAll, body.Apply, user.Identity?.Name, ct, body.Parts, body.Tables);
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
 
         conn.MapDelete("/overrides/{schema}/{table}", async Task<IResult> (
             string conn, string schema, string table, SchemaService schemas, CancellationToken ct) =>
@@ -214,7 +213,7 @@ public static class MetaEndpoints
             if (removed)
                 await schemas.OverridesChangedAsync(conn, ct);
             return removed ? Results.NoContent() : Results.NotFound();
-        }).RequireAuthorization(Permissions.Policy("ConfigureTables"));
+        }).RequireAuthorization(Permissions.Policy(Permissions.ConfigureTables));
     }
 
     /// <summary>Sugerencias para cambiar una tabla: los campos mismos, nunca un mandato.</summary>
@@ -352,7 +351,7 @@ public static class MetaEndpoints
     {
         var all = await schemas.Overrides.ListAsync(conn, ct);
         return all.Where(kv => Same(kv.Key.Schema, info.Schema) && Same(kv.Key.Table, info.Name))
-                  .Select(kv => (TableOverride?)kv.Value)
+                  .Select(kv => kv.Value)
                   .FirstOrDefault();
     }
 

@@ -72,7 +72,7 @@ public static partial class ODataEndpoints
             // La etiqueta de cada FK viaja como puente propio ("Name__label").
             foreach (var (fk, _, _) in QueryBuilder.LabeledForeignKeys(ctx.LabelSchema, table))
             {
-                var name = fk.LabelColumn + "__label";
+                var name = fk.LabelColumn + QueryBuilder.LabelSuffix;
                 // Label bridges have no Column, so they can never be a key and can't be used in
                 // $orderby.
                 props.Add(new Prop(Unique(Identifier(name), taken), name, "Edm.String", true, null));
@@ -180,7 +180,7 @@ public static partial class ODataEndpoints
         foreach (var unsupported in Unsupported)
         {
             if (req.Query.ContainsKey(unsupported))
-                return Error(501, "NotImplemented",
+                return Error(StatusCodes.Status501NotImplemented, "NotImplemented",
                     $"{unsupported} no está disponible: filtre y cuente en Power BI.");
         }
 
@@ -195,7 +195,7 @@ public static partial class ODataEndpoints
         var top = Long(req, "$top");
         // Pages are capped at 5000 rows. With $top=12000 the first page returns 5000, and its
         // nextLink carries $skiptoken=5000 and $top=7000.
-        var take = (int)Math.Min(top ?? 5000, 5000);
+        var take = (int)Math.Min(top ?? CrudService.MaxFeedRows, CrudService.MaxFeedRows);
         var props = Select(es, req.Query["$select"].ToString());
         var sort = OrderBy(es, req.Query["$orderby"].ToString());
 

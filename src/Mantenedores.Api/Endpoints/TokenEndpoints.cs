@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using System.Security.Cryptography;
+using Mantenedores.Api.Auth;
 using Mantenedores.Api.Licensing;
 using Mantenedores.Api.Mcp;
 using Mantenedores.Core.Errors;
@@ -23,7 +24,7 @@ public static class TokenEndpoints
         api.MapGet("/mcp", (IOptions<McpOptions> mcp) => new
         {
             enabled = mcp.Value.Enabled,
-            path = "/api/mcp".TrimStart('/'),
+            path = McpSetup.Path.TrimStart('/'),
         });
 
         api.MapGet("/", async (ClaimsPrincipal user, IAccessTokenStore store, CancellationToken ct) =>
@@ -58,7 +59,7 @@ public static class TokenEndpoints
                 // El rol vive en el token: el acceso que se creó queda congelado.
                 Roles = user.FindAll(ClaimTypes.Role).Select(c => c.Value)
                             .Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
-                Prefix = secret[..("mnt_".Length + 6)],
+                Prefix = secret[..(AccessToken.SecretPrefix.Length + 6)],
                 Hash = AccessToken.HashOf(secret),
                 CreatedAt = DateTimeOffset.UtcNow,
                 ExpiresAt = body.Days is { } days ? DateTimeOffset.UtcNow.AddDays(days) : null,
@@ -87,7 +88,7 @@ public static class TokenEndpoints
         // Every endpoint that calls this rejects callers carrying the "mnt_token" claim, so
         // listing, creating and revoking all need a session; a session without a user name is
         // rejected too.
-        if (user.HasClaim(c => c.Type == "mnt_token"))
+        if (user.HasClaim(c => c.Type == AccessTokenHandler.TokenClaim))
             throw new OperationNotAllowedException("Los tokens de acceso se administran desde una sesión, no con otro token.");
         return user.Identity?.Name ?? throw new OperationNotAllowedException("La sesión no tiene un nombre de usuario.");
     }

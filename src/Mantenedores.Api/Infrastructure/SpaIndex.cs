@@ -15,7 +15,7 @@ public static class SpaIndex
         {
             if (!file.Exists)
             {
-                ctx.Response.StatusCode = 404;
+                ctx.Response.StatusCode = StatusCodes.Status404NotFound;
                 await ctx.Response.WriteAsync("Frontend no compilado: copie frontend/dist en wwwroot.");
                 return;
             }

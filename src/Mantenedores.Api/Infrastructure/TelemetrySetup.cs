@@ -23,17 +23,17 @@ public static class TelemetrySetup
         // them with GetRequiredService.
         services.AddSingleton(o);
         if (o.OtlpEndpoint.Length == 0) return;
-        bool http = string.Equals(o.OtlpProtocol, "HttpProtobuf", StringComparison.OrdinalIgnoreCase);
+        bool httpProtobuf = string.Equals(o.OtlpProtocol, "HttpProtobuf", StringComparison.OrdinalIgnoreCase);
         Action<OtlpExporterOptions> Exportador(string signal) => e =>
         {
-            e.Protocol = http ? OtlpExportProtocol.HttpProtobuf : OtlpExportProtocol.Grpc;
-            e.Endpoint = new Uri(http ? o.OtlpEndpoint.TrimEnd('/') + "/v1/" + signal : o.OtlpEndpoint);
+            e.Protocol = httpProtobuf ? OtlpExportProtocol.HttpProtobuf : OtlpExportProtocol.Grpc;
+            e.Endpoint = new Uri(httpProtobuf ? o.OtlpEndpoint.TrimEnd('/') + "/v1/" + signal : o.OtlpEndpoint);
             if (o.OtlpHeaders.Length > 0)
                 e.Headers = o.OtlpHeaders;
         };
         services.AddOpenTelemetry()
             .ConfigureResource(r => r.AddService(o.ServiceName, serviceVersion: typeof(TelemetrySetup).Assembly.GetName().Version?.ToString()))
-            .WithTracing(t => t.AddAspNetCoreInstrumentation(a => a.Filter = http => !http.Request.Path.StartsWithSegments("/api/health"))
+            .WithTracing(t => t.AddAspNetCoreInstrumentation(a => a.Filter = http => !http.Request.Path.StartsWithSegments(HealthCheckSetup.Path))
                 .AddSource(DriverSources)
                 .AddOtlpExporter(Exportador("traces")))
             .WithMetrics(m => m.AddAspNetCoreInstrumentation()
@@ -61,7 +61,7 @@ public static class TelemetrySetup
             if (ms >= o.SlowRequestMilliseconds && http.Request.Path.StartsWithSegments("/api"))
                 log.LogWarning("Solicitud lenta: {Method} {Path} → {Status} en {Milliseconds:F0} ms (usuario {User})",
                     http.Request.Method, http.Request.Path.Value, http.Response.StatusCode, ms,
-                    http.User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name") ?? "-");
+                    http.User.FindFirstValue(ClaimTypes.Name) ?? "-");
         });
     }
 }
