@@ -206,7 +206,7 @@ public sealed partial class CrudService
             // row is copied into its own dictionary before the connection is disposed.
             rows = raw.Cast<IDictionary<string, object?>>()
                       .Take(MaxReportedErrors + 1)
-                      .Select(r => (IDictionary<string, object?>)new Dictionary<string, object?>(r))
+                      .Select(r => new Dictionary<string, object?>(r))
                       .ToList();
         }
         await AuditAsync(ctx, info, AuditOperation.Action, AuditValues.Key(info, keyValues.AsReadOnly()),

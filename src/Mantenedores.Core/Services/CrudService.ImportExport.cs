@@ -24,8 +24,7 @@ public sealed partial class CrudService
     {
         // The whole table is read with no paging. Rows are streamed unbuffered, so memory stays
         // flat however large the table is.
-        QueryBuilder qb = new(ctx.Provider.Dialect);
-        SqlQuery query = qb.BuildSelectAll(info);
+        SqlQuery query = new QueryBuilder(ctx.Provider.Dialect).BuildSelectAll(info);
 
         IReadOnlyList<string> columns = info.Columns.Select(c => c.Name).ToList();
         // The writer is declared before the connection, so it is disposed after the connection
@@ -89,9 +88,9 @@ public sealed partial class CrudService
         foreach (ColumnInfo keyColumn in keyColumns.Where(k => !Mapped(k.Name)))
             errors.Add(new ImportError(0, keyColumn.Name, "columna clave sin asignar", string.Empty));
 
-        // Despite its name, this holds every file row, re-keyed by target column. A header absent
+        // This holds every file row, re-keyed by target column. A header absent
         // from a row yields null.
-        List<IReadOnlyDictionary<string, string>> sample = data.Rows
+        List<IReadOnlyDictionary<string, string>> mappedRows = data.Rows
             .Select(r => (IReadOnlyDictionary<string, string>)mapping
                 .Where(m => m.Value != null)
                 .ToDictionary(m => m.Value, m => r.GetValueOrDefault(m.Key)!))
@@ -103,13 +102,13 @@ public sealed partial class CrudService
         // list is cut to MaxReportedErrors, but the row totals are not.
         ImportResult Result(int imported, IReadOnlyList<ImportError> errs, int created, int updated)
             => new(data.Headers, mapping, targets, data.Rows.Count, validRows,
-                errs.Take(MaxReportedErrors).ToList(), sample, imported, created, updated);
+                errs.Take(MaxReportedErrors).ToList(), mappedRows, imported, created, updated);
 
         var prepared = new List<ImportRow>();
         for (var i = 0; i < data.Rows.Count; i++)
         {
-            long row = i + 1;
-            ImportPrepared read = Prepare(ctx, info, data.Rows[i], row, mapping, writable, keyColumns, upsert);
+            int line = i + 1;
+            ImportPrepared read = Prepare(ctx, info, data.Rows[i], line, mapping, writable, keyColumns, upsert);
             if (read.Error != null)
             {
                 errors.Add(read.Error);
@@ -131,13 +130,13 @@ public sealed partial class CrudService
         if (upsert)
         {
             await using DbConnection check = await OpenAsync(ctx, ct);
-            QueryBuilder qb0 = new(ctx.Provider.Dialect);
+            QueryBuilder checkBuilder = new(ctx.Provider.Dialect);
             // Rows without a key are never matched. Chunk size depends on the number of key
             // columns and fixed filters, which keeps each existence query's parameter count bounded.
             foreach (ImportRow[] chunk in prepared.Where(p => p.Key != null).Chunk(CheckChunk(info.PrimaryKey.Count + info.Columns.Count(c => c.FixedValue is not null))))
             {
                 IEnumerable<dynamic> exist = await check.QueryAsync(
-                    Command(qb0.BuildExistingKeys(info, chunk.Select(r => r.Key!).ToList()),
+                    Command(checkBuilder.BuildExistingKeys(info, chunk.Select(r => r.Key!).ToList()),
                         ct));
 
                 foreach (object found in exist)
@@ -246,7 +245,7 @@ public sealed partial class CrudService
     /// <c>Key</c>; queda nula si le falta alguna parte.
     /// </summary>
     private static ImportPrepared Prepare(ConnectionContext ctx, TableInfo info, IReadOnlyDictionary<string, string> cells,
-        long line, Dictionary<string, string> mapping, List<ColumnInfo> writable, List<ColumnInfo> keyColumns, bool upsert)
+        int line, Dictionary<string, string> mapping, List<ColumnInfo> writable, List<ColumnInfo> keyColumns, bool upsert)
     {
         var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         foreach (var (header, target) in mapping)
@@ -261,14 +260,14 @@ public sealed partial class CrudService
             }
             catch (ValidationException ex)
             {
-                return new ImportPrepared(null, new ImportError((int)line, column.Name, string.Join(" ", ex.Errors.Values), raw));
+                return new ImportPrepared(null, new ImportError(line, column.Name, string.Join(" ", ex.Errors.Values), raw));
             }
         }
 
         Dictionary<string, object?>? key = upsert && keyColumns.All(k => values.GetValueOrDefault(k.Name) is not null)
             ? keyColumns.ToDictionary(k => k.Name, k => values[k.Name], StringComparer.OrdinalIgnoreCase)
             : null;
-        return new ImportPrepared(new ImportRow((int)line, values, key), null);
+        return new ImportPrepared(new ImportRow(line, values, key), null);
     }
 
     /// <summary>

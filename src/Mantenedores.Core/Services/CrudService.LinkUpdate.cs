@@ -20,23 +20,23 @@ public sealed partial class CrudService
         IReadOnlyList<JsonElement> values,
         string? linkName = null, CancellationToken ct = default)
     {
-        var (ctx, main, link, linked, foreign, targetKey) = await ResolveLinkAsync(
+        var (ctx, owner, link, bridge, target, ownerId) = await ResolveLinkAsync(
             conn, schema, table, key, linkName, ct);
 
-        Require(main, DataOperation.Update, "editar registros de");
+        Require(owner, DataOperation.Update, "editar registros de");
 
-        if (!linked.IsEditable)
-            throw new OperationNotAllowedException($"{linked.FullName} es de solo lectura.");
+        if (!bridge.IsEditable)
+            throw new OperationNotAllowedException($"{bridge.FullName} es de solo lectura.");
 
-        var fkType = linked.FindColumn(link.ForeignColumn);
+        var fkColumn = bridge.FindColumn(link.ForeignColumn);
         var wanted = new Dictionary<string, object>();
 
         var errors = new Dictionary<string, string>();
 
-        foreach (var i in values)
+        foreach (var element in values)
             try
             {
-                var fk = ValueConverter.FromJson(fkType, i)
+                var fk = ValueConverter.FromJson(fkColumn, element)
                          ?? throw new ValidationException(link.Name, "no se aceptan valores vacíos");
 
                 // Values are keyed by their formatted text, so the same value sent twice is
@@ -58,7 +58,7 @@ public sealed partial class CrudService
         await using (var tx = await db.BeginTransactionAsync(ct))
         {
             var allFks = (await db.QueryAsync(
-                    Command(builder.BuildLinkedValues(linked, foreign, link, targetKey), ct, tx)))
+                    Command(builder.BuildLinkedValues(bridge, target, link, ownerId), ct, tx)))
                 .Cast<IDictionary<string, object>>()
                 .Select(r => r["value"]).ToList();
 
@@ -68,15 +68,15 @@ public sealed partial class CrudService
             //DELETE (all current FK w/o wanted) & INSERT (all wanted w/o current FKs)
             foreach (var fk in allFks.Where(fk => !wanted.ContainsKey(FormatKey(fk))))
             {
-                var delete = builder.BuildDelete(linked, new Dictionary<string, object?> { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
-                await Translated(ctx, linked, DbOperation.Delete,
+                var delete = builder.BuildDelete(bridge, new Dictionary<string, object?> { [link.LocalColumn] = ownerId, [link.ForeignColumn] = fk });
+                await Translated(ctx, bridge, DbOperation.Delete,
                     () => db.ExecuteAsync(Command(delete, ct, tx)));
             }
 
             foreach (var (_, fk) in wanted.Where(w => !currentKeys.Contains(w.Key)))
             {
-                var insert = builder.BuildInsert(linked, new Dictionary<string, object?> { [link.LocalColumn] = targetKey, [link.ForeignColumn] = fk });
-                await Translated(ctx, linked, DbOperation.Insert,
+                var insert = builder.BuildInsert(bridge, new Dictionary<string, object?> { [link.LocalColumn] = ownerId, [link.ForeignColumn] = fk });
+                await Translated(ctx, bridge, DbOperation.Insert,
                     () => db.ExecuteAsync(Command(insert.Query, ct, tx)));
             }
 
@@ -90,8 +90,8 @@ public sealed partial class CrudService
             // and new sets, not the difference.
             if (removed.Count > 0 || added.Count > 0)
                 await AuditAsync(
-                    ctx, main, AuditOperation.Links,
-                    AuditValues.Key(main, new Dictionary<string, object> { [main.PrimaryKey[0]] = targetKey }.AsReadOnly()),
+                    ctx, owner, AuditOperation.Links,
+                    AuditValues.Key(owner, new Dictionary<string, object> { [owner.PrimaryKey[0]] = ownerId }.AsReadOnly()),
                     AuditValues.Serialize(new Dictionary<string, object?> { [link.Name] = allFks }),
                     AuditValues.Serialize(new Dictionary<string, object?> { [link.Name] = wanted.Values.ToList() }),
                     ct);

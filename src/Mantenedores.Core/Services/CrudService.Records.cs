@@ -3,7 +3,7 @@ namespace Mantenedores.Core.Services;
 /// <summary>Orquestrador de operações CRUD sobre uma tabela, com limites de linhas.</summary>
 public sealed partial class CrudService
 {
-    public sealed partial record FileContent(byte[] Content, string FileName, string ContentType);
+    public sealed record FileContent(byte[] Content, string FileName, string ContentType);
 
     /// <summary>Nó de árvore de lookup.</summary>
     public sealed record TreeNode(object Value, string Label, bool HasChildren);

@@ -91,7 +91,7 @@ public sealed partial class CrudService
                 .Select(ToRow)
                 .ToList();
 
-            var limit = Math.Clamp(request.Limit, 1, 500);
+            var limit = Math.Clamp(request.Limit, 1, AggregateRequest.MaxLimit);
             // Only grouped results can be truncated, and only when more than the clamped limit
             // (1..500) come back. An ungrouped aggregate keeps just its first row.
             var truncated = request.GroupBy.Count > 0 && rows.Count > limit;
@@ -215,11 +215,11 @@ public sealed partial class CrudService
             await db.QueryAsync(Command(data, ct)));
 
         var list = rows.Cast<object>()
-            .Select(r => Mantenedores.Core.Concurrency.RowVersion.Stamp(
+            .Select(r => RowVersion.Stamp(
                 info, Normalize(info, Rename(ToRow(r), data.Renames))))
             .ToList();
 
-        var pageSize = Math.Clamp(request.PageSize, 1, MaxReportedErrors);
+        var pageSize = Math.Clamp(request.PageSize, 1, ListRequest.MaxPageSize);
         var page = Math.Max(request.Page, 1);
         // A short page already knows the end, so no count query is needed; after a cursor it
         // doesn't, since the rows before the cursor count too.
