@@ -48,7 +48,7 @@ public sealed partial class QueryBuilder
         var orderBy = BuildOrderBy(table, sort);
         // Page size stays between 1 and maxPageSize, or 200 when none is given; a request for 0
         // rows yields 1.
-        var pageSize = Math.Clamp(request.PageSize, 1, maxPageSize ?? 200);
+        var pageSize = Math.Clamp(request.PageSize, 1, maxPageSize ?? ListRequest.MaxPageSize);
         var page = Math.Max(request.Page, 1);
 
         // Clave continua: con una clave de un solo campo ordenada por ella, 'after' es el último valor de la página
@@ -160,7 +160,7 @@ public sealed partial class QueryBuilder
             where = where.Length == 0 ? " WHERE " + rango : where + " AND " + rango;
         }
 
-        var from = _dialect.Table(table.Schema, table.Name) + " t0";
+        var from = _dialect.Table(table.Schema, table.Name) + " " + Base;
 
         // La expresión de cálculo va en el SELECT con el alias "v"; el ORDER BY ordena por ese alias.
         var calculo = $"{AggregateExpression(table, request)} AS {_dialect.Quote("v")}";
@@ -231,16 +231,16 @@ public sealed partial class QueryBuilder
             AggregateOrder.ValueAsc => [valor + " ASC", .. agrupadorOrden],
             _ => agrupadorOrden,
         };
-        var whereAgg = string.Join(", ", agrupadores);
+        var grupoAgg = string.Join(", ", agrupadores);
         var ordenAgg = string.Join(", ", orden);
-        var tope = p.Add(0L);
+        var desde = p.Add(0L);
         // The limit stays between 1 and 500 and one more group is fetched: with limit 20 the query
         // asks for 21, so a 21st row shows the report was cut. The offset is always zero.
-        var limite = p.Add(Math.Clamp(request.Limit, 1, 500) + 1L);
+        var limite = p.Add(Math.Clamp(request.Limit, 1, AggregateRequest.MaxLimit) + 1L);
 
         return new SqlQuery(
             $"SELECT {string.Join(", ", selects)} FROM {from}{string.Concat(joins)}{where} " +
-            $"GROUP BY {whereAgg} ORDER BY {ordenAgg} {_dialect.Paging(tope, limite)}",
+            $"GROUP BY {grupoAgg} ORDER BY {ordenAgg} {_dialect.Paging(desde, limite)}",
             p.Snapshot());
     }
 
@@ -358,7 +358,7 @@ public sealed partial class QueryBuilder
     {
         RequireKey(table);
         var p = new ParamBag(_dialect.ParameterPrefix);
-        var where = KeyPredicate(table, key, p, "t0.");
+        var where = KeyPredicate(table, key, p, Base + ".");
         // The lock predicate carries the fixed connection filters too, so a row outside them is
         // neither found nor locked.
         return new SqlQuery(_dialect.LockRow(_dialect.Table(table.Schema, table.Name), Base, where), p.Snapshot());
@@ -369,7 +369,7 @@ public sealed partial class QueryBuilder
         RequireKey(table);
         var p = new ParamBag(_dialect.ParameterPrefix);
         var (select, joins, labels) = BuildSelectWithLabels(schema, table);
-        var where = KeyPredicate(table, key, p, "t0.");
+        var where = KeyPredicate(table, key, p, Base + ".");
         return new SqlQuery($"SELECT {select} FROM {_dialect.Table(table.Schema, table.Name)} {Base}{joins} WHERE {where}", p.Snapshot(), labels);
     }
 
@@ -538,7 +538,7 @@ public sealed partial class QueryBuilder
         }
 
         var p = new ParamBag(_dialect.ParameterPrefix);
-        var predicates = FixedPredicates(table, p, "t0.").ToList();
+        var predicates = FixedPredicates(table, p, Base + ".").ToList();
         var where = predicates.Count == 0 ? string.Empty : " WHERE " + string.Join(" AND ", predicates);
         return new SqlQuery(
             $"SELECT {string.Join(", ", selectable.Select(c => SelectColumn(c, Base, c.Name)))} FROM {_dialect.Table(table.Schema, table.Name)} {Base}{where}",
@@ -581,7 +581,7 @@ public sealed partial class QueryBuilder
 
         // Fixed filters and each equals entry are joined with AND; an empty equals value means IS
         // NULL, as in ExactPredicate.
-        var predicates = FixedPredicates(table, p, "t0.").Concat(
+        var predicates = FixedPredicates(table, p, Base + ".").Concat(
             (equals ?? new Dictionary<string, string>()).Select(kv => ExactPredicate(table, kv.Key, kv.Value, p))).ToList();
         if (!string.IsNullOrWhiteSpace(search))
         {
@@ -592,15 +592,15 @@ public sealed partial class QueryBuilder
         // Se ordena por el nombre que se devuelve; si no se puede ordenar por él, por la clave.
         var order = label.IsSortable
             ? labelExpr
-            : string.Join(", ", keyColumns.Select(k => "t0." + _dialect.Quote(k.Name)));
+            : string.Join(", ", keyColumns.Select(k => Base + "." + _dialect.Quote(k.Name)));
         var off = p.Add(0L);
         // take is kept between 1 and 100.
         var lim = p.Add((long)Math.Clamp(take, 1, 100));
         // A single key comes back as "value"; a composite one comes back as __k0, __k1 in
         // primary-key order.
         var keyExprs = keyColumns.Count == 1
-            ? _dialect.SelectExpression(keyColumns[0], "t0." + _dialect.Quote(keyColumns[0].Name)) + " AS " + _dialect.Quote("value")
-            : string.Join(", ", keyColumns.Select((k, i) => _dialect.SelectExpression(k, "t0." + _dialect.Quote(k.Name)) + " AS " + _dialect.Quote($"__k{i}")));
+            ? _dialect.SelectExpression(keyColumns[0], Base + "." + _dialect.Quote(keyColumns[0].Name)) + " AS " + _dialect.Quote("value")
+            : string.Join(", ", keyColumns.Select((k, i) => _dialect.SelectExpression(k, Base + "." + _dialect.Quote(k.Name)) + " AS " + _dialect.Quote($"__k{i}")));
         var sql =
             $"SELECT {keyExprs}, {_dialect.SelectExpression(label, labelExpr)} AS {_dialect.Quote("label")} " +
             $"FROM {_dialect.Table(table.Schema, table.Name)} {Base}{where} " +
@@ -630,7 +630,7 @@ public sealed partial class QueryBuilder
             throw new ArgumentException("Hace falta al menos una condición.", nameof(equals));
         }
 
-        predicates.AddRange(FixedPredicates(table, p, "t0."));
+        predicates.AddRange(FixedPredicates(table, p, Base + "."));
         return new SqlQuery(
             $"SELECT COUNT(*) FROM {_dialect.Table(table.Schema, table.Name)} {Base} WHERE {string.Join(" AND ", predicates)}",
             p.Snapshot());
@@ -684,7 +684,7 @@ public sealed partial class QueryBuilder
 
         // Con filtros fijos de la conexión, la etiqueta también se busca dentro del mundo de la conexión: si no, una línea con clave
         // ajena se resolvería aunque no sea la del mundo.
-        var scope = string.Concat(FixedPredicates(table, p, "t0.").Select(f => " AND " + f));
+        var scope = string.Concat(FixedPredicates(table, p, Base + ".").Select(f => " AND " + f));
 
         var sql =
             $"SELECT {_dialect.SelectExpression(key, keyExpr)} AS {_dialect.Quote("value")}, " +
@@ -744,27 +744,27 @@ public sealed partial class QueryBuilder
 
         // Nivel raíz: el que no tiene padre, o tiene uno que falta (equivale a padre nulo).
         var filter = parent is null
-            ? $"{Col("t0", refCol)} IS NULL OR NOT EXISTS (SELECT 1 FROM {from} p WHERE {Col("p", key)} = {Col("t0", refCol)}{Scope("p")})"
-            : Col("t0", refCol) + " = " + _dialect.ParameterFor(refCol, p.Add(parent));
+            ? $"{Col(Base, refCol)} IS NULL OR NOT EXISTS (SELECT 1 FROM {from} p WHERE {Col("p", key)} = {Col(Base, refCol)}{Scope("p")})"
+            : Col(Base, refCol) + " = " + _dialect.ParameterFor(refCol, p.Add(parent));
 
         // Con un filtro fijo también se acota la fila propia: una fila que no cumple no está en el mundo y no se lista.
         if (table.HasRowFilter)
         {
             // The parentheses keep the root filter's OR from absorbing the fixed conditions;
             // without them a row with a null parent would pass whatever the fixed filters say.
-            filter = $"({filter}){Scope("t0")}";
+            filter = $"({filter}){Scope(Base)}";
         }
 
         // Si la fila tiene al menos un hijo: determina si se puede expandir.
-        var children = $"CASE WHEN EXISTS (SELECT 1 FROM {from} c WHERE {Col("c", refCol)} = {Col("t0", key)}{Scope("c")}) THEN 1 ELSE 0 END";
+        var children = $"CASE WHEN EXISTS (SELECT 1 FROM {from} c WHERE {Col("c", refCol)} = {Col(Base, key)}{Scope("c")}) THEN 1 ELSE 0 END";
 
-        var orderCol = label.IsSortable ? Col("t0", label) : Col("t0", key);
+        var orderCol = label.IsSortable ? Col(Base, label) : Col(Base, key);
         var off = p.Add(0L);
         // take is kept between 1 and 1000.
         var lim = p.Add((long)Math.Clamp(take, 1, 1000));
         var sql =
-            $"SELECT {_dialect.SelectExpression(key, Col("t0", key))} AS {_dialect.Quote("value")}, " +
-            $"{_dialect.SelectExpression(label, Col("t0", label))} AS {_dialect.Quote("label")}, " +
+            $"SELECT {_dialect.SelectExpression(key, Col(Base, key))} AS {_dialect.Quote("value")}, " +
+            $"{_dialect.SelectExpression(label, Col(Base, label))} AS {_dialect.Quote("label")}, " +
             $"{children} AS {_dialect.Quote("children")} " +
             $"FROM {from} {Base} WHERE {filter} ORDER BY {orderCol} {_dialect.Paging(off, lim)}";
         return new SqlQuery(sql, p.Snapshot());
@@ -924,7 +924,7 @@ public sealed partial class QueryBuilder
         var predicates = new List<string>();
 
         // Los filtros fijos de la conexión primero (ADR-0014): le entran a todo, y quien llama no puede quitarlos.
-        predicates.AddRange(FixedPredicates(table, p, "t0."));
+        predicates.AddRange(FixedPredicates(table, p, Base + "."));
 
         foreach (var (name, raw) in request.Filters)
         {
@@ -1003,7 +1003,7 @@ public sealed partial class QueryBuilder
             return null;
         }
 
-        return $"{colExpr} IN (SELECT {"lf"}.{_dialect.Quote(fk.RefColumns[0])} FROM {_dialect.Table(refTable.Schema, refTable.Name)} {"lf"} WHERE " +
+        return $"{colExpr} IN (SELECT lf.{_dialect.Quote(fk.RefColumns[0])} FROM {_dialect.Table(refTable.Schema, refTable.Name)} lf WHERE " +
                $"{_dialect.ContainsIgnoringAccents("lf." + _dialect.Quote(refLabel.Name), p.Add(LikePattern(raw)), IsText(refLabel))})";
     }
 
