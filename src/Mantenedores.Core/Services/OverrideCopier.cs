@@ -66,7 +66,7 @@ public sealed class OverrideCopier(SchemaService schemas)
     // remapea los schemas de cada ajuste a los del destino
     var items = new List<OverrideCopyItem>();
     var pending = new List<(OverrideCopyItem Item, TableInfo? Target, TableOverride Override)>();
-    foreach (var ((schema, table), o0) in fromOverrides.OrderBy(kv => kv.Key.Schema).ThenBy(kv => kv.Key.Table))
+    foreach (var ((schema, table), fromOverride) in fromOverrides.OrderBy(kv => kv.Key.Schema).ThenBy(kv => kv.Key.Table))
     {
       // The filter compares against the source's "schema.table", before remapping.
       if (tables is not null && !tables.Any(x => Same(x, $"{schema}.{table}")))
@@ -84,7 +84,7 @@ public sealed class OverrideCopier(SchemaService schemas)
           { ["schemaMap"] = $"otra tabla del origen ya se copia a {target.Schema}.{target.Name}" } });
         continue;
       }
-      var o = Remap(o0, MapSchema);
+      var o = Remap(fromOverride, MapSchema);
 
       // copia selectiva: sobre los ajustes que el destino ya tenía para esa tabla, solo se pisan
       // las partes elegidas; el resto se conserva como estaba
@@ -100,11 +100,11 @@ public sealed class OverrideCopier(SchemaService schemas)
     }
 
     // esquema del destino con los ajustes copiados ya aplicados
-    var byOverride = pending
+    var byTarget = pending
       .Where(p => p.Target is not null)
       .ToDictionary(p => (p.Target!.Schema, p.Target!.Name), p => p.Override);
     // The key is the target table, which the loop above leaves to one source table each.
-    var targetSchema = OverrideApplier.Apply(rawTo, byOverride);
+    var targetSchema = OverrideApplier.Apply(rawTo, byTarget);
 
     // relaciones del origen y del destino, para traducir nombres de relación
     var sourceFks = fromSchema.Tables.SelectMany(t => t.ForeignKeys).ToList();
@@ -128,9 +128,8 @@ public sealed class OverrideCopier(SchemaService schemas)
 
     // separar válidos de inválidos, y contar lo que sale sobrante del destino
     var toSave = new List<(TableInfo Target, TableOverride Override)>();
-    foreach (var p in pending)
+    foreach (var (item, target, o) in pending)
     {
-      var (item, target, o) = p;
       if (target is null)
       { items.Add(item); continue; } // tabla inexistente en el destino
 
