@@ -73,10 +73,9 @@ public sealed class PostgresDialect : ISqlDialect
         {
             // La geometría se mete como texto WKT y se convierte; la geografía además se convierte a
             // geography porque geometry y geography son tipos distintos.
-            var parse = column.NativeType == "geography"
+            return column.NativeType == "geography"
                 ? $"CAST(ST_GeomFromText({param}, {column.Srid ?? 4326}) AS geography)"
                 : $"ST_GeomFromText({param}, {column.Srid ?? 0})";
-            return parse;
         }
         if (column.Type is LogicalType.Decimal && column.IsLargeNumber)
         {

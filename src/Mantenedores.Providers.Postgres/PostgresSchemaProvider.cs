@@ -80,7 +80,7 @@ public sealed class PostgresSchemaProvider : ISchemaProvider
         LEFT JOIN pg_attribute ra ON ra.attrelid = con.confrelid AND ra.attnum = con.confkey[k.ord]
         WHERE con.contype IN ('p', 'u', 'f') AND {{SchemaFilter}}
         UNION ALL
-        -- Índices únicos que no son restricción (P-031). Sin predicado ni expresiones: esos no valen para la columna entera.
+        -- Índices únicos que no son restricción. Sin predicado ni expresiones: esos no valen para la columna entera.
         SELECT ic.relname, 'u', n.nspname, c.relname, a.attname, k.ord::int, NULL, NULL, NULL
         FROM pg_index i
         JOIN pg_class ic ON ic.oid = i.indexrelid
@@ -103,7 +103,7 @@ public sealed class PostgresSchemaProvider : ISchemaProvider
         ORDER BY t.oid, e.enumsortorder
         """;
 
-    // Funciones y procedimientos almacenados (S4.02): los de extensiones (pg_depend 'e', p. ej. PostGIS) y los de trigger quedan fuera.
+    // Funciones y procedimientos almacenados: los de extensiones (pg_depend 'e', p. ej. PostGIS) y los de trigger quedan fuera.
     // prokind: f = function, p = procedure, a = aggregate (fuera), w = window (fuera).
     private const string RoutinesSql = $$"""
         SELECT p.oid::text AS RoutineId, n.nspname AS SchemaName, p.proname AS RoutineName, p.prokind::text AS Kind,
