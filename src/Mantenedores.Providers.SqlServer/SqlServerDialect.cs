@@ -30,21 +30,18 @@ public sealed partial class SqlServerDialect : ISqlDialect
             return "CAST(" + columnExpr + " AS varchar(50))";
         }
 
-        string expression;
         if (column.Type == LogicalType.ReadOnlyText && column.NativeType.Equals("hierarchyid", System.StringComparison.OrdinalIgnoreCase))
         {
-            expression = columnExpr + ".ToString()";
+            return columnExpr + ".ToString()";
         }
         else if (column.Type is LogicalType.Spatial)
         {
-            expression = columnExpr + ".STAsText()";
+            return columnExpr + ".STAsText()";
         }
         else
         {
-            expression = columnExpr;
+            return columnExpr;
         }
-
-        return expression;
     }
 
     public string ByteLength(string columnExpr) => "DATALENGTH(" + columnExpr + ")";
@@ -102,26 +99,19 @@ public sealed partial class SqlServerDialect : ISqlDialect
 
     public string DateTrunc(ColumnInfo column, string columnExpr, DateBucket bucket)
     {
-        string local = column.HasTimeZone ? "SWITCHOFFSET(" + columnExpr + ", '+00:00')" : columnExpr;
-        string expression;
+        string expr = column.HasTimeZone ? "SWITCHOFFSET(" + columnExpr + ", '+00:00')" : columnExpr;
         switch (bucket)
         {
             case DateBucket.Day:
-                expression = "CAST(" + local + " AS date)";
-                break;
+                return "CAST(" + expr + " AS date)";
             case DateBucket.Week:
-                expression = "DATEADD(day, DATEDIFF(day, CAST('19000101' AS date), CAST(" + local + " AS date)) / 7 * 7, CAST('19000101' AS date))";
-                break;
+                return "DATEADD(day, DATEDIFF(day, CAST('19000101' AS date), CAST(" + expr + " AS date)) / 7 * 7, CAST('19000101' AS date))";
             case DateBucket.Month:
-                expression = $"DATEFROMPARTS(YEAR({local}), MONTH({local}), 1)";
-                break;
+                return $"DATEFROMPARTS(YEAR({expr}), MONTH({expr}), 1)";
             case DateBucket.Quarter:
-                expression = $"DATEFROMPARTS(YEAR({local}), (DATEPART(quarter, {local}) - 1) * 3 + 1, 1)";
-                break;
+                return $"DATEFROMPARTS(YEAR({expr}), (DATEPART(quarter, {expr}) - 1) * 3 + 1, 1)";
             default:
-                expression = "DATEFROMPARTS(YEAR(" + local + "), 1, 1)";
-                break;
+                return "DATEFROMPARTS(YEAR(" + expr + "), 1, 1)";
         }
-        return expression;
     }
 }

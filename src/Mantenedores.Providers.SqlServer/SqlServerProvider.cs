@@ -38,7 +38,7 @@ public sealed partial class SqlServerProvider : IDatabaseProvider
                 await reader.ReadAsync(ct);
                 Version full = Version.Parse(reader.GetString(0));
                 return new ServerInfo(
-                    "SQL Server",
+                    DisplayName,
                     new Version(full.Major, full.Minor),
                     MinimumVersion,
                     new System.Collections.Generic.Dictionary<string, string>
@@ -52,7 +52,7 @@ public sealed partial class SqlServerProvider : IDatabaseProvider
         }
     }
 
-    private const int NoPermissionsToDelete = 230;
+    private const int ColumnPermissionDenied = 230;
 
     public DbErrorInfo ClassifyError(System.Data.Common.DbException exception)
     {
@@ -64,7 +64,7 @@ public sealed partial class SqlServerProvider : IDatabaseProvider
                 2601 => new DbErrorInfo(DbErrorKind.Unique, Quoted(ex.Message, 1), null),
                 547 => new DbErrorInfo(DbErrorKind.ForeignKeyOrCheck, DoubleQuoted(ex.Message, 0), null),
                 515 => new DbErrorInfo(DbErrorKind.NotNull, null, Quoted(ex.Message, 0)),
-                229 or NoPermissionsToDelete => new DbErrorInfo(DbErrorKind.PermissionDenied, null, null),
+                229 or ColumnPermissionDenied => new DbErrorInfo(DbErrorKind.PermissionDenied, null, null),
                 207 or 208 => new DbErrorInfo(DbErrorKind.SchemaMismatch, null, null),
                 _ => DbErrorInfo.Unknown,
             };

@@ -6,7 +6,7 @@ using Mantenedores.Core.Schema;
 
 namespace Mantenedores.Providers.SqlServer;
 
-/// <summary>Metadatos desde <c>sys.*</c>. Un SELECT por pasada, sin el N+1 de los SHOW (regla 08).</summary>
+/// <summary>Metadatos desde <c>sys.*</c>. Un SELECT por pasada, sin el N+1 de los SHOW.</summary>
 public sealed class SqlServerSchemaProvider : ISchemaProvider
 {
     /// <summary>
@@ -39,7 +39,7 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
     // Primarias y únicas, más los índices únicos sin filtro que no son restricción.
     private const string UniqueKeysSql =
         "SELECT kc.name AS ConstraintName, kc.type AS ConstraintType,\n       s.name AS SchemaName, t.name AS TableName, c.name AS ColumnName, CAST(ic.key_ordinal AS int) AS Position\nFROM sys.key_constraints kc\nJOIN sys.tables t ON t.object_id = kc.parent_object_id\nJOIN sys.schemas s ON s.schema_id = t.schema_id\nJOIN sys.index_columns ic ON ic.object_id = kc.parent_object_id AND ic.index_id = kc.unique_index_id\nJOIN sys.columns c ON c.object_id = ic.object_id AND c.column_id = ic.column_id\nWHERE ic.key_ordinal > 0 AND t.is_ms_shipped = 0\n" +
-        "UNION ALL\n-- Índices únicos que no son restricción (P-031): también impiden duplicados. Sin filtro, porque uno filtrado\n-- solo vale para parte de las filas.\nSELECT i.name, 'UQ', s.name, t.name, c.name, CAST(ic.key_ordinal AS int)\nFROM sys.indexes i\nJOIN sys.tables t ON t.object_id = i.object_id\nJOIN sys.schemas s ON s.schema_id = t.schema_id\nJOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id\nJOIN sys.columns c ON c.object_id = ic.object_id AND c.column_id = ic.column_id\nWHERE i.is_unique = 1 AND i.is_primary_key = 0 AND i.is_unique_constraint = 0 AND i.has_filter = 0\n  AND ic.key_ordinal > 0 AND t.is_ms_shipped = 0\n" +
+        "UNION ALL\n-- Índices únicos que no son restricción: también impiden duplicados. Sin filtro, porque uno filtrado\n-- solo vale para parte de las filas.\nSELECT i.name, 'UQ', s.name, t.name, c.name, CAST(ic.key_ordinal AS int)\nFROM sys.indexes i\nJOIN sys.tables t ON t.object_id = i.object_id\nJOIN sys.schemas s ON s.schema_id = t.schema_id\nJOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id\nJOIN sys.columns c ON c.object_id = ic.object_id AND c.column_id = ic.column_id\nWHERE i.is_unique = 1 AND i.is_primary_key = 0 AND i.is_unique_constraint = 0 AND i.has_filter = 0\n  AND ic.key_ordinal > 0 AND t.is_ms_shipped = 0\n" +
         "ORDER BY 3, 4, 1, 6";
 
     /// <summary>
@@ -73,12 +73,12 @@ public sealed class SqlServerSchemaProvider : ISchemaProvider
         // Parameter names lose the leading @. A parameterless row has a null TypeName and skips
         // Map, whose ToLowerInvariant would throw on null. The length goes through CharLength, as
         // for columns, so MAX (-1) reaches Map as null.
-        var params_ = rows.Select(r => new RawRoutineParameter(
+        var parameters = rows.Select(r => new RawRoutineParameter(
             r.RoutineId, r.SchemaName, r.RoutineName, RoutineKind.Procedure,
             r.ParamName?.TrimStart('@'), r.Ordinal,
             r.TypeName, r.TypeName is null ? LogicalType.Unsupported : SqlServerTypeMapper.Map(r.TypeName, r.MaxLength is { } bytes ? SqlServerTypeMapper.CharLength(r.TypeName, bytes) : null).LogicalType,
             r.IsOutput));
-        return RoutineAssembler.Assemble(params_, includeSchemas);
+        return RoutineAssembler.Assemble(parameters, includeSchemas);
     }
 
     public async Task<DatabaseSchema> ReadAsync(DbConnection connection, IReadOnlyCollection<string> includeSchemas, CancellationToken ct)
