@@ -82,7 +82,7 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
         // A view becomes a View. Every other table type, including system views, becomes a Table.
         return SchemaAssembler.Assemble(
             tables.Select(t => new RawTable(t.SchemaName, t.TableName, t.Kind == "VIEW" ? TableKind.View : TableKind.Table)),
-            cols.Select(c => { var v = (Schema: c.SchemaName.ToLowerInvariant(), Table: c.TableName.ToLowerInvariant(), Column: c.ColumnName.ToLowerInvariant()); var col = ToColumn(c, mariaJson.Contains(v)); return new RawColumn(c.SchemaName, c.TableName, srids.TryGetValue(v, out var srid) ? col with { Srid = srid } : col); }),
+            cols.Select(c => { var key = (Schema: c.SchemaName.ToLowerInvariant(), Table: c.TableName.ToLowerInvariant(), Column: c.ColumnName.ToLowerInvariant()); var col = ToColumn(c, mariaJson.Contains(key)); return new RawColumn(c.SchemaName, c.TableName, srids.TryGetValue(key, out var srid) ? col with { Srid = srid } : col); }),
             keys.Select(ToKey),
             includeSchemas: includeSchemas);
     }
@@ -167,8 +167,8 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
         var extra = c.Extra.ToLowerInvariant();
         var isNumeric = c.DataType is "decimal" or "numeric";
         // A default reported as the text NULL, in any case, counts as no default.
-        var defaultValue = c.DefaultValue != null && !string.Equals(c.DefaultValue, "NULL", StringComparison.OrdinalIgnoreCase);
-        var column = new Core.Schema.ColumnInfo
+        var hasDefault = c.DefaultValue != null && !string.Equals(c.DefaultValue, "NULL", StringComparison.OrdinalIgnoreCase);
+        return new Core.Schema.ColumnInfo
         {
             Name = c.ColumnName,
             NativeType = MySqlTypeMapper.NativeType(c.DataType, c.ColumnType),
@@ -177,7 +177,7 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
             IsNullable = c.IsNullable == "YES",
             IsIdentity = extra.Contains("auto_increment"),
             IsComputed = extra.Contains("virtual generated") || extra.Contains("stored generated") || extra.Contains("persistent generated"),
-            HasDefault = defaultValue || extra.Contains("auto_increment"),
+            HasDefault = hasDefault || extra.Contains("auto_increment"),
             HasTimeZone = c.DataType == "timestamp",
             MaxLength = type is LogicalType.String or LogicalType.Text ? length : null,
             Precision = isNumeric ? (c.NumericPrecision is { } p ? (int)p : null) : null,
@@ -186,7 +186,6 @@ public sealed class MySqlSchemaProvider : Mantenedores.Core.Providers.ISchemaPro
             IsLargeNumber = isNumeric && c.NumericPrecision > 28,
             Filterable = type != LogicalType.Json,
         };
-        return column;
     }
 
     private static RawKeyColumn ToKey(KeyRow k)

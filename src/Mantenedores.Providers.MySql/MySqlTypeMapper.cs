@@ -14,12 +14,12 @@ public static partial class MySqlTypeMapper
     public static LogicalType Map(string dataType, string columnType, int? charLength)
     {
         var t = dataType.ToLowerInvariant();
-        var signed = columnType.ToLowerInvariant();
-        var isUnsigned = signed.Contains("unsigned");
+        var lowerColumnType = columnType.ToLowerInvariant();
+        var isUnsigned = lowerColumnType.Contains("unsigned");
         return t switch
         {
-            "tinyint" when signed.StartsWith("tinyint(1)") => LogicalType.Boolean,
-            "bit" when signed == "bit(1)" => LogicalType.Boolean,
+            "tinyint" when lowerColumnType.StartsWith("tinyint(1)") => LogicalType.Boolean,
+            "bit" when lowerColumnType == "bit(1)" => LogicalType.Boolean,
             "bigint" when isUnsigned => LogicalType.Decimal,
             "tinyint" or "bigint" or "int" or "integer" or "smallint" or "mediumint" or "year" => LogicalType.Integer,
             "char" when charLength == 36 => LogicalType.Uuid,
