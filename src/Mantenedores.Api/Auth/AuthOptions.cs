@@ -85,7 +85,7 @@ public sealed class JwtSettings
     /// <summary>Scope obligatorio en el token ("scope" separado por espacios o
     /// "scp" de Microsoft). VACÍO = no se exige. Déjalo vacío con IdPs que no
     /// incluyen scopes custom por defecto (Authentik); fortalece con Authentik
-    /// usando una Scope Mapping (ver traefik.Authentik.CONFIGURACION.md).</summary>
+    /// usando una Scope Mapping.</summary>
     public string RequiredScope { get; set; } = "";
     /// <summary>Tolerancia de reloj entre Mantenedores y el IdP (segundos). No
     /// alargar más allá de lo necesario (=superficie de ventana de

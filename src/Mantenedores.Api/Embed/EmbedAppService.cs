@@ -18,10 +18,9 @@ namespace Mantenedores.Api.Embed;
 
 /// <summary>
 /// Aplicaciones que llevan a los usuarios propios a mirar los datos del almacén
-/// con un enlace efímero (doc 44). El cliente firma un JWT recién llegado a la página
+/// con un enlace efímero. El cliente firma un JWT recién llegado a la página
 /// para abrir un chat sobre los datos de un usuario de la otra app; este servicio lo
-/// valida, le da forma de sesión de Celdo y emite un token corto que el iframe consume
-/// (doc 44 §7 A).
+/// valida, le da forma de sesión de Celdo y emite un token corto que el iframe consume.
 ///
 /// Autorización: conceder una app le da su pantalla de Celdo a quien tenga el secreto —
 /// y a partir de ahí hablar con el agente, que es donde vive el valor y donde se cobra la
@@ -37,7 +36,7 @@ namespace Mantenedores.Api.Embed;
 /// </summary>
 public sealed class EmbedAppService
 {
-    /// <summary>1 hora por token (doc 44 §4), con tolerancia de reloj de 60 s.</summary>
+    /// <summary>1 hora por token, con tolerancia de reloj de 60 s.</summary>
     public static readonly TimeSpan MaxTokenLifetime = TimeSpan.FromHours(1);
     /// <summary>
     /// The same skew serves lifetime validation and the one-hour cap in ExchangeAsync.
@@ -49,7 +48,7 @@ public sealed class EmbedAppService
     public const string SessionPrefix = "emb_";
 
     /// <summary>Cabeza del secreto visible (al firmar y en la consola): el servidor guarda
-    /// solo el cifrado (doc 44 §3.2, §7 E).</summary>
+    /// solo el cifrado.</summary>
     public const string SecretPrefix = "csk_";
 
     public const int MaxNameLength = 100;
@@ -154,7 +153,7 @@ public sealed class EmbedAppService
     }
 
     /// <returns>La vista sin secreto y el secreto, que es el único momento en que se ve
-    /// por completo (doc 44 §4).</returns>
+    /// por completo.</returns>
     public async Task<(EmbedAppView App, string Secret)> CreateAsync(
         EmbedAppInput input, string createdBy, CancellationToken ct)
     {
@@ -256,7 +255,7 @@ public sealed class EmbedAppService
 
     // --------------------------------------------------------------------- token
 
-    /// <summary>Una hora como mucho (doc 44 §4, §8). No se promete la unicidad: un mismo
+    /// <summary>Una hora como mucho. No se promete la unicidad: un mismo
     /// `sub` puede tener varios chats.</summary>
     public async Task<EmbedSession> ExchangeAsync(string token, CancellationToken ct)
     {
@@ -398,11 +397,10 @@ public sealed class EmbedAppService
 
     // ------------------------------------------------ la lectura que usa el llamador
 
-    /// <param name="username">La identidad del chat en el historial y en el ledger
-    /// (doc 44 §7 F).</param>
+    /// <param name="username">La identidad del chat en el historial y en el ledger.</param>
     /// <remarks>El perfil de la aplicación fija el máximo; las operaciones, tablas,
     /// tableros y filtros del token solo pueden reducirlo. Los filtros por fila de la app
-    /// se aplican cuando los hay (doc 44 §7 D).</remarks>
+    /// se aplican cuando los hay.</remarks>
     public static UserAccess AccessFor(
         string username, IReadOnlyList<SecurityProfile> profiles,
         string profileId, EmbedSessionPayload p, EmbedRowConfig? rows = null)

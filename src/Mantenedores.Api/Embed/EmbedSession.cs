@@ -9,7 +9,7 @@ namespace Mantenedores.Api.Embed;
 /// <c>secret_set_at</c> del app (revocación al rotar) + proveniencia de la
 /// conexión (panel de control para pulses de plataforma, origen permitido para
 /// los iframes de cliente). Tablas, dashboards y filtros se re-validan en cada
-/// request. Diseño: docs/EMBED.md.
+/// request.
 /// </summary>
 public sealed record EmbedSessionPayload(
     string App,

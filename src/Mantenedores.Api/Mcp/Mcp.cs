@@ -18,7 +18,7 @@ namespace Mantenedores.Api.Mcp
     using OpenTelemetry.Trace;
 
     /// <summary>
-    /// Servidor MCP integrado (ADR 18). Auth = JWT del API.
+    /// Servidor MCP integrado. Auth = JWT del API.
     /// </summary>
     public static class McpSetup
     {
