@@ -52,7 +52,7 @@ public sealed partial class QueryBuilder
         var page = Math.Max(request.Page, 1);
 
         // Clave continua: con una clave de un solo campo ordenada por ella, 'after' es el último valor de la página
-        // anterior y la consulta arranca después en la primaria, sin contar ni saltar. (ADR-0013)
+        // anterior y la consulta arranca después en la primaria, sin contar ni saltar.
         var keyset = KeysetColumn(table, sort, request.After);
         if (keyset is not null)
         {
@@ -732,7 +732,7 @@ public sealed partial class QueryBuilder
         // of the fixed values.
         string Col(string alias, ColumnInfo c) => alias + "." + _dialect.Quote(c.Name);
 
-        // Con filtros fijos de la conexión, el árbol queda dentro del mundo de la conexión (ADR-0014): las filas del nivel, las
+        // Con filtros fijos de la conexión, el árbol queda dentro del mundo de la conexión: las filas del nivel, las
         // del hijo que indican expansión y las del padre que corta la raíz, las tres se buscan sólo entre las que caben.
         string Scope(string alias) => string.Concat(FixedPredicates(table, p, alias + ".").Select(f => " AND " + f));
 
@@ -917,13 +917,13 @@ public sealed partial class QueryBuilder
 
     /// <summary>
     /// El WHERE de un listado: filtros fijos de la conexión, filtros escritos, exactos y la búsqueda. Un filtro escrito sobre
-    /// una clave foránea también puede buscar en el nombre de la fila a la que la columna apunta (ADR-0003).
+    /// una clave foránea también puede buscar en el nombre de la fila a la que la columna apunta.
     /// </summary>
     private string BuildWhere(DatabaseSchema schema, TableInfo table, ListRequest request, ParamBag p)
     {
         var predicates = new List<string>();
 
-        // Los filtros fijos de la conexión primero (ADR-0014): le entran a todo, y quien llama no puede quitarlos.
+        // Los filtros fijos de la conexión primero: le entran a todo, y quien llama no puede quitarlos.
         predicates.AddRange(FixedPredicates(table, p, Base + "."));
 
         foreach (var (name, raw) in request.Filters)
@@ -993,7 +993,7 @@ public sealed partial class QueryBuilder
 
     /// <summary>
     /// El filtro por la descripción de la fila a la que la columna apunta: el listado muestra las filas de esta tabla aunque
-    /// el usuario escriba sobre la descripción de la que apunta, que es por lo que filtra (ADR-0003). El <c>IN</c> con
+    /// el usuario escriba sobre la descripción de la que apunta, que es por lo que filtra. El <c>IN</c> con
     /// subconsulta no repite filas.
     /// </summary>
     private string? LabelFilter(DatabaseSchema schema, TableInfo table, ColumnInfo col, string colExpr, string raw, ParamBag p)
@@ -1069,7 +1069,7 @@ public sealed partial class QueryBuilder
     }
 
     /// <summary>
-    /// Las condiciones por igualdad de los filtros fijos de la conexión (ADR-0014).
+    /// Las condiciones por igualdad de los filtros fijos de la conexión.
     /// </summary>
     private IEnumerable<string> FixedPredicates(TableInfo table, ParamBag p, string prefix) =>
         table.Columns
@@ -1078,7 +1078,7 @@ public sealed partial class QueryBuilder
             .ToList();
 
     /// <summary>
-    /// Condición AND de todas las columnas de la clave primaria. Los filtros fijos de la conexión (ADR-0014) se aplican siempre
+    /// Condición AND de todas las columnas de la clave primaria. Los filtros fijos de la conexión se aplican siempre
     /// también: si la fila no está en el mundo, no se encuentra.
     /// </summary>
     private string KeyPredicate(TableInfo table, IReadOnlyDictionary<string, object?> key, ParamBag p, string prefix)
