@@ -378,7 +378,7 @@ public sealed partial class QueryBuilder
         RequireEditable(table);
         var p = new ParamBag(_dialect.ParameterPrefix);
         var columns = new List<string>();
-        var params_ = new List<string>();
+        var placeholders = new List<string>();
 
         // Las columnas fijas de la conexión entran con su valor; no se piden ni se aceptan del formulario (relación fija).
         // Se agregan aquí en vez de depender de quien llama, así la puerta sirve a cualquier camino de escritura. Un
@@ -416,7 +416,7 @@ public sealed partial class QueryBuilder
             }
 
             columns.Add(_dialect.Quote(column.Name));
-            params_.Add(_dialect.ParameterFor(column, p.Add(value)));
+            placeholders.Add(_dialect.ParameterFor(column, p.Add(value)));
         }
 
         // Una columna obligatoria al insertar que no vino se rechaza; las que genera la base (identidad, secuencia,
@@ -433,7 +433,7 @@ public sealed partial class QueryBuilder
 
         var tableName = _dialect.Table(table.Schema, table.Name);
         var keyColumns = table.PrimaryKey.Select(k => table.FindColumn(k)).ToList();
-        var returningSql = _dialect.InsertReturningKeys(tableName, columns, params_, keyColumns);
+        var returningSql = _dialect.InsertReturningKeys(tableName, columns, placeholders, keyColumns);
         // When the dialect returns the keys from the insert itself, no keys are handed back here;
         // the statement's result carries them.
         if (returningSql is not null)
@@ -445,7 +445,7 @@ public sealed partial class QueryBuilder
         // batch right after the insert. Composite or non-identity keys fall through.
         if (keyColumns is { Count: 1 } && keyColumns[0] is { IsIdentity: true } generated && _dialect.LastInsertIdExpression is { } last)
         {
-            var sql = $"{_dialect.Insert(tableName, columns, params_)}; SELECT {last} AS {_dialect.Quote(generated.Name)}";
+            var sql = $"{_dialect.Insert(tableName, columns, placeholders)}; SELECT {last} AS {_dialect.Quote(generated.Name)}";
             return new InsertQuery(new SqlQuery(sql, p.Snapshot()), null);
         }
 
@@ -467,7 +467,7 @@ public sealed partial class QueryBuilder
                 // column here never repeats it in the insert list.
                 provided[k.Name] = guid;
                 columns.Add(_dialect.Quote(k.Name));
-                params_.Add(_dialect.ParameterFor(k, p.Add(guid)));
+                placeholders.Add(_dialect.ParameterFor(k, p.Add(guid)));
             }
         }
 
@@ -479,7 +479,7 @@ public sealed partial class QueryBuilder
             throw new ValidationException(faltantes.ToDictionary(k => k!.Name, _ => "este motor no puede devolver la clave que genera: ingrese el valor"));
         }
 
-        var insertSql = _dialect.Insert(tableName, columns, params_);
+        var insertSql = _dialect.Insert(tableName, columns, placeholders);
         // provided holds the key of the new row: the values sent plus any GUID made here.
         return new InsertQuery(new SqlQuery(insertSql, p.Snapshot()), provided);
     }
