@@ -150,7 +150,7 @@ public static partial class ValueConverter
             LogicalType.Decimal when column.IsLargeNumber => throw Invalid(column, "debe ser un número (use punto como separador decimal)"),
 
             LogicalType.Decimal when decimal.TryParse(raw, (System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands) | System.Globalization.NumberStyles.AllowExponent, culture, out var number)
-                => IsFloat(column) ? (double)number : (object)number,
+                => IsFloat(column) ? (double)number : number,
 
             LogicalType.Decimal => throw Invalid(column, "debe ser un número"),
 
