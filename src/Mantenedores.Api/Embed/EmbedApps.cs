@@ -24,8 +24,8 @@ public sealed record EmbedAppView(
 /// <param name="Origins">The allowed hosts.</param>
 /// <param name="ProfileId">The confining profile.</param>
 /// <param name="Enabled">The minting gate — absent on Create (defaults `true`).</param>
-/// <param name="FilterColumns">The table-affinity map — each `_ds_` datasource table this app serves, named after its owning table's `X-Scope-Table`, mapped to the `_ds_` column that stores that scope. Absent on either kind of write defaults to `{}` — a `member`-kind app by design, not undeclared: a member-kind list's membership axis doubles as its grant-equivalent scope. A datasource table missing from it (and absent — not `null` — from <paramref name="Unfiltered"/>) is archived, exactly as a profile's missing table archives that table's anchored grant (§5.2).</param>
-/// <param name="Unfiltered">The deliberate vacuous-filter escape — the table names this app may serve without filtering. Absent on either kind of write defaults to `[]`. Disjoint from <paramref name="FilterColumns"/> (keys): a name in both is a 400; a scope key not declared in either is the undeclared-scope-key archive (§6.3).</param>
+/// <param name="FilterColumns">The table-affinity map — each `_ds_` datasource table this app serves, named after its owning table's `X-Scope-Table`, mapped to the `_ds_` column that stores that scope. Absent on either kind of write defaults to `{}` — a `member`-kind app by design, not undeclared: a member-kind list's membership axis doubles as its grant-equivalent scope. A datasource table missing from it (and absent — not `null` — from <paramref name="Unfiltered"/>) is archived, exactly as a profile's missing table archives that table's anchored grant.</param>
+/// <param name="Unfiltered">The deliberate vacuous-filter escape — the table names this app may serve without filtering. Absent on either kind of write defaults to `[]`. Disjoint from <paramref name="FilterColumns"/> (keys): a name in both is a 400; a scope key not declared in either is the undeclared-scope-key archive.</param>
 public sealed record EmbedAppInput(
     string Name, IReadOnlyList<string> Origins, string ProfileId, bool? Enabled,
     IReadOnlyDictionary<string, string>? FilterColumns = null,
@@ -33,7 +33,7 @@ public sealed record EmbedAppInput(
 
 // ─── embed apps: list-view output ──────────────────────
 
-/// <summary>The composed embed-apps panel ("GET /api/embed-apps/list") — every visible app.</summary>
+/// <summary>The composed embed-apps panel — every visible app.</summary>
 /// <param name="Items">The visible apps.</param>
 /// <param name="Limit">The fleet-wide app cap from <c>appsettings</c> `Embed`; <c>null</c> = no cap.</param>
 /// <param name="CanCreate">True only with at least one un-discontinued profile still floating (no table of its own bound to an app) and headroom under <paramref name="Limit"/>.</param>
