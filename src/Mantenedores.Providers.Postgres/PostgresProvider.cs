@@ -29,7 +29,7 @@ public sealed class PostgresProvider : IDatabaseProvider
         // case.
         var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
         // All spellings of the same setting are passed together.
-        PoolOptions.SetIfMissing(builder, pool.MaxSize, "Maximum Pool Size", "MaxPoolSize");
+        PoolOptions.SetIfMissing(builder, pool.MaxSize, "Maximum Pool Size", "Max Pool Size", "MaxPoolSize", "MaximumPoolSize");
         PoolOptions.SetIfMissing(builder, pool.IdleSeconds, "Connection Idle Lifetime", "ConnectionIdleLifetime");
         return builder.ConnectionString;
     }
