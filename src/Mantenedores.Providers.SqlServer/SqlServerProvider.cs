@@ -21,7 +21,7 @@ public sealed partial class SqlServerProvider : IDatabaseProvider
     public string ApplyPool(string connectionString, PoolOptions pool)
     {
         System.Data.Common.DbConnectionStringBuilder builder = new() { ConnectionString = connectionString };
-        PoolOptions.SetIfMissing(builder, pool.MaxSize, "Max Pool Size");
+        PoolOptions.SetIfMissing(builder, pool.MaxSize, "Max Pool Size", "MaxPoolSize");
         return builder.ConnectionString;
     }
 
