@@ -31,7 +31,7 @@ public sealed record OverrideProposal
     /// </summary>
     public DateTimeOffset CreatedAt { get; init; }
 
-    /// <summary>pending | approved | rejected.</summary>
+    /// <summary>pending | accepted | discarded (<see cref="ProposalStatus"/>).</summary>
     public string Status { get; init; } = ProposalStatus.Pending;
 
     /// <summary>Usuario que aprobó o rechazó.</summary>

@@ -233,14 +233,14 @@ public sealed partial class QueryBuilder
         };
         var grupoAgg = string.Join(", ", agrupadores);
         var ordenAgg = string.Join(", ", orden);
-        var desde = p.Add(0L);
+        var off = p.Add(0L);
         // The limit stays between 1 and 500 and one more group is fetched: with limit 20 the query
         // asks for 21, so a 21st row shows the report was cut. The offset is always zero.
         var limite = p.Add(Math.Clamp(request.Limit, 1, AggregateRequest.MaxLimit) + 1L);
 
         return new SqlQuery(
             $"SELECT {string.Join(", ", selects)} FROM {from}{string.Concat(joins)}{where} " +
-            $"GROUP BY {grupoAgg} ORDER BY {ordenAgg} {_dialect.Paging(desde, limite)}",
+            $"GROUP BY {grupoAgg} ORDER BY {ordenAgg} {_dialect.Paging(off, limite)}",
             p.Snapshot());
     }
 
